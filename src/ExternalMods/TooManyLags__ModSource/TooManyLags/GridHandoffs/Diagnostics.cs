@@ -1,0 +1,7 @@
+using HarmonyLib;
+using UnityEngine;
+
+namespace TooManyLags
+{
+    internal enum ApplyResult { Done, Pending, Dropped }
+}

@@ -1,0 +1,5 @@
+using BepInEx;
+using HarmonyLib;
+using UnityEngine;
+
+namespace TooManyLags;
