@@ -315,9 +315,9 @@ internal sealed class CameraPublisher
         world = ZDOMan.instance;
     }
 
-    internal void Reset(bool invalidate = false)
+    internal void Reset(bool closeTerminal = false)
     {
-        if (invalidate && previous != null &&
+        if (closeTerminal && previous != null &&
             ReferenceEquals(network, ZNet.instance) &&
             ReferenceEquals(world, ZDOMan.instance) &&
             previous.IsValid() &&

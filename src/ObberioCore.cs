@@ -307,7 +307,7 @@ namespace TooManyLags
             }
         }
 
-        internal static void Send(ZRpc rpc, string name, object[] args)
+        internal static void Send(ZRpc rpc, string name, params object[] args)
         {
             ZDO data = name == "OBBERIO_HandOff" && args.Length == 2 && ZDOMan.instance != null
                 ? ZDOMan.instance.GetZDO((ZDOID)args[0])
@@ -458,7 +458,7 @@ namespace TooManyLags
                 && ObberioCombatOwnership.ShouldOverride(id);
         }
 
-        internal static void SendResult(ZRpc rpc, string name, object[] args)
+        internal static void SendResult(ZRpc rpc, string name, params object[] args)
         {
             if (name == "OBBERIO_HandOffResult" && args.Length == 3 && ZDOMan.instance != null
                 && MobSourceHandoff.IsLocalCommit(ZDOMan.instance

@@ -9,6 +9,12 @@ namespace TooManyLags
         internal const int MaxBones = 1024;
         internal const int MaxFrames = 128;
         internal const int MaxBytes = 64 * 1024;
+        internal const byte Descriptor = 0;
+        internal const byte SampleBatch = 1;
+        internal const byte RecordingClosed = 2;
+        internal const byte ControlDemand = 3;
+        internal const byte ClientMatched = 4;
+        internal const byte WatcherGone = 5;
 
         internal byte Kind;
         internal long Source;

@@ -1,5 +1,7 @@
 namespace TooManyLags.PlayerSimulation
 {
+    //// Prepare is the initial phase of a new transaction.
+    internal enum HandoffPhase { Prepare, Commit, Complete, Obsolete, Blocked }
     internal sealed class HandoffTransaction
     {
         internal readonly long Token, Source, Target;

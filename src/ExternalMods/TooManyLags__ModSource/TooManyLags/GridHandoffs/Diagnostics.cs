@@ -3,5 +3,5 @@ using UnityEngine;
 
 namespace TooManyLags
 {
-    internal enum ApplyResult { Done, Pending, Dropped }
+    internal enum ApplyResult { Done, Pending, Dropped, Applied = Done }
 }

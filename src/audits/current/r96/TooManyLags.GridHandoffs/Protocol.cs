@@ -827,7 +827,7 @@ namespace TooManyLags.GridHandoffs
             var data = ZDOMan.instance.GetZDO(id);
             bool present = data != null && data.IsValid();
             long owner = present ? data.GetOwner() : 0;
-            uint revision = present ? data.OwnerRevision : 0;
+            uint revision = present ? data.OwnerRevision : 0u;
             uint state = present ? data.DataRevision : 0;
             if (present) ZDOMan.instance.ForceSendZDO(id);
             ZNetView view = present && data.IsOwner() && ZNetScene.instance ? ZNetScene.instance.FindInstance(data) : null;

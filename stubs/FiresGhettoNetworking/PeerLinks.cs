@@ -1,0 +1,82 @@
+// Stand-in for FiresGhettoNetworking: per-peer link state (ConnectionEcho, LinkController, ObberioVersionGate) and RPC registration.
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using HarmonyLib;
+using UnityEngine;
+
+namespace FiresGhettoNetworkMod
+{
+    [HarmonyPatch(typeof(ZNet), "OnNewConnection")]
+    internal static class ConnectionPatch
+    {
+        // FGN's peer-to-peer RPCs are registered on every new connection, on server and client alike.
+        private static void Postfix(ZNetPeer peer)
+        {
+            CreatureOwnership.Register(peer.m_rpc);
+            ConnectionEcho.Register(peer.m_rpc);
+        }
+    }
+
+    internal static class ConnectionEcho
+    {
+        private const double Interval = 1.0;
+        private static readonly Dictionary<ZRpc, float> s_rtt = new Dictionary<ZRpc, float>();
+        private static double s_nextEcho;
+
+        internal static void Register(ZRpc rpc)
+        {
+            rpc.Register<long>("OBBERIO_Echo", OnEcho);
+            rpc.Register<long>("OBBERIO_EchoReply", OnReply);
+        }
+
+        // Sends a time-stamped echo to every ready peer once per interval.
+        internal static void Update()
+        {
+            double now = Time.realtimeSinceStartupAsDouble;
+            if (now < s_nextEcho || !ZNet.instance) return;
+            s_nextEcho = now + Interval;
+            long stamp = (long)(now * 1000000.0);
+            foreach (ZNetPeer peer in ZNet.instance.GetPeers())
+                if (peer.IsReady()) peer.m_rpc.Invoke("OBBERIO_Echo", stamp);
+        }
+
+        private static void OnEcho(ZRpc rpc, long stamp)
+        {
+            rpc.Invoke("OBBERIO_EchoReply", stamp);
+        }
+
+        private static void OnReply(ZRpc rpc, long stamp)
+        {
+            s_rtt[rpc] = (float)((Time.realtimeSinceStartupAsDouble * 1000000.0 - stamp) / 1000.0);
+        }
+
+        // Last measured echo round trip in milliseconds; false until an echo came back after a measurable time.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static bool TryRtt(ZNetPeer peer, out float ms)
+        {
+            return s_rtt.TryGetValue(peer.m_rpc, out ms) && ms > 0f;
+        }
+    }
+
+    internal static class LinkController
+    {
+        // The transport's own ping (whole milliseconds), -1 without a socket.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static int PingMs(ZNetPeer peer)
+        {
+            if (peer.m_socket == null) return -1;
+            peer.m_socket.GetConnectionQuality(out float local, out float remote, out int ping, out float sent, out float received);
+            return ping;
+        }
+    }
+
+    internal static class ObberioVersionGate
+    {
+        // This stand-in expects FGN on every peer (TooManyLags requires it), so every connected, ready peer is matched.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static bool IsMatched(ZNetPeer peer)
+        {
+            return peer != null && peer.m_rpc != null && peer.IsReady();
+        }
+    }
+}

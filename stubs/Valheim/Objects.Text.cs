@@ -1,0 +1,61 @@
+// Stand-in for Valheim's TextInput dialog and its text receivers Sign and TeleportWorld (only what TooManyLags uses).
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+// An object whose text the TextInput dialog edits.
+public interface TextReceiver
+{
+    void SetText(string text);
+}
+
+public class TextInput : MonoBehaviour
+{
+    private TextReceiver m_queuedSign;
+    private int m_charLimit;
+
+    // Opens the dialog for the sign; the entered text goes to it through setText.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RequestText(TextReceiver sign, string topic, int charLimit)
+    {
+        m_queuedSign = sign;
+        m_charLimit = charLimit;
+        gameObject.SetActive(true);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void setText(string text)
+    {
+        if (m_queuedSign == null) return;
+        if (m_charLimit > 0 && text.Length > m_charLimit) text = text.Substring(0, m_charLimit);
+        m_queuedSign.SetText(text);
+        m_queuedSign = null;
+    }
+
+    public void Hide() { gameObject.SetActive(false); }
+}
+
+public class Sign : MonoBehaviour, Interactable, TextReceiver
+{
+    private static readonly int s_text = "text".GetStableHashCode();
+
+    public void SetText(string text)
+    {
+        ZNetView view = GetComponent<ZNetView>();
+        if (!PrivateArea.CheckAccess(transform.position)) return;
+        view.ClaimOwnership();
+        view.GetZDO().Set(s_text, text);
+    }
+}
+
+public class TeleportWorld : MonoBehaviour, Interactable, TextReceiver
+{
+    private static readonly int s_tag = "tag".GetStableHashCode();
+
+    public void SetText(string text)
+    {
+        ZNetView view = GetComponent<ZNetView>();
+        if (!PrivateArea.CheckAccess(transform.position)) return;
+        view.ClaimOwnership();
+        view.GetZDO().Set(s_tag, text);
+    }
+}

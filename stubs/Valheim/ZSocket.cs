@@ -1,0 +1,99 @@
+// Stand-in for Valheim's socket transport: an ISocket over TCP (length-prefixed packages, non-blocking receive), usable over loopback.
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+
+public class ZSocket : ISocket
+{
+    private readonly TcpListener m_listener;
+    private readonly TcpClient m_client;
+    private readonly NetworkStream m_stream;
+    private readonly byte[] m_header = new byte[4];
+    private byte[] m_data;
+    private int m_read;
+    private readonly string m_hostName = "";
+
+    private ZSocket(TcpListener listener) { m_listener = listener; }
+
+    public ZSocket(TcpClient client)
+    {
+        m_client = client;
+        m_client.NoDelay = true;
+        m_stream = client.GetStream();
+        if (client.Client.RemoteEndPoint is IPEndPoint remote) m_hostName = remote.Address.ToString();
+    }
+
+    // A host socket accepting connections on the given port (0 picks a free one, see GetHostPort).
+    public static ZSocket Listen(int port)
+    {
+        TcpListener listener = new TcpListener(IPAddress.Loopback, port);
+        listener.Start();
+        return new ZSocket(listener);
+    }
+
+    public static ZSocket Connect(string host, int port) { return new ZSocket(new TcpClient(host, port)); }
+
+    public int GetHostPort() { return ((IPEndPoint)m_listener.LocalEndpoint).Port; }
+
+    public ISocket Accept()
+    {
+        return m_listener != null && m_listener.Pending() ? new ZSocket(m_listener.AcceptTcpClient()) : null;
+    }
+
+    public bool IsConnected()
+    {
+        if (m_client == null || !m_client.Connected) return false;
+        // A readable socket with nothing to read has been closed by the other end.
+        return !(m_client.Client.Poll(0, SelectMode.SelectRead) && m_client.Available == 0);
+    }
+
+    public void Send(ZPackage pkg)
+    {
+        byte[] data = pkg.GetArray();
+        byte[] frame = new byte[4 + data.Length];
+        BitConverter.TryWriteBytes(frame, data.Length);
+        Buffer.BlockCopy(data, 0, frame, 4, data.Length);
+        try { m_stream.Write(frame, 0, frame.Length); }
+        catch (IOException) { Close(); }
+    }
+
+    public ZPackage Recv()
+    {
+        if (!IsConnected()) return null;
+        while (m_client.Available > 0)
+        {
+            byte[] target = m_data ?? m_header;
+            m_read += m_stream.Read(target, m_read, target.Length - m_read);
+            if (m_read < target.Length) continue;
+            m_read = 0;
+            if (m_data == null)
+            {
+                m_data = new byte[BitConverter.ToInt32(m_header, 0)];
+                continue;
+            }
+            ZPackage pkg = new ZPackage(m_data);
+            m_data = null;
+            return pkg;
+        }
+        return null;
+    }
+
+    public void Close()
+    {
+        if (m_listener != null) m_listener.Stop();
+        if (m_client != null) m_client.Close();
+    }
+
+    public string GetHostName() { return m_hostName; }
+
+    // Loopback transport: full quality and no measurable latency or rate.
+    public void GetConnectionQuality(out float localQuality, out float remoteQuality, out int ping, out float outByteSec, out float inByteSec)
+    {
+        localQuality = 1f;
+        remoteQuality = 1f;
+        ping = 0;
+        outByteSec = 0f;
+        inByteSec = 0f;
+    }
+}
