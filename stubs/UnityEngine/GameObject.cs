@@ -10,7 +10,6 @@ namespace UnityEngine
         private bool active = true;
         internal SceneManagement.Scene scene;
 
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name)
         {

@@ -54,7 +54,6 @@ namespace UnityEngine
             }
         }
 
-        public void SetParent(Transform p) { SetParent(p, true); }
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
