@@ -62,7 +62,6 @@ namespace UnityEngine
         public int GetInteger(int id) { return values.Get<int>(id); }
         public void SetBool(int id, bool value) { values.Set(id, value); }
         public void SetFloat(int id, float value) { values.Set(id, value); }
-        public void SetInteger(int id, int value) { values.Set(id, value); }
 
         public float GetLayerWeight(int layer) { return values.GetLayerWeight(layer); }
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layer) { return values.GetState(layer); }

@@ -78,10 +78,7 @@ namespace UnityEngine
 
     public class Sprite : Object { }
 
-    public class AsyncOperation
-    {
-        public bool isDone { get; internal set; }
-    }
+    public class AsyncOperation { }
 
     // Finds Unity magic methods (Awake, Start, Update, OnDestroy, ...) by name in the class chain, cached per type.
     internal static class MagicMethods
@@ -102,8 +99,6 @@ namespace UnityEngine
                 return found;
             }
         }
-
-        internal static bool Has(object target, string name) { return Find(target.GetType(), name) != null; }
 
         // Exceptions are logged to Console.Error like Unity logs them and do not propagate.
         internal static void Call(object target, string name)

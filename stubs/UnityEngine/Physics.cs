@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine physics types: bodies and colliders store what is set; there is no simulation, so queries hit nothing (only what TooManyLags uses).
+// Stand-in for UnityEngine physics types and LayerMask: bodies and colliders store what is set; there is no simulation, so queries hit nothing (only what TooManyLags uses).
 using System;
 
 namespace UnityEngine

@@ -33,8 +33,6 @@ namespace UnityEngine.SceneManagement
 
         private sealed class SceneRecord
         {
-            internal string name;
-            internal CreateSceneParameters parameters;
             internal readonly List<GameObject> objects = new List<GameObject>();
         }
 
@@ -45,7 +43,7 @@ namespace UnityEngine.SceneManagement
             lock (scenes)
             {
                 int handle = ++nextHandle;
-                scenes[handle] = new SceneRecord { name = sceneName, parameters = parameters };
+                scenes[handle] = new SceneRecord();
                 return new Scene { handle = handle };
             }
         }
@@ -69,7 +67,7 @@ namespace UnityEngine.SceneManagement
                 scenes.Remove(scene.handle);
             }
             foreach (GameObject go in record.objects) Object.Destroy(go);
-            return new AsyncOperation { isDone = true };
+            return new AsyncOperation();
         }
     }
 }
