@@ -120,6 +120,7 @@ public class ZNet : MonoBehaviour
         peer.m_uid = pkg.ReadLong();
         peer.m_refPos = pkg.ReadVector3();
         if (IsServer()) SendPeerInfo(rpc);
+        ZLog.Log("Peer " + peer.m_uid + " (" + peer.m_socket.GetHostName() + ") connected");
         m_zdoMan.AddPeer(peer);
         m_routedRpc.AddPeer(peer);
     }
@@ -148,6 +149,7 @@ public class ZNet : MonoBehaviour
     public void Disconnect(ZNetPeer peer)
     {
         if (!m_peers.Remove(peer)) return;
+        ZLog.Log("Peer " + peer.m_uid + " (" + peer.m_socket.GetHostName() + ") disconnected");
         m_zdoMan.RemovePeer(peer);
         m_routedRpc.RemovePeer(peer);
         peer.m_socket.Close();
@@ -157,6 +159,7 @@ public class ZNet : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Shutdown(bool save = true)
     {
+        ZLog.Log("ZNet Shutdown");
         foreach (ZNetPeer peer in m_peers.ToArray()) Disconnect(peer);
         if (m_hostSocket != null) m_hostSocket.Close();
         m_hostSocket = null;

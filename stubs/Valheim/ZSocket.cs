@@ -12,7 +12,9 @@ public class ZSocket : ISocket
     private readonly byte[] m_header = new byte[4];
     private byte[] m_data;
     private int m_read;
-    private readonly string m_hostName = "";
+    private string m_hostName = "";
+    // Server side of a connection: the first frame is the id the client announced (its platform id), not a package.
+    private bool m_awaitHostName;
 
     private ZSocket(TcpListener listener) { m_listener = listener; }
 
@@ -21,7 +23,7 @@ public class ZSocket : ISocket
         m_client = client;
         m_client.NoDelay = true;
         m_stream = client.GetStream();
-        if (client.Client.RemoteEndPoint is IPEndPoint remote) m_hostName = remote.Address.ToString();
+        if (client.Client.RemoteEndPoint is IPEndPoint remote) m_hostName = (remote.Address.IsIPv4MappedToIPv6 ? remote.Address.MapToIPv4() : remote.Address).ToString();
     }
 
     // A host socket accepting connections on the given port (0 picks a free one, see GetHostPort).
@@ -32,13 +34,21 @@ public class ZSocket : ISocket
         return new ZSocket(listener);
     }
 
-    public static ZSocket Connect(string host, int port) { return new ZSocket(new TcpClient(host, port)); }
+    // Connects and announces hostName as this client's id; the server side reports it from GetHostName (adminlist.txt entries match it).
+    public static ZSocket Connect(string host, int port, string hostName = "")
+    {
+        ZSocket socket = new ZSocket(new TcpClient(host, port));
+        ZPackage id = new ZPackage();
+        id.Write(hostName);
+        socket.Send(id);
+        return socket;
+    }
 
     public int GetHostPort() { return ((IPEndPoint)m_listener.LocalEndpoint).Port; }
 
     public ISocket Accept()
     {
-        return m_listener != null && m_listener.Pending() ? new ZSocket(m_listener.AcceptTcpClient()) : null;
+        return m_listener != null && m_listener.Pending() ? new ZSocket(m_listener.AcceptTcpClient()) { m_awaitHostName = true } : null;
     }
 
     public bool IsConnected()
@@ -74,7 +84,10 @@ public class ZSocket : ISocket
             }
             ZPackage pkg = new ZPackage(m_data);
             m_data = null;
-            return pkg;
+            if (!m_awaitHostName) return pkg;
+            m_awaitHostName = false;
+            string id = pkg.ReadString();
+            if (id.Length > 0) m_hostName = id;
         }
         return null;
     }
