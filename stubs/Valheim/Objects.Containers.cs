@@ -13,7 +13,17 @@ public class Container : MonoBehaviour, Interactable
     private bool m_inUse;
     private bool m_loading;
 
-    private void Awake() { m_nview = m_rootObjectOverride ? m_rootObjectOverride : GetComponent<ZNetView>(); }
+    private void Awake()
+    {
+        m_nview = m_rootObjectOverride ? m_rootObjectOverride : GetComponent<ZNetView>();
+        if (m_nview.GetZDO() == null) return;
+        m_nview.Register<long>("RPC_RequestOpen", RPC_RequestOpen);
+        m_nview.Register<long>("RPC_RequestStack", RPC_RequestStack);
+        m_nview.Register<long>("RPC_RequestTakeAll", RPC_RequestTakeAll);
+        m_nview.Register<bool>("RPC_OpenResponse", RPC_OpenResponse);
+        m_nview.Register<bool>("RPC_StackResponse", RPC_StackResponse);
+        m_nview.Register<bool>("RPC_TakeAllResponse", RPC_TakeAllResponse);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsInUse() { return m_inUse; }

@@ -1,10 +1,28 @@
-// Stand-in for Valheim's interactable world-object components that TooManyLags only classifies by type (no members used).
+// Stand-in for Valheim's interactable world-object components that TooManyLags classifies by type (the door also answers UseDoor).
 using UnityEngine;
 
 // Marker of components a player can use.
 public interface Interactable { }
 
-public class Door : MonoBehaviour, Interactable { }
+public class Door : MonoBehaviour, Interactable
+{
+    private static readonly int s_state = "state".GetStableHashCode();
+    private ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        if (m_nview.GetZDO() != null) m_nview.Register<bool>("UseDoor", UseDoor);
+    }
+
+    // Owner side: opens a closed door (forward or backward) and closes an open one.
+    private void UseDoor(long uid, bool forward)
+    {
+        if (!m_nview.IsOwner()) return;
+        ZDO zdo = m_nview.GetZDO();
+        zdo.Set(s_state, zdo.GetInt(s_state) != 0 ? 0 : forward ? 1 : -1);
+    }
+}
 public class Chair : MonoBehaviour, Interactable { }
 public class Barber : MonoBehaviour, Interactable { }
 public class Bed : MonoBehaviour, Interactable { }
