@@ -15,6 +15,14 @@ internal static class ObberioRpcIntegration
     private static Action<ZRoutedRpc, ZRoutedRpc.RoutedRPCData> original;
 
     internal static void Install(Harmony harmony, Assembly assembly)
+        => Install(harmony, assembly, typeof(ObberioRpcIntegration), out handler, out original, Transpiler);
+
+    // Shared by grid and player-simulation mode: finds FiresGhettoNetworking's routed RPC dispatcher
+    // and station router, checks the dispatcher rewrite on its original and current IL, then patches
+    // them with the mode's hooks (Transpiler, Station, HeldStation or HeldStationCurrent).
+    internal static void Install(Harmony harmony, Assembly assembly, Type hooks, out FieldInfo handler,
+        out Action<ZRoutedRpc, ZRoutedRpc.RoutedRPCData> original,
+        Func<IEnumerable<CodeInstruction>, IEnumerable<CodeInstruction>> rewrite)
     {
         handler = assembly.GetType("FiresGhettoNetworkMod.VanillaAccess", true)
             .GetField("HandleRoutedRpc", BindingFlags.Static
@@ -45,13 +53,12 @@ internal static class ObberioRpcIntegration
                 || station.ReturnType != typeof(bool) || held.ReturnType != typeof(bool))
             throw new NotSupportedException("FiresGhettoNetworking's station routing contract changed.");
 
-        Transpiler(PatchProcessor.GetOriginalInstructions(dispatch));
-        Transpiler(PatchProcessor.GetCurrentInstructions(dispatch));
-        harmony.Patch(dispatch, transpiler: new HarmonyMethod(
-            typeof(ObberioRpcIntegration), nameof(Transpiler)));
-        harmony.Patch(station, prefix: new HarmonyMethod(
-            typeof(ObberioRpcIntegration), nameof(Station)) { priority = Priority.First });
-        harmony.Patch(held, prefix: new HarmonyMethod(typeof(ObberioRpcIntegration),
+        rewrite(PatchProcessor.GetOriginalInstructions(dispatch));
+        rewrite(PatchProcessor.GetCurrentInstructions(dispatch));
+        harmony.Patch(dispatch, transpiler: new HarmonyMethod(hooks, nameof(Transpiler)));
+        harmony.Patch(station, prefix: new HarmonyMethod(hooks, nameof(Station))
+            { priority = Priority.First });
+        harmony.Patch(held, prefix: new HarmonyMethod(hooks,
             current ? nameof(HeldStationCurrent) : nameof(HeldStation))
             { priority = Priority.First });
     }

@@ -13,46 +13,8 @@ internal static class ObberioRpcIntegration
     private static Action<ZRoutedRpc, ZRoutedRpc.RoutedRPCData> original;
 
     internal static void Install(Harmony harmony, Assembly assembly)
-    {
-        handler = assembly.GetType("FiresGhettoNetworkMod.VanillaAccess", true)
-            .GetField("HandleRoutedRpc", BindingFlags.Static
-                | BindingFlags.Public | BindingFlags.NonPublic);
-        if (handler == null || handler.FieldType
-                != typeof(Action<ZRoutedRpc, ZRoutedRpc.RoutedRPCData>))
-            throw new NotSupportedException(
-                "FiresGhettoNetworking's local RPC delegate changed.");
-        original = (Action<ZRoutedRpc, ZRoutedRpc.RoutedRPCData>)handler.GetValue(null);
-
-        var dispatch = assembly.GetType("FiresGhettoNetworkMod.RoutedRpcManager", true)
-            .GetMethod("ProcessRoutedRPC", BindingFlags.Static
-                | BindingFlags.Public | BindingFlags.NonPublic);
-        var router = assembly.GetType("FiresGhettoNetworkMod.StationRouter", true);
-        var station = router.GetMethod("TryRoute", BindingFlags.Static
-            | BindingFlags.Public | BindingFlags.NonPublic, null,
-            new[] { typeof(ZRoutedRpc), typeof(ZRoutedRpc.RoutedRPCData) }, null);
-        var held = router.GetMethod("Deliver", BindingFlags.Static
-            | BindingFlags.Public | BindingFlags.NonPublic, null,
-            new[] { typeof(ZRoutedRpc), typeof(ZDO), typeof(ZRoutedRpc.RoutedRPCData), typeof(long) }, null);
-        bool current = held == null;
-        if (current)
-            held = router.GetMethod("Deliver", BindingFlags.Static
-                | BindingFlags.Public | BindingFlags.NonPublic, null,
-                new[] { typeof(ZDO), typeof(ZRoutedRpc.RoutedRPCData), typeof(long) }, null);
-        if (original == null || dispatch == null || dispatch.ReturnType != typeof(void)
-                || station == null || held == null
-                || station.ReturnType != typeof(bool) || held.ReturnType != typeof(bool))
-            throw new NotSupportedException("FiresGhettoNetworking's station routing contract changed.");
-
-        Rewrite(PatchProcessor.GetOriginalInstructions(dispatch));
-        Rewrite(PatchProcessor.GetCurrentInstructions(dispatch));
-        harmony.Patch(dispatch, transpiler: new HarmonyMethod(
-            typeof(ObberioRpcIntegration), nameof(Transpiler)));
-        harmony.Patch(station, prefix: new HarmonyMethod(
-            typeof(ObberioRpcIntegration), nameof(Station)) { priority = Priority.First });
-        harmony.Patch(held, prefix: new HarmonyMethod(typeof(ObberioRpcIntegration),
-            current ? nameof(HeldStationCurrent) : nameof(HeldStation))
-            { priority = Priority.First });
-    }
+        => TooManyLags.ObberioRpcIntegration.Install(harmony, assembly,
+        typeof(ObberioRpcIntegration), out handler, out original, Rewrite);
 
     private static IEnumerable<CodeInstruction> Transpiler(
         IEnumerable<CodeInstruction> source) => Rewrite(source);
