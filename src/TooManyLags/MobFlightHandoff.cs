@@ -27,7 +27,6 @@ namespace TooManyLags
             TamedMobHandoff.FlightTransfer = Transfer;
             ObberioTargetEvents.FlightAdopt = Adopted;
             PlayerSimulation.TargetEvents.FlightAdopt = Adopted;
-            GC.KeepAlive(obberio);
         }
 
         internal static void Stop()
