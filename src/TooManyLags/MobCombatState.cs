@@ -44,7 +44,6 @@ namespace TooManyLags
                 Stop();
                 Plugin.Warn("Mob combat state transfer unavailable: " + error.GetBaseException().Message);
             }
-            GC.KeepAlive(obberio);
         }
 
         internal static void Stop()
