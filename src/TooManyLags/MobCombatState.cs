@@ -44,6 +44,7 @@ namespace TooManyLags
                 Stop();
                 Plugin.Warn("Mob combat state transfer unavailable: " + error.GetBaseException().Message);
             }
+            GC.KeepAlive(obberio);
         }
 
         internal static void Stop()
