@@ -27,6 +27,7 @@ namespace TooManyLags
             TamedMobHandoff.FlightTransfer = Transfer;
             ObberioTargetEvents.FlightAdopt = Adopted;
             PlayerSimulation.TargetEvents.FlightAdopt = Adopted;
+            GC.KeepAlive(obberio);
         }
 
         internal static void Stop()
