@@ -20,7 +20,7 @@ using Object = UnityEngine.Object;
 
 // One game process of the stand-in: a dedicated server or a client with a local player, with the plugins loaded the way
 // BepInEx loads them. Console lines go through Execute: the host commands below, otherwise the Terminal command they name.
-public sealed class Host : IDisposable {
+public sealed partial class Host : IDisposable {
     private const float FrameSeconds = 0.02f;
     private static readonly int PlayerName = "playerName".GetStableHashCode();
     private static readonly FieldInfo PluginInstance = AccessTools.Field(typeof(Plugin), "instance");
