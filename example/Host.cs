@@ -113,20 +113,21 @@ public sealed partial class Host : IDisposable {
             world.AddComponent<InventoryGui>();
             camera = new GameObject("GameCamera");
             camera.AddComponent<GameCamera>();
+            camera.AddComponent<Camera>();
         }
         // Templates sit under an inactive root, so they never update; instances are clones of them.
         prefabs = new GameObject("_Prefabs");
         prefabs.SetActive(false);
         ZNetView.m_forceDisableInit = true;
         try {
-            scene.m_prefabs.Add(Template("Player", false, ZDO.ObjectType.Prioritized, typeof(ZSyncTransform), typeof(Player)));
+            scene.m_prefabs.Add(CharacterTemplate("Player", false, ZDO.ObjectType.Prioritized, typeof(Player)));
             scene.m_prefabs.Add(Template("piece_chest_wood", true, ZDO.ObjectType.Default, typeof(Container)));
             scene.m_prefabs.Add(Template("wood_door", true, ZDO.ObjectType.Default, typeof(Door)));
             scene.m_prefabs.Add(Template("sign", true, ZDO.ObjectType.Default, typeof(Sign)));
             var boar = Template("Boar", true, ZDO.ObjectType.Default, typeof(ZSyncTransform), typeof(Character), typeof(MonsterAI));
             boar.GetComponent<Character>().m_faction = Character.Faction.AnimalsVeg;
             scene.m_prefabs.Add(boar);
-            scene.m_prefabs.Add(Template("Greydwarf", true, ZDO.ObjectType.Default, typeof(ZSyncTransform), typeof(Character), typeof(MonsterAI)));
+            scene.m_prefabs.Add(CharacterTemplate("Greydwarf", true, ZDO.ObjectType.Default, typeof(Humanoid), typeof(MonsterAI)));
         } finally {
             ZNetView.m_forceDisableInit = false;
         }
@@ -274,7 +275,7 @@ public sealed partial class Host : IDisposable {
             string player = zdo.GetString(PlayerName);
             Terminal.AddString(zdo.m_uid + " " + PrefabName(zdo) + (player.Length > 0 ? " '" + player + "'" : "")
                 + string.Format(CultureInfo.InvariantCulture, " ({0:0.0}, {1:0.0}, {2:0.0})", position.x, position.y, position.z)
-                + " owner=" + OwnerName(zdo.GetOwner()));
+                + Shown(zdo) + " owner=" + OwnerName(zdo.GetOwner()));
         }
     }
 

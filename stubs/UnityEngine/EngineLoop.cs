@@ -37,7 +37,20 @@ namespace UnityEngine
             Run("Update");
             RunSystem(LowLevel.PlayerLoop.Current);
             Run("LateUpdate");
+            Render();
             UnitySynchronizationContext.ExecutePending();
+        }
+
+        // Each enabled camera draws the frame after LateUpdate.
+        private static void Render()
+        {
+            GameObject[] all;
+            lock (gameObjects) all = gameObjects.ToArray();
+            foreach (GameObject g in all)
+            {
+                Camera camera = g ? g.GetComponent<Camera>() : null;
+                if (camera && camera.isActiveAndEnabled) camera.Render(all);
+            }
         }
 
         // Destroys every live GameObject so that OnDestroy runs.

@@ -1,4 +1,7 @@
 // Stand-in for UnityEngine rendering, audio and effect components: markers and the camera callbacks only (only what TooManyLags uses).
+// Drawing a frame records where each active renderer stood; nothing is rasterized.
+using System.Collections.Generic;
+
 namespace UnityEngine
 {
     public class Camera : Behaviour
@@ -8,6 +11,23 @@ namespace UnityEngine
         public static CameraCallback onPreCull;
         public static CameraCallback onPreRender;
         public static CameraCallback onPostRender;
+
+        private readonly Dictionary<Renderer, Vector3> drawn = new Dictionary<Renderer, Vector3>();
+
+        // Where the last frame drew the renderer (its world position between onPreRender and onPostRender).
+        public bool TryGetDrawnPosition(Renderer renderer, out Vector3 position) { return drawn.TryGetValue(renderer, out position); }
+
+        internal void Render(IEnumerable<GameObject> scene)
+        {
+            onPreCull?.Invoke(this);
+            onPreRender?.Invoke(this);
+            drawn.Clear();
+            foreach (GameObject go in scene)
+                if (go && go.activeInHierarchy)
+                    foreach (Component c in go.components)
+                        if (c is Renderer renderer) drawn[renderer] = renderer.transform.position;
+            onPostRender?.Invoke(this);
+        }
     }
 
     public class Renderer : Component { }
