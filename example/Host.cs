@@ -68,14 +68,17 @@ public sealed partial class Host : IDisposable {
         }
     }
 
-    // A client that joins the server on 127.0.0.1:port as `name` (its id for adminlist.txt) and spawns its local player.
-    public static Host Client(int port, string name, string configFolder, bool withObberio = true) {
+    // A client that joins the server on 127.0.0.1:port as `name` (its id for adminlist.txt) and spawns its local player;
+    // with lag, everything it sends leaves that many milliseconds late.
+    public static Host Client(int port, string name, string configFolder, bool withObberio = true, int lag = 0) {
         var host = new Host(false, name);
         try {
             host.Start(configFolder, withObberio);
             host.Port = port;
             host.Tick();
-            ZNet.instance.Connect(ZSocket.Connect("127.0.0.1", port, name));
+            var socket = ZSocket.Connect("127.0.0.1", port, name);
+            socket.m_sendDelay = lag;
+            ZNet.instance.Connect(socket);
             if (!host.RunUntil(() => ZNet.instance.GetServerPeer() != null && ZNet.instance.GetServerPeer().IsReady(), 10)) {
                 throw new InvalidOperationException("No answer from the server on 127.0.0.1:" + port + ".");
             }
@@ -109,6 +112,7 @@ public sealed partial class Host : IDisposable {
         var scene = world.AddComponent<ZNetScene>();
         world.AddComponent<MonoUpdaters>();
         Terminal = world.AddComponent<Terminal>();
+        AddStatusEffects(world.AddComponent<ObjectDB>());
         if (!IsServer) {
             world.AddComponent<InventoryGui>();
             camera = new GameObject("GameCamera");
@@ -119,14 +123,17 @@ public sealed partial class Host : IDisposable {
         prefabs.SetActive(false);
         ZNetView.m_forceDisableInit = true;
         try {
-            scene.m_prefabs.Add(Template("Player", false, ZDO.ObjectType.Prioritized, typeof(ZSyncTransform), typeof(Player)));
+            var player = Template("Player", false, ZDO.ObjectType.Prioritized, typeof(ZSyncTransform), typeof(Player));
+            player.GetComponent<Player>().m_faction = Character.Faction.Players;
+            scene.m_prefabs.Add(player);
             scene.m_prefabs.Add(Template("piece_chest_wood", true, ZDO.ObjectType.Default, typeof(Container)));
             scene.m_prefabs.Add(Template("wood_door", true, ZDO.ObjectType.Default, typeof(Door)));
             scene.m_prefabs.Add(Template("sign", true, ZDO.ObjectType.Default, typeof(Sign)));
             var boar = Template("Boar", true, ZDO.ObjectType.Default, typeof(ZSyncTransform), typeof(Character), typeof(MonsterAI));
             boar.GetComponent<Character>().m_faction = Character.Faction.AnimalsVeg;
             scene.m_prefabs.Add(boar);
-            scene.m_prefabs.Add(Template("Greydwarf", true, ZDO.ObjectType.Default, typeof(ZSyncTransform), typeof(Character), typeof(MonsterAI)));
+            scene.m_prefabs.Add(Mob("Greydwarf", Character.Faction.ForestMonsters, false));
+            scene.m_prefabs.Add(Mob("Eikthyr", Character.Faction.Boss, true));
         } finally {
             ZNetView.m_forceDisableInit = false;
         }
@@ -233,7 +240,7 @@ public sealed partial class Host : IDisposable {
     private bool RunHostCommand(string[] args) {
         switch (args[0].ToLowerInvariant()) {
         case "help":
-            Terminal.AddString("Host commands: help | objects | move <x> <z> | spawn <prefab> | use <zdo id> [text] | quit");
+            Terminal.AddString("Host commands: help | objects | move <x> <z> | spawn <prefab> | use <zdo id> [text] | hit <zdo id> [damage] [status] | quit");
             Terminal.AddString("Prefabs: " + string.Join(", ", ZNetScene.instance.m_prefabs.Select(prefab => prefab.name)));
             Terminal.AddString("Console commands: " + string.Join(", ", Terminal.commands.Keys.OrderBy(key => key)));
             return true;
@@ -248,6 +255,9 @@ public sealed partial class Host : IDisposable {
             return true;
         case "use":
             Use(args);
+            return true;
+        case "hit":
+            Hit(args);
             return true;
         case "quit":
             QuitRequested = true;
@@ -274,7 +284,8 @@ public sealed partial class Host : IDisposable {
             string player = zdo.GetString(PlayerName);
             Terminal.AddString(zdo.m_uid + " " + PrefabName(zdo) + (player.Length > 0 ? " '" + player + "'" : "")
                 + string.Format(CultureInfo.InvariantCulture, " ({0:0.0}, {1:0.0}, {2:0.0})", position.x, position.y, position.z)
-                + " owner=" + OwnerName(zdo.GetOwner()));
+                + " owner=" + OwnerName(zdo.GetOwner())
+                + CharacterState(zdo));
         }
     }
 

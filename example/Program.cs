@@ -7,10 +7,10 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
 
-// `example server [--port N] [--config DIR]` or `example client [--port N] [--name NAME] [--config DIR]`;
+// `example server [--port N] [--config DIR]` or `example client [--port N] [--name NAME] [--config DIR] [--lag MS]`;
 // then console lines from standard input until `quit`, Ctrl+C or SIGTERM.
 public static class Program {
-    private const string Usage = "Usage: example server [--port N] [--config DIR] | example client [--port N] [--name NAME] [--config DIR]";
+    private const string Usage = "Usage: example server [--port N] [--config DIR] | example client [--port N] [--name NAME] [--config DIR] [--lag MS]";
 
     public static int Main(string[] args) {
         bool server = args.Length > 0 && args[0] == "server";
@@ -21,12 +21,15 @@ public static class Program {
         int port = 2456;
         string name = "player";
         string config = null;
+        int lag = 0;
         for (int i = 1; i < args.Length; i++) {
             string value = i + 1 < args.Length ? args[i + 1] : null;
             if (args[i] == "--port" && int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out port)) {
                 i++;
             } else if (args[i] == "--name" && !server && value != null) {
                 name = value;
+                i++;
+            } else if (args[i] == "--lag" && !server && int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out lag) && lag >= 0) {
                 i++;
             } else if (args[i] == "--config" && value != null) {
                 config = value;
@@ -53,7 +56,7 @@ public static class Program {
         using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, signal);
         using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, signal);
 
-        using var host = server ? Host.Server(port, config) : Host.Client(port, name, config);
+        using var host = server ? Host.Server(port, config) : Host.Client(port, name, config, lag: lag);
         Console.WriteLine((server ? "server listening on 127.0.0.1:" + host.Port : "client '" + name + "' joined 127.0.0.1:" + host.Port)
             + " (config " + Path.GetFullPath(config) + "); type help");
         input.Start();

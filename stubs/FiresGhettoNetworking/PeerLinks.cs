@@ -60,13 +60,11 @@ namespace FiresGhettoNetworkMod
 
     internal static class LinkController
     {
-        // The transport's own ping (whole milliseconds), -1 without a socket.
+        // The echo round trip rounded to whole milliseconds, -1 before one was measured.
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static int PingMs(ZNetPeer peer)
         {
-            if (peer.m_socket == null) return -1;
-            peer.m_socket.GetConnectionQuality(out float local, out float remote, out int ping, out float sent, out float received);
-            return ping;
+            return ConnectionEcho.TryRtt(peer, out float ms) ? (int)System.Math.Round(ms) : -1;
         }
     }
 

@@ -35,7 +35,8 @@ public class BaseAI : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected virtual void Awake()
     {
-        s_instances.Add(this);
+        // As for Character: inactive prefab templates are not among the game's AI instances.
+        if (gameObject.activeInHierarchy) s_instances.Add(this);
         m_nview = GetComponent<ZNetView>();
         m_character = GetComponent<Character>();
         m_tamable = GetComponent<Tameable>();
@@ -45,6 +46,14 @@ public class BaseAI : MonoBehaviour
     protected virtual void OnDestroy() { s_instances.Remove(this); }
 
     public static List<BaseAI> GetAllInstances() { return s_instances; }
+
+    // Each physics step: the AI thinks on the owner of the mob only.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void CustomFixedUpdate(float dt)
+    {
+        if (!m_nview.IsValid() || !m_nview.IsOwner()) return;
+        UpdateAI(dt);
+    }
 
     public static bool IsEnemy(Character a, Character b)
     {
@@ -191,10 +200,33 @@ public class MonsterAI : BaseAI
     public float m_updateWeaponTimer;
     public float m_unableToAttackTargetTimer;
 
+    // Follows the target and, once in range, attacks it with the current weapon at the weapon's interval.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override bool UpdateAI(float dt)
     {
         if (!m_nview.IsValid()) return false;
+        Humanoid humanoid = m_character as Humanoid;
+        if (!humanoid) return true;
+        m_timeSinceAttacking += dt;
+        UpdateTarget(humanoid, dt, out bool canHearTarget, out bool canSeeTarget);
+        Character target = m_targetCreature;
+        if (!target || humanoid.InAttack())
+        {
+            m_character.SetMoveDir(Vector3.zero);
+            return true;
+        }
+        Vector3 offset = target.transform.position - transform.position;
+        offset.y = 0f;
+        ItemDrop.ItemData weapon = humanoid.GetCurrentWeapon();
+        if (weapon == null) return true;
+        if (offset.magnitude > weapon.m_shared.m_aiAttackRange)
+        {
+            m_character.SetMoveDir(offset.normalized);
+            m_character.SetRun(true);
+            return true;
+        }
+        m_character.SetMoveDir(Vector3.zero);
+        if ((canSeeTarget || canHearTarget) && m_timeSinceAttacking >= weapon.m_shared.m_aiAttackInterval) DoAttack(target, false);
         return true;
     }
 
@@ -209,19 +241,19 @@ public class MonsterAI : BaseAI
         if (m_sleeping && (m_alerted || m_targetCreature)) m_sleeping = false;
     }
 
-    // Keeps the current target while it lives, otherwise picks the closest sensed enemy every 2 s.
+    // Drops a dead target; every 2 s, outside an attack, picks the closest enemy player it can see or hear.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateTarget(Humanoid humanoid, float dt, out bool canHearTarget, out bool canSeeTarget)
     {
         m_updateTargetTimer -= dt;
         if (m_targetCreature && m_targetCreature.IsDead()) m_targetCreature = null;
-        if (!m_targetCreature && m_updateTargetTimer <= 0f)
+        if (m_updateTargetTimer <= 0f && !humanoid.InAttack())
         {
             m_updateTargetTimer = 2f;
             Character closest = null;
             foreach (Character other in Character.GetAllCharacters())
-                if (IsEnemy(humanoid, other) && !other.IsDead() && (CanSeeTarget(other) || CanHearTarget(other)) && (closest == null || Vector3.Distance(other.transform.position, transform.position) < Vector3.Distance(closest.transform.position, transform.position))) closest = other;
-            m_targetCreature = closest;
+                if (other.IsPlayer() && IsEnemy(humanoid, other) && !other.IsDead() && (CanSeeTarget(other) || CanHearTarget(other)) && (closest == null || Vector3.Distance(other.transform.position, transform.position) < Vector3.Distance(closest.transform.position, transform.position))) closest = other;
+            if (closest) m_targetCreature = closest;
         }
         canHearTarget = m_targetCreature && CanHearTarget(m_targetCreature);
         canSeeTarget = m_targetCreature && CanSeeTarget(m_targetCreature);

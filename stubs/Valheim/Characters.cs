@@ -9,6 +9,24 @@ public class HitData
     public float m_damage;
     public float m_pushForce;
     public Vector3 m_dir;
+    // The status effect the hit gives (e.g. "Burning" for fire damage), 0 for none.
+    public int m_statusEffectHash;
+
+    public void Serialize(ref ZPackage pkg)
+    {
+        pkg.Write(m_damage);
+        pkg.Write(m_pushForce);
+        pkg.Write(m_dir);
+        pkg.Write(m_statusEffectHash);
+    }
+
+    public void Deserialize(ref ZPackage pkg)
+    {
+        m_damage = pkg.ReadSingle();
+        m_pushForce = pkg.ReadSingle();
+        m_dir = pkg.ReadVector3();
+        m_statusEffectHash = pkg.ReadInt();
+    }
 }
 
 public class Character : MonoBehaviour
@@ -79,7 +97,8 @@ public class Character : MonoBehaviour
 
     protected virtual void Awake()
     {
-        s_characters.Add(this);
+        // Unity runs Awake only on active objects; the stand-in also runs it on inactive prefab templates, which the game never lists.
+        if (gameObject.activeInHierarchy) s_characters.Add(this);
         m_nview = GetComponent<ZNetView>();
         m_zanim = GetComponent<ZSyncAnimation>();
         m_body = GetComponent<Rigidbody>();
@@ -87,9 +106,21 @@ public class Character : MonoBehaviour
         m_animator = GetComponentInChildren<Animator>();
         if (m_animator) m_visual = m_animator.gameObject;
         m_seman = new SEMan(this);
+        if (m_nview) m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
     }
 
     protected virtual void OnDestroy() { s_characters.Remove(this); }
+
+    // Owner, each physics step: status effects run out, and the character moves along its move direction (no physics engine here).
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public virtual void CustomFixedUpdate(float dt)
+    {
+        if (!m_nview.IsValid() || !m_nview.IsOwner()) return;
+        m_seman.Update(dt);
+        UpdateMotion(dt);
+        if (!m_body) transform.position += m_currentVel * dt;
+        if (m_moveDir.sqrMagnitude > 0.01f) transform.rotation = Quaternion.LookRotation(new Vector3(m_moveDir.x, 0f, m_moveDir.z));
+    }
 
     public static List<Character> GetAllCharacters() { return s_characters; }
 
@@ -163,8 +194,9 @@ public class Character : MonoBehaviour
     public Vector3 GetTopPoint() { return m_collider ? transform.TransformPoint(m_collider.center + Vector3.up * (m_collider.height * 0.5f)) : transform.position; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Damage(HitData hit) { if (m_nview.IsValid()) RPC_Damage(ZDOMan.GetSessionID(), hit); }
+    public void Damage(HitData hit) { if (m_nview.IsValid()) m_nview.InvokeRPC(m_nview.GetZDO().GetOwner(), "RPC_Damage", hit); }
 
+    // Owner: the hit lowers health and gives its status effect.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Damage(long sender, HitData hit)
     {
@@ -172,6 +204,7 @@ public class Character : MonoBehaviour
         m_hitWorldTime = Time.time;
         SetHealth(GetHealth() - hit.m_damage);
         AddPushbackForce(hit);
+        if (hit.m_statusEffectHash != 0 && !IsDead()) m_seman.AddStatusEffect(hit.m_statusEffectHash, true);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -316,6 +349,16 @@ public class Humanoid : Character
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override bool InAttack() { return m_currentAttack != null && !m_currentAttack.IsDone(); }
+
+    // Owner: the current attack runs on until it is done.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void CustomFixedUpdate(float dt)
+    {
+        base.CustomFixedUpdate(dt);
+        if (!m_nview.IsValid() || !m_nview.IsOwner()) return;
+        m_timeSinceLastAttack += dt;
+        if (m_currentAttack != null && !m_currentAttack.IsDone()) m_currentAttack.Update(dt);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool StartAttack(Character target, bool secondaryAttack)

@@ -17,6 +17,10 @@ public class ItemDrop : MonoBehaviour
             public ItemType m_itemType;
             public AnimationState m_animationState;
             public Attack m_attack;
+            // How close the AI gets before it attacks with this weapon.
+            public float m_aiAttackRange = 2f;
+            // Seconds the AI waits between two attacks with this weapon.
+            public float m_aiAttackInterval = 3f;
         }
 
         public SharedData m_shared = new SharedData();
@@ -50,9 +54,18 @@ public class Attack
     public bool m_toggleFlying;
     public int m_nextAttackChainLevel;
     public bool m_attackDone;
+    // Seconds the attack lasts, and how long it has run.
+    public float m_duration = 1f;
+    public float m_time;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsDone() { return m_attackDone; }
+
+    public void Update(float dt)
+    {
+        m_time += dt;
+        if (m_time >= m_duration) m_attackDone = true;
+    }
 
     public Attack Clone() { return (Attack)MemberwiseClone(); }
 

@@ -47,6 +47,8 @@ public class MonoUpdaters : MonoBehaviour
 
     private void FixedUpdate()
     {
+        foreach (BaseAI ai in BaseAI.GetAllInstances().ToArray()) if (ai && ai.isActiveAndEnabled) ai.CustomFixedUpdate(Time.fixedDeltaTime);
+        foreach (Character character in Character.GetAllCharacters().ToArray()) if (character && character.isActiveAndEnabled) character.CustomFixedUpdate(Time.fixedDeltaTime);
         foreach (ZSyncTransform sync in ZSyncTransform.s_instances.ToArray()) if (sync && sync.isActiveAndEnabled) sync.CustomFixedUpdate(Time.fixedDeltaTime);
     }
 

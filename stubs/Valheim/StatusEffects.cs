@@ -84,6 +84,53 @@ public class SEMan
 
     public List<StatusEffect> GetStatusEffects() { return m_statusEffects; }
 
+    public StatusEffect GetStatusEffect(int nameHash)
+    {
+        if (!m_statusEffectsHashSet.Contains(nameHash)) return null;
+        foreach (StatusEffect effect in m_statusEffects) if (effect.NameHash() == nameHash) return effect;
+        return null;
+    }
+
+    // Gives the character ObjectDB's status effect of that name; one it already has starts over when resetTime is set.
+    public StatusEffect AddStatusEffect(int nameHash, bool resetTime = false)
+    {
+        StatusEffect current = GetStatusEffect(nameHash);
+        if (current)
+        {
+            if (resetTime) current.m_time = 0f;
+            return current;
+        }
+        StatusEffect template = ObjectDB.instance ? ObjectDB.instance.GetStatusEffect(nameHash) : null;
+        if (!template) return null;
+        StatusEffect effect = template.Clone();
+        effect.m_character = m_character;
+        m_statusEffects.Add(effect);
+        m_statusEffectsHashSet.Add(nameHash);
+        m_statusEffectAttributes |= (int)effect.m_attributes;
+        return effect;
+    }
+
+    // Owner, each physics step: every effect runs, and those that are done are removed.
+    public void Update(float dt)
+    {
+        m_removeStatusEffects.Clear();
+        foreach (StatusEffect effect in m_statusEffects)
+        {
+            effect.UpdateStatusEffect(dt);
+            if (effect.IsDone()) m_removeStatusEffects.Add(effect);
+        }
+        foreach (StatusEffect effect in m_removeStatusEffects)
+        {
+            effect.RemoveStartEffects();
+            m_statusEffects.Remove(effect);
+            m_statusEffectsHashSet.Remove(effect.NameHash());
+        }
+        m_removeStatusEffects.Clear();
+        m_statusEffectAttributesOld = m_statusEffectAttributes;
+        m_statusEffectAttributes = 0;
+        foreach (StatusEffect effect in m_statusEffects) m_statusEffectAttributes |= (int)effect.m_attributes;
+    }
+
     // No stand-in status effect changes movement speed, so the speed is left as it is.
     public void ApplyStatusEffectSpeedMods(ref float speed, Vector3 dir) { }
 }

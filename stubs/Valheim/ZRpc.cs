@@ -99,6 +99,11 @@ public class ZRpc
                 case short v: pkg.Write(v); break;
                 case ushort v: pkg.Write(v); break;
                 case byte v: pkg.Write(v); break;
+                case HitData v:
+                    ZPackage hit = new ZPackage();
+                    v.Serialize(ref hit);
+                    pkg.Write(hit);
+                    break;
                 default: throw new NotSupportedException("RPC parameter type " + (value == null ? "null" : value.GetType().Name));
             }
         }
@@ -122,6 +127,13 @@ public class ZRpc
         if (type == typeof(short)) return pkg.ReadShort();
         if (type == typeof(ushort)) return pkg.ReadUShort();
         if (type == typeof(byte)) return pkg.ReadByte();
+        if (type == typeof(HitData))
+        {
+            ZPackage data = pkg.ReadPackage();
+            HitData hit = new HitData();
+            hit.Deserialize(ref data);
+            return hit;
+        }
         throw new NotSupportedException("RPC parameter type " + type.Name);
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for Valheim's socket transport: an ISocket over TCP (length-prefixed packages, non-blocking receive), usable over loopback.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -15,6 +16,9 @@ public class ZSocket : ISocket
     private string m_hostName = "";
     // Server side of a connection: the first frame is the id the client announced (its platform id), not a package.
     private bool m_awaitHostName;
+    // Milliseconds each outgoing package waits before it leaves (a slow link); 0 sends at once.
+    public int m_sendDelay;
+    private readonly Queue<KeyValuePair<long, byte[]>> m_delayed = new Queue<KeyValuePair<long, byte[]>>();
 
     private ZSocket(TcpListener listener) { m_listener = listener; }
 
@@ -64,6 +68,19 @@ public class ZSocket : ISocket
         byte[] frame = new byte[4 + data.Length];
         BitConverter.TryWriteBytes(frame, data.Length);
         Buffer.BlockCopy(data, 0, frame, 4, data.Length);
+        if (m_sendDelay <= 0 && m_delayed.Count == 0) Write(frame);
+        else m_delayed.Enqueue(new KeyValuePair<long, byte[]>(Environment.TickCount64 + m_sendDelay, frame));
+        Flush();
+    }
+
+    // Sends the delayed packages whose time has come, in order.
+    private void Flush()
+    {
+        while (m_delayed.Count > 0 && m_delayed.Peek().Key <= Environment.TickCount64) Write(m_delayed.Dequeue().Value);
+    }
+
+    private void Write(byte[] frame)
+    {
         try { m_stream.Write(frame, 0, frame.Length); }
         catch (IOException) { Close(); }
     }
@@ -71,6 +88,7 @@ public class ZSocket : ISocket
     public ZPackage Recv()
     {
         if (!IsConnected()) return null;
+        Flush();
         while (m_client.Available > 0)
         {
             byte[] target = m_data ?? m_header;
