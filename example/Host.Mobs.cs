@@ -38,14 +38,15 @@ public sealed partial class Host {
         return template;
     }
 
-    // " shown at (x, y, z)" when this client's camera drew the mob's visual away from its ZDO position.
+    // " shown at (x, y, z)" when this client's camera drew the mob's visual away from the mob itself (which follows its ZDO, or its
+    // own simulation on the owner): a handoff's replay or blend is being shown.
     private string Shown(ZDO zdo) {
         var go = camera ? ZNetScene.instance.FindInstance(zdo.m_uid) : null;
         var character = go ? go.GetComponent<Character>() : null;
         var visual = character ? character.GetVisual() : null;
         var renderer = visual ? visual.GetComponent<Renderer>() : null;
         if (!renderer || !camera.GetComponent<Camera>().TryGetDrawnPosition(renderer, out var drawn)
-                || (drawn - zdo.GetPosition()).magnitude < 0.05f) {
+                || (drawn - character.transform.position).magnitude < 0.05f) {
             return "";
         }
         return string.Format(CultureInfo.InvariantCulture, " shown at ({0:0.0}, {1:0.0}, {2:0.0})", drawn.x, drawn.y, drawn.z);

@@ -34,6 +34,7 @@ namespace UnityEngine
                 MagicMethods.Call(b, "Start");
             }
             Run("FixedUpdate");
+            lock (gameObjects) PhysicsStep.Run(gameObjects.ToArray(), 0, Time.fixedDeltaTime);
             Run("Update");
             RunSystem(LowLevel.PlayerLoop.Current);
             Run("LateUpdate");

@@ -95,7 +95,11 @@ namespace UnityEngine
 
         public bool IsValid() { return handle != 0 && SceneManagement.SceneManager.IsLoaded(handle); }
 
-        public bool Simulate(float step) { return true; }
+        public bool Simulate(float step)
+        {
+            PhysicsStep.Run(SceneManagement.SceneManager.Objects(handle), handle, step);
+            return true;
+        }
     }
 
     public class Rigidbody : Component

@@ -38,6 +38,8 @@ namespace UnityEngine.SceneManagement
 
         internal static bool IsLoaded(int handle) { lock (scenes) return scenes.ContainsKey(handle); }
 
+        internal static GameObject[] Objects(int handle) { lock (scenes) return scenes.TryGetValue(handle, out SceneRecord s) ? s.objects.ToArray() : new GameObject[0]; }
+
         public static Scene CreateScene(string sceneName, CreateSceneParameters parameters)
         {
             lock (scenes)
