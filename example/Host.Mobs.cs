@@ -39,14 +39,13 @@ public sealed partial class Host {
     }
 
     // " shown at (x, y, z)" when this client's camera drew the mob's visual away from the mob itself (which follows its ZDO, or its
-    // own simulation on the owner): a handoff's replay or blend is being shown.
+    // own simulation on the owner) in the last frame: a handoff's replay or blend is being shown.
     private string Shown(ZDO zdo) {
         var go = camera ? ZNetScene.instance.FindInstance(zdo.m_uid) : null;
         var character = go ? go.GetComponent<Character>() : null;
         var visual = character ? character.GetVisual() : null;
         var renderer = visual ? visual.GetComponent<Renderer>() : null;
-        if (!renderer || !camera.GetComponent<Camera>().TryGetDrawnPosition(renderer, out var drawn)
-                || (drawn - character.transform.position).magnitude < 0.05f) {
+        if (!renderer || !camera.GetComponent<Camera>().TryGetDrawnPosition(renderer, out var drawn, out var mob) || (drawn - mob).magnitude < 0.05f) {
             return "";
         }
         return string.Format(CultureInfo.InvariantCulture, " shown at ({0:0.0}, {1:0.0}, {2:0.0})", drawn.x, drawn.y, drawn.z);

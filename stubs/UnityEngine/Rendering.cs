@@ -12,10 +12,15 @@ namespace UnityEngine
         public static CameraCallback onPreRender;
         public static CameraCallback onPostRender;
 
-        private readonly Dictionary<Renderer, Vector3> drawn = new Dictionary<Renderer, Vector3>();
+        private readonly Dictionary<Renderer, (Vector3, Vector3)> drawn = new Dictionary<Renderer, (Vector3, Vector3)>();
 
-        // Where the last frame drew the renderer (its world position between onPreRender and onPostRender).
-        public bool TryGetDrawnPosition(Renderer renderer, out Vector3 position) { return drawn.TryGetValue(renderer, out position); }
+        // Where the last frame drew the renderer, and its parent then (world positions between onPreRender and onPostRender).
+        public bool TryGetDrawnPosition(Renderer renderer, out Vector3 position, out Vector3 parent)
+        {
+            bool found = drawn.TryGetValue(renderer, out (Vector3, Vector3) seen);
+            (position, parent) = seen;
+            return found;
+        }
 
         internal void Render(IEnumerable<GameObject> scene)
         {
@@ -25,7 +30,8 @@ namespace UnityEngine
             foreach (GameObject go in scene)
                 if (go && go.activeInHierarchy)
                     foreach (Component c in go.components)
-                        if (c is Renderer renderer) drawn[renderer] = renderer.transform.position;
+                        if (c is Renderer renderer)
+                            drawn[renderer] = (renderer.transform.position, renderer.transform.parent ? renderer.transform.parent.position : renderer.transform.position);
             onPostRender?.Invoke(this);
         }
     }

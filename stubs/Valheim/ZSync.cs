@@ -14,11 +14,13 @@ public class ZSyncTransform : MonoBehaviour
     private ZNetView m_nview;
     private Rigidbody m_body;
     private bool m_wasOwner;
+    private bool m_isKinematicBody;
 
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
         m_body = GetComponent<Rigidbody>();
+        m_isKinematicBody = m_body && m_body.isKinematic;
         s_instances.Add(this);
     }
 
@@ -30,6 +32,8 @@ public class ZSyncTransform : MonoBehaviour
     {
         if (!m_nview.IsValid()) return;
         bool owner = m_nview.IsOwner();
+        // Only the owner simulates the body; elsewhere it follows the ZDO.
+        if (m_body && !m_isKinematicBody) m_body.isKinematic = !owner;
         if (owner) SyncNow();
         m_wasOwner = owner;
     }
