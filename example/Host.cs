@@ -123,6 +123,7 @@ public sealed partial class Host : IDisposable {
             scene.m_prefabs.Add(Template("piece_chest_wood", true, ZDO.ObjectType.Default, typeof(Container)));
             scene.m_prefabs.Add(Template("wood_door", true, ZDO.ObjectType.Default, typeof(Door)));
             scene.m_prefabs.Add(Template("sign", true, ZDO.ObjectType.Default, typeof(Sign)));
+            scene.m_prefabs.Add(Template("portal_wood", true, ZDO.ObjectType.Default, typeof(TeleportWorld)));
             var boar = Template("Boar", true, ZDO.ObjectType.Default, typeof(ZSyncTransform), typeof(Character), typeof(MonsterAI));
             boar.GetComponent<Character>().m_faction = Character.Faction.AnimalsVeg;
             scene.m_prefabs.Add(boar);
@@ -192,6 +193,7 @@ public sealed partial class Host : IDisposable {
     // One frame of the game loop. A client that lost its server leaves the session, as the game's logout does (ZNet.Shutdown).
     public void Tick() {
         EngineLoop.Tick(FrameSeconds);
+        TypeText();
         if (joined && ZNet.instance && ZNet.instance.GetServerPeer() == null) {
             joined = false;
             Terminal.AddString("Disconnected from the server.");
@@ -233,7 +235,7 @@ public sealed partial class Host : IDisposable {
     private bool RunHostCommand(string[] args) {
         switch (args[0].ToLowerInvariant()) {
         case "help":
-            Terminal.AddString("Host commands: help | objects | move <x> <z> | spawn <prefab> | use <zdo id> [text] | quit");
+            Terminal.AddString("Host commands: help | objects | move <x> <z> | look <degrees> | net | spawn <prefab> | use <zdo id> [text] | quit");
             Terminal.AddString("Prefabs: " + string.Join(", ", ZNetScene.instance.m_prefabs.Select(prefab => prefab.name)));
             Terminal.AddString("Console commands: " + string.Join(", ", Terminal.commands.Keys.OrderBy(key => key)));
             return true;
@@ -242,6 +244,12 @@ public sealed partial class Host : IDisposable {
             return true;
         case "move":
             Move(args);
+            return true;
+        case "look":
+            Look(args);
+            return true;
+        case "net":
+            NetStats();
             return true;
         case "spawn":
             Spawn(args);
@@ -272,9 +280,9 @@ public sealed partial class Host : IDisposable {
         foreach (var zdo in found.OrderBy(zdo => zdo.m_uid.UserID).ThenBy(zdo => zdo.m_uid.ID)) {
             var position = zdo.GetPosition();
             string player = zdo.GetString(PlayerName);
-            Terminal.AddString(zdo.m_uid + " " + PrefabName(zdo) + (player.Length > 0 ? " '" + player + "'" : "")
+            Terminal.AddString(zdo.m_uid + " " + PrefabName(zdo) + (player.Length > 0 ? " '" + player + "'" + Heading(zdo) : "")
                 + string.Format(CultureInfo.InvariantCulture, " ({0:0.0}, {1:0.0}, {2:0.0})", position.x, position.y, position.z)
-                + " owner=" + OwnerName(zdo.GetOwner()));
+                + " owner=" + OwnerName(zdo.GetOwner()) + Category(zdo) + Text(zdo));
         }
     }
 
@@ -347,10 +355,8 @@ public sealed partial class Host : IDisposable {
         } else if (go.GetComponent<Door>()) {
             view.InvokeRPC(zdo.GetOwner(), "UseDoor", true);
             Terminal.AddString("Asked " + OwnerName(zdo.GetOwner()) + " to use door " + zdo.m_uid + ".");
-        } else if (go.GetComponent<Sign>()) {
-            string text = string.Join(" ", args.Skip(2));
-            go.GetComponent<Sign>().SetText(text);
-            Terminal.AddString("Sign " + zdo.m_uid + " now reads '" + text + "'.");
+        } else if (go.GetComponent<Sign>() || go.GetComponent<TeleportWorld>()) {
+            WriteText(view, string.Join(" ", args.Skip(2)));
         } else {
             Terminal.AddString("Nothing to use on " + PrefabName(zdo) + ".");
         }

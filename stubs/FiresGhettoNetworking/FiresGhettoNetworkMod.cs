@@ -39,6 +39,8 @@ namespace FiresGhettoNetworkMod
             Harmony.CreateClassProcessor(typeof(ConnectionPatch)).Patch();
             Harmony.CreateClassProcessor(typeof(CreatureOwnership.RoutePatch)).Patch();
             Harmony.CreateClassProcessor(typeof(OwnershipHandoffPatches)).Patch();
+            Harmony.CreateClassProcessor(typeof(CompressionPolicy.SendPatch)).Patch();
+            Harmony.CreateClassProcessor(typeof(CompressionPolicy.RecvPatch)).Patch();
             if (ServerClientUtils.IsDedicatedServerDetected && ConfigEnableServerAuthority.Value)
             {
                 ValheimCommunityPatchCompat.Detect();

@@ -5,6 +5,17 @@ using UnityEngine;
 
 public class ZDOMan
 {
+    // ZDOData packages and the objects they carried on one connection; an object without its data body carries only owner and position.
+    public class NetStats
+    {
+        public int m_packagesSent;
+        public int m_zdosSent;
+        public int m_zdosSentWithoutData;
+        public int m_packagesRecv;
+        public int m_zdosRecv;
+        public int m_zdosRecvWithoutData;
+    }
+
     private class ZDOPeer
     {
         public struct PeerZDOInfo
@@ -22,6 +33,7 @@ public class ZDOMan
         public ZNetPeer m_peer;
         public Dictionary<ZDOID, PeerZDOInfo> m_zdos = new Dictionary<ZDOID, PeerZDOInfo>();
         public HashSet<ZDOID> m_forceSend = new HashSet<ZDOID>();
+        public NetStats m_stats = new NetStats();
 
         // True when the peer has not yet seen this owner or data revision.
         public bool ShouldSend(ZDO zdo)
@@ -131,6 +143,12 @@ public class ZDOMan
         if (ZNet.instance.IsServer()) RemoveOrphanNonPersistentZDOS();
     }
 
+    public NetStats GetPeerStats(ZNetPeer netPeer)
+    {
+        foreach (ZDOPeer peer in m_peers) if (peer.m_peer == netPeer) return peer.m_stats;
+        return null;
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     private ZDOPeer FindPeer(ZRpc rpc)
     {
@@ -208,6 +226,7 @@ public class ZDOMan
         {
             body.Clear();
             zdo.Serialize(body);
+            if (body.Size() == 0) peer.m_stats.m_zdosSentWithoutData++;
             pkg.Write(zdo.m_uid);
             pkg.Write(zdo.OwnerRevision);
             pkg.Write(zdo.DataRevision);
@@ -218,6 +237,8 @@ public class ZDOMan
             peer.m_forceSend.Remove(zdo.m_uid);
         }
         pkg.Write(ZDOID.None);
+        peer.m_stats.m_packagesSent++;
+        peer.m_stats.m_zdosSent += m_tempToSync.Count;
         peer.m_peer.m_rpc.Invoke("ZDOData", pkg);
         return true;
     }
@@ -254,6 +275,7 @@ public class ZDOMan
     {
         ZDOPeer peer = FindPeer(rpc);
         if (peer == null) return;
+        peer.m_stats.m_packagesRecv++;
         ZPackage body = new ZPackage();
         while (true)
         {
@@ -264,6 +286,8 @@ public class ZDOMan
             long owner = pkg.ReadLong();
             Vector3 position = pkg.ReadVector3();
             pkg.ReadPackage(ref body);
+            peer.m_stats.m_zdosRecv++;
+            if (body.Size() == 0) peer.m_stats.m_zdosRecvWithoutData++;
             ZDO zdo = GetZDO(id);
             bool created = false;
             if (zdo != null)

@@ -15,6 +15,11 @@ public class ZSocket : ISocket
     private string m_hostName = "";
     // Server side of a connection: the first frame is the id the client announced (its platform id), not a package.
     private bool m_awaitHostName;
+    // Network statistics of this connection: bytes and packages on the wire, length prefixes included.
+    public long m_totalSent;
+    public long m_totalRecv;
+    public int m_packagesSent;
+    public int m_packagesRecv;
 
     private ZSocket(TcpListener listener) { m_listener = listener; }
 
@@ -64,6 +69,8 @@ public class ZSocket : ISocket
         byte[] frame = new byte[4 + data.Length];
         BitConverter.TryWriteBytes(frame, data.Length);
         Buffer.BlockCopy(data, 0, frame, 4, data.Length);
+        m_totalSent += frame.Length;
+        m_packagesSent++;
         try { m_stream.Write(frame, 0, frame.Length); }
         catch (IOException) { Close(); }
     }
@@ -83,6 +90,8 @@ public class ZSocket : ISocket
                 continue;
             }
             ZPackage pkg = new ZPackage(m_data);
+            m_totalRecv += 4 + m_data.Length;
+            m_packagesRecv++;
             m_data = null;
             if (!m_awaitHostName) return pkg;
             m_awaitHostName = false;
