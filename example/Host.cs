@@ -101,6 +101,7 @@ public sealed partial class Host : IDisposable {
             assemblies.Add(typeof(FiresGhettoNetworkMod.FiresGhettoNetworkMod).Assembly);
         }
         assemblies.Add(typeof(Plugin).Assembly);
+        assemblies.AddRange(ModsToLoad());
         Chainloader.Load(assemblies);
 
         world = new GameObject("_NetScene");
@@ -127,6 +128,8 @@ public sealed partial class Host : IDisposable {
             boar.GetComponent<Character>().m_faction = Character.Faction.AnimalsVeg;
             scene.m_prefabs.Add(boar);
             scene.m_prefabs.Add(Template("Greydwarf", true, ZDO.ObjectType.Default, typeof(ZSyncTransform), typeof(Character), typeof(MonsterAI)));
+            scene.m_prefabs.Add(Piece("wood_floor", new Vector3(2f, 0.5f, 2f)));
+            scene.m_prefabs.Add(Piece("wood_wall", new Vector3(2f, 2f, 0.2f)));
         } finally {
             ZNetView.m_forceDisableInit = false;
         }
@@ -317,6 +320,7 @@ public sealed partial class Host : IDisposable {
     }
 
     // Places an instance of the prefab 2 m in front of the player (of the reference point on the server); this peer owns its new ZDO.
+    // A building piece goes on top of the pieces there.
     private void Spawn(string[] args) {
         var template = args.Length == 2 ? ZNetScene.instance.m_prefabs.FirstOrDefault(prefab => string.Equals(prefab.name, args[1], StringComparison.OrdinalIgnoreCase)) : null;
         if (!template) {
@@ -324,6 +328,9 @@ public sealed partial class Host : IDisposable {
             return;
         }
         var position = player ? player.transform.position + player.transform.forward * 2f : ZNet.instance.GetReferencePosition() + Vector3.forward * 2f;
+        if (template.GetComponent<WearNTear>()) {
+            position.y = PieceTop(position, template);
+        }
         var instance = Object.Instantiate(template, position, Quaternion.identity);
         Terminal.AddString("Spawned " + template.name + " " + instance.GetComponent<ZNetView>().GetZDO().m_uid + ".");
     }

@@ -7,10 +7,10 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
 
-// `example server [--port N] [--config DIR]` or `example client [--port N] [--name NAME] [--config DIR]`;
+// `example server [--port N] [--config DIR] [--mods M,..]` or `example client [--port N] [--name NAME] [--config DIR] [--mods M,..]`;
 // then console lines from standard input until `quit`, Ctrl+C or SIGTERM.
 public static class Program {
-    private const string Usage = "Usage: example server [--port N] [--config DIR] | example client [--port N] [--name NAME] [--config DIR]";
+    private const string Usage = "Usage: example server [--port N] [--config DIR] [--mods M,..] | example client [--port N] [--name NAME] [--config DIR] [--mods M,..]";
 
     public static int Main(string[] args) {
         bool server = args.Length > 0 && args[0] == "server";
@@ -30,6 +30,9 @@ public static class Program {
                 i++;
             } else if (args[i] == "--config" && value != null) {
                 config = value;
+                i++;
+            } else if (args[i] == "--mods" && value != null) {
+                Host.Mods = value.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
                 i++;
             } else {
                 Console.Error.WriteLine(Usage);

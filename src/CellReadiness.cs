@@ -28,6 +28,6 @@ internal abstract class CellReadiness
             Fields).FieldType.GetGenericArguments()[1].GetGenericArguments()[0];
         var typed = typeof(TypedCellReadiness<,,>)
             .MakeGenericType(remote, field, record);
-        return (CellReadiness)Activator.CreateInstance(typed, pup);
+        return (CellReadiness)Activator.CreateInstance(typed, new object[] { pup });
     }
 }

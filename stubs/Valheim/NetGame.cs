@@ -43,7 +43,11 @@ public class MonoUpdaters : MonoBehaviour
 {
     public static int UpdateCount { get; private set; }
 
-    private void Update() { UpdateCount++; }
+    private void Update()
+    {
+        UpdateCount++;
+        foreach (WearNTear piece in WearNTear.GetAllInstances().ToArray()) if (piece && piece.isActiveAndEnabled) piece.UpdateWear();
+    }
 
     private void FixedUpdate()
     {

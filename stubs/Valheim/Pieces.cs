@@ -23,10 +23,14 @@ public class WearNTear : MonoBehaviour
     private List<BoundData> m_bounds;
     private bool m_supportCached;
     private bool m_haveSupport = true;
+    // The piece this one rests on (null on the ground); the cached support holds while it is active.
+    private WearNTear m_supporter;
 
     private void Awake() { m_nview = GetComponent<ZNetView>(); s_allInstances.Add(this); }
 
     private void OnDestroy() { s_allInstances.Remove(this); }
+
+    public static List<WearNTear> GetAllInstances() { return s_allInstances; }
 
     // Collects the piece's colliders and their world boxes; a piece without colliders is a point at its position.
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -64,14 +68,15 @@ public class WearNTear : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateSupport()
     {
-        if (m_supportCached) return;
+        if (m_supportCached && (ReferenceEquals(m_supporter, null) || m_supporter.isActiveAndEnabled)) return;
         bool supported = false;
+        m_supporter = null;
         foreach (BoundData box in Boxes())
         {
             float bottom = box.m_pos.y - box.m_size.y;
             supported |= bottom <= SupportReach;
             foreach (WearNTear other in s_allInstances)
-                if (other != this && other.m_haveSupport && other.Holds(box, bottom)) supported = true;
+                if (!supported && other != this && other.isActiveAndEnabled && other.m_haveSupport && other.Holds(box, bottom)) { supported = true; m_supporter = other; }
         }
         m_haveSupport = supported;
         m_supportCached = true;

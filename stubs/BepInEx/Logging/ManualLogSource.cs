@@ -12,6 +12,10 @@ public class ManualLogSource {
 
     public string SourceName { get; }
 
+    public void LogInfo(object data) {
+        Log("Info", data);
+    }
+
     public void LogWarning(object data) {
         Log("Warning", data);
     }

@@ -16,7 +16,7 @@ namespace TooManyLags.PupCompatibility
             Type colliderType = device.GetField("fastColliderCells", BindingFlags.Instance | BindingFlags.NonPublic).FieldType.GetGenericArguments()[1];
             Type recordType = device.GetField("records", BindingFlags.Instance | BindingFlags.NonPublic).FieldType.GetGenericArguments()[1].GetGenericArguments()[0];
             Type type = typeof(TypedCellReadiness<,,>).MakeGenericType(storageType, colliderType, recordType);
-            return (CellReadiness)Activator.CreateInstance(type, pup);
+            return (CellReadiness)Activator.CreateInstance(type, new object[] { pup });
         }
     }
 }
