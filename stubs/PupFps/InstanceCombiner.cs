@@ -153,6 +153,7 @@ namespace PupFps
             colliderCellActive[cell] = false;
             loadingCells.Add(cell);
             dedicatedCollision.Remove(cell);
+            zoneGuardRevision++;
             int colliders = 0;
             foreach (WearNTear piece in pieces) colliders += Mathf.Max(1, piece.GetComponentsInChildren<Collider>(true).Length);
             if (pendingColliders.TryGetValue(cell, out int before)) queuedColliderCount -= before;
@@ -160,9 +161,11 @@ namespace PupFps
             queuedColliderCount += colliders;
             colliderQueue.Remove(cell);
             if (!Dedicated) colliderQueue.Add(cell);
+            if (dependents.Count == 0) return;
+            // Pieces resting on the cluster keep their support until it is ready; on a server they ask for its collision.
             if (!restoreSupportCells.ContainsKey(cell)) restoreSupportCells[cell] = new List<WearNTear>();
             foreach (WearNTear piece in dependents) PreserveDependentSupport(piece);
-            zoneGuardRevision++;
+            if (Dedicated) colliderQueue.Add(cell);
         }
 
         private void Dissolve(Vector2Int cell)
