@@ -30,6 +30,7 @@ namespace BotanicPupPatch
     {
         internal const string Owner = "botanic.pup.patch.obberio.aiownership";
         public static bool Enabled;
+        private static readonly BepInEx.Logging.ManualLogSource Log = new BepInEx.Logging.ManualLogSource("BotanicPupPatch");
         private static ConfigEntry<float> cooldown;
         private static readonly Dictionary<ZDOID, double> handedAt = new Dictionary<ZDOID, double>();
 
@@ -41,12 +42,14 @@ namespace BotanicPupPatch
             new Harmony(Owner).Patch(handOff, new HarmonyMethod(typeof(ObberioCombatOwnership), nameof(BeforeHandOff)),
                 new HarmonyMethod(typeof(ObberioCombatOwnership), nameof(AfterHandOff)));
             Enabled = true;
+            Log.LogInfo("AI ownership policy installed.");
         }
 
         public static void Stop()
         {
             new Harmony(Owner).UnpatchAll(Owner);
             handedAt.Clear();
+            if (Enabled) Log.LogInfo("AI ownership policy stopped.");
             Enabled = false;
         }
 
