@@ -46,6 +46,7 @@ public class MonoUpdaters : MonoBehaviour
     private void Update()
     {
         UpdateCount++;
+        // Like the game's WearNTearUpdater: every active building piece checks its wear.
         foreach (WearNTear piece in WearNTear.GetAllInstances().ToArray()) if (piece && piece.isActiveAndEnabled) piece.UpdateWear();
     }
 

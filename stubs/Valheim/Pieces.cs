@@ -23,7 +23,7 @@ public class WearNTear : MonoBehaviour
     private List<BoundData> m_bounds;
     private bool m_supportCached;
     private bool m_haveSupport = true;
-    // The piece this one rests on (null on the ground); the cached support holds while it is active.
+    // The piece this one rests on (null on the ground).
     private WearNTear m_supporter;
 
     private void Awake() { m_nview = GetComponent<ZNetView>(); s_allInstances.Add(this); }
@@ -64,7 +64,8 @@ public class WearNTear : MonoBehaviour
         }
     }
 
-    // A piece is supported when one of its boxes stands on the ground or on the top of a supported piece; the result is cached.
+    // A piece is supported when one of its boxes stands on the ground or on the top of an active supported piece; the result is
+    // cached while the piece it rests on stays active.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateSupport()
     {

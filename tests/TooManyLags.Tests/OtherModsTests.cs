@@ -97,6 +97,7 @@ public class OtherModsTests : Host {
         Assert.False(Request());
         Assert.True(server.RunUntil(Request, 5));
         Assert.Contains("[Info:PUP FPS] Cell (0, 0) collision ready", Log);
+        Assert.False(BepInEx.Bootstrap.Chainloader.PluginInfos["com.pup.instancecombiner.safe"].Instance.GetComponent<ServerZoneStreamBlock>().enabled);
     }
 
     [Fact]
