@@ -43,7 +43,12 @@ public class MonoUpdaters : MonoBehaviour
 {
     public static int UpdateCount { get; private set; }
 
-    private void Update() { UpdateCount++; }
+    private void Update()
+    {
+        UpdateCount++;
+        // Like the game's WearNTearUpdater: every active building piece checks its wear.
+        foreach (WearNTear piece in WearNTear.GetAllInstances().ToArray()) if (piece && piece.isActiveAndEnabled) piece.UpdateWear();
+    }
 
     private void FixedUpdate()
     {
