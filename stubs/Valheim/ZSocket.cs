@@ -19,6 +19,11 @@ public class ZSocket : ISocket
     // Milliseconds each outgoing package waits before it leaves (a slow link); 0 sends at once.
     public int m_sendDelay;
     private readonly Queue<KeyValuePair<long, byte[]>> m_delayed = new Queue<KeyValuePair<long, byte[]>>();
+    // Network statistics of this connection: bytes and packages on the wire, length prefixes included.
+    public long m_totalSent;
+    public long m_totalRecv;
+    public int m_packagesSent;
+    public int m_packagesRecv;
 
     private ZSocket(TcpListener listener) { m_listener = listener; }
 
@@ -68,6 +73,8 @@ public class ZSocket : ISocket
         byte[] frame = new byte[4 + data.Length];
         BitConverter.TryWriteBytes(frame, data.Length);
         Buffer.BlockCopy(data, 0, frame, 4, data.Length);
+        m_totalSent += frame.Length;
+        m_packagesSent++;
         if (m_sendDelay <= 0 && m_delayed.Count == 0) Write(frame);
         else m_delayed.Enqueue(new KeyValuePair<long, byte[]>(Environment.TickCount64 + m_sendDelay, frame));
         Flush();
@@ -101,6 +108,8 @@ public class ZSocket : ISocket
                 continue;
             }
             ZPackage pkg = new ZPackage(m_data);
+            m_totalRecv += 4 + m_data.Length;
+            m_packagesRecv++;
             m_data = null;
             if (!m_awaitHostName) return pkg;
             m_awaitHostName = false;

@@ -37,7 +37,7 @@ public class MobHandoffVisualTests : Host {
         bob.Send("move 25 0");
         carol.Send("move -50 -50");
         alice.Execute("move 0 60");
-        Assert.True(alice.RunUntil(() => Players(alice).Count(line => line.Contains("'bob' (25.0") || line.Contains("'carol' (-50.0")) == 2, 10));
+        Assert.True(alice.RunUntil(() => Players(alice).Count(line => line.Contains("'bob'") && line.Contains("(25.0,") || line.Contains("'carol'") && line.Contains("(-50.0,")) == 2, 10));
         return (server, bob, carol, alice, mob);
     }
 
