@@ -14,8 +14,8 @@ namespace TooManyLags.Tests;
 public class MobHandoffVisualTests : Host {
     const string Mob = "Greydwarf";
 
-    // The server, bob and carol in processes of their own; carol spawns the mob and walks off, so the server gives it to alice
-    // (its first owner change, which the bridge skips). Then bob stands 25 m east, carol 70 m south-west and alice 60 m north.
+    // The server, bob and carol in processes of their own. dave spawns the mob and leaves, so the server gives it to alice (its
+    // first owner change, which the bridge skips). Then bob stands 25 m east, carol 70 m south-west and alice 60 m north.
     (Peer server, Peer bob, Peer carol, GameHost alice, ZDO mob) Fight(string serverConfig) {
         Directory.CreateDirectory(Path.Combine(ConfigFolder, "server"));
         File.WriteAllText(Path.Combine(ConfigFolder, "server", "botanic.toomanylags.fgnaddon.cfg"), serverConfig);
@@ -23,16 +23,18 @@ public class MobHandoffVisualTests : Host {
         string port = server.Port.ToString();
         var bob = new Peer("client", "--port", port, "--name", "bob", "--config", Path.Combine(ConfigFolder, "bob"));
         var carol = new Peer("client", "--port", port, "--name", "carol", "--config", Path.Combine(ConfigFolder, "carol"));
-        Assert.True(Wait(() => bob.Output.Contains("type help") && carol.Output.Contains("type help"), 20), bob.Output + carol.Output);
+        using var dave = new Peer("client", "--port", port, "--name", "dave", "--config", Path.Combine(ConfigFolder, "dave"));
+        Assert.True(Wait(() => new[] { bob, carol, dave }.All(peer => peer.Output.Contains("type help")), 20), bob.Output + carol.Output + dave.Output);
         bob.Send("move 1000 1000");
-        carol.Send("spawn " + Mob);
-        Assert.True(Wait(() => carol.Output.Contains("Spawned " + Mob), 10), carol.Output);
-        var spawned = Regex.Match(carol.Output, "Spawned " + Mob + @" (-?\d+):(\d+)").Groups;
+        carol.Send("move 1000 1000");
+        dave.Send("spawn " + Mob);
+        Assert.True(Wait(() => dave.Output.Contains("Spawned " + Mob), 10), dave.Output);
+        var spawned = Regex.Match(dave.Output, "Spawned " + Mob + @" (-?\d+):(\d+)").Groups;
         var id = new ZDOID(long.Parse(spawned[1].Value), uint.Parse(spawned[2].Value));
         var alice = Client(server.Port, "alice");
         ZDO mob = null;
         Assert.True(alice.RunUntil(() => (mob = ZDOMan.instance.GetZDO(id)) != null, 10));
-        carol.Send("move 1000 1000");
+        dave.Send("quit");
         Assert.True(alice.RunUntil(() => mob.IsOwner(), 10), alice.Execute("objects"));
         bob.Send("move 25 0");
         carol.Send("move -50 -50");
@@ -58,6 +60,14 @@ public class MobHandoffVisualTests : Host {
     static string MobLine(Peer peer) => MobLines(peer).LastOrDefault() ?? "";
 
     static IEnumerable<string> MobLines(Peer peer) => peer.Output.Split('\n').Where(line => line.Contains(" " + Mob + " ")).Select(line => line.TrimEnd());
+
+    // The peer draws the mob where it is, three times in a row.
+    static bool Settled(Peer peer) => Wait(() => {
+        peer.Send("objects");
+        Thread.Sleep(60);
+        var lines = MobLines(peer).TakeLast(3).ToList();
+        return lines.Count == 3 && lines.All(line => !line.Contains(" shown at "));
+    }, 10);
 
     // Frames at the pace of the other processes, with each frame's `objects` line of the mob.
     static List<string> Watch(GameHost alice, int frames, params Peer[] watchers) {
@@ -91,15 +101,12 @@ public class MobHandoffVisualTests : Host {
             Assert.True(replay.Count > 3 && replay.Distinct().Count() > 3, string.Join("\n", shown));
             Assert.DoesNotContain(" shown at ", shown.Last());
             Assert.Equal(-1, MobBridgeVisual.DebugPhase(mob));
-            bob.Send("objects");
-            carol.Send("objects");
-            Thread.Sleep(500);
             // bob, the new owner, goes on from the checkpoint with its own simulation; it draws the mob where it is.
+            Assert.True(Settled(bob), MobLine(bob));
             Assert.Contains("owner=me (bob)", MobLine(bob));
-            Assert.DoesNotContain(" shown at ", MobLine(bob));
-            // carol receives the recording and replays it too.
+            // carol receives the recording, replays it too, and ends on the mob once it has caught up with bob.
             Assert.Contains(MobLines(carol), line => line.Contains(" shown at "));
-            Assert.DoesNotContain(" shown at ", MobLine(carol));
+            Assert.True(Settled(carol), MobLine(carol));
         }
     }
 
