@@ -127,6 +127,7 @@ public sealed partial class Host : IDisposable {
             boar.GetComponent<Character>().m_faction = Character.Faction.AnimalsVeg;
             scene.m_prefabs.Add(boar);
             scene.m_prefabs.Add(Template("Greydwarf", true, ZDO.ObjectType.Default, typeof(ZSyncTransform), typeof(Character), typeof(MonsterAI)));
+            AddObjectPrefabs(scene);
         } finally {
             ZNetView.m_forceDisableInit = false;
         }
@@ -192,6 +193,7 @@ public sealed partial class Host : IDisposable {
     // One frame of the game loop. A client that lost its server leaves the session, as the game's logout does (ZNet.Shutdown).
     public void Tick() {
         EngineLoop.Tick(FrameSeconds);
+        CheckAnswers();
         if (joined && ZNet.instance && ZNet.instance.GetServerPeer() == null) {
             joined = false;
             Terminal.AddString("Disconnected from the server.");
@@ -233,7 +235,7 @@ public sealed partial class Host : IDisposable {
     private bool RunHostCommand(string[] args) {
         switch (args[0].ToLowerInvariant()) {
         case "help":
-            Terminal.AddString("Host commands: help | objects | move <x> <z> | spawn <prefab> | use <zdo id> [text] | quit");
+            Terminal.AddString("Host commands: help | objects | move <x> <z> | spawn <prefab> | use <zdo id> [text | open/stack/takeall/close | ore] | quit");
             Terminal.AddString("Prefabs: " + string.Join(", ", ZNetScene.instance.m_prefabs.Select(prefab => prefab.name)));
             Terminal.AddString("Console commands: " + string.Join(", ", Terminal.commands.Keys.OrderBy(key => key)));
             return true;
@@ -341,9 +343,13 @@ public sealed partial class Host : IDisposable {
             return;
         }
         var view = go.GetComponent<ZNetView>();
-        if (go.GetComponent<Container>()) {
-            view.InvokeRPC(zdo.GetOwner(), "RPC_RequestOpen", ZDOMan.GetSessionID());
-            Terminal.AddString("Asked " + OwnerName(zdo.GetOwner()) + " to open " + zdo.m_uid + ".");
+        if (go.GetComponent<Container>() && args.Length > 2 && args[2] == "close") {
+            InventoryGui.instance.Hide();
+            Terminal.AddString("Closed " + zdo.m_uid + ".");
+        } else if (go.GetComponent<Container>()) {
+            string request = args.Length > 2 && args[2] == "stack" ? "Stack" : args.Length > 2 && args[2] == "takeall" ? "TakeAll" : "Open";
+            Terminal.AddString("Asked " + OwnerName(zdo.GetOwner()) + " to " + request.ToLowerInvariant() + " " + zdo.m_uid + ".");
+            view.InvokeRPC(zdo.GetOwner(), "RPC_Request" + request, ZDOMan.GetSessionID());
         } else if (go.GetComponent<Door>()) {
             view.InvokeRPC(zdo.GetOwner(), "UseDoor", true);
             Terminal.AddString("Asked " + OwnerName(zdo.GetOwner()) + " to use door " + zdo.m_uid + ".");
@@ -351,7 +357,7 @@ public sealed partial class Host : IDisposable {
             string text = string.Join(" ", args.Skip(2));
             go.GetComponent<Sign>().SetText(text);
             Terminal.AddString("Sign " + zdo.m_uid + " now reads '" + text + "'.");
-        } else {
+        } else if (!UseObject(go, zdo, args)) {
             Terminal.AddString("Nothing to use on " + PrefabName(zdo) + ".");
         }
     }

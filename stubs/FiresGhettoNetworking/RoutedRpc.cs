@@ -56,14 +56,22 @@ namespace FiresGhettoNetworkMod
     {
         internal static ConfigEntry<bool> ConfigEnabled;
 
-        // On the server: a request addressed to this server for an object another peer owns is delivered to that owner.
+        // On the server: a request addressed to this server for a station another peer owns is delivered to that owner.
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static bool TryRoute(ZRoutedRpc rpc, ZRoutedRpc.RoutedRPCData data)
         {
             if (data.m_targetZDO.IsNone() || !ZNet.instance || !ZNet.instance.IsServer() || ZDOMan.instance == null ||
                 data.m_targetPeerID != ZDOMan.GetSessionID()) return false;
             ZDO zdo = ZDOMan.instance.GetZDO(data.m_targetZDO);
-            return zdo != null && Deliver(rpc, zdo, data, data.m_senderPeerID);
+            return zdo != null && Station(zdo) && Deliver(rpc, zdo, data, data.m_senderPeerID);
+        }
+
+        // Stations are the objects players refill or craft at (smelters, kilns, cooking stations, fermenters, fires, workbenches).
+        private static bool Station(ZDO zdo)
+        {
+            ZNetView view = ZNetScene.instance ? ZNetScene.instance.FindInstance(zdo) : null;
+            return view && (view.GetComponent<Smelter>() || view.GetComponent<CookingStation>() || view.GetComponent<Fermenter>() ||
+                view.GetComponent<Fireplace>() || view.GetComponent<CraftingStation>());
         }
 
         // Sends a copy of the request from sender on to the object's current owner; false when this peer (or nobody) owns it.

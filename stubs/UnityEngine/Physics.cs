@@ -117,7 +117,8 @@ namespace UnityEngine
         public CollisionDetectionMode collisionDetectionMode { get; set; }
         public RigidbodyInterpolation interpolation { get; set; }
 
-        public bool IsSleeping() { return false; }
+        // A body at rest sleeps (the stand-in simulates no forces, so only a set velocity keeps it awake).
+        public bool IsSleeping() { return linearVelocity.sqrMagnitude < 0.005f && angularVelocity.sqrMagnitude < 0.005f; }
 
         public void MovePosition(Vector3 position) { transform.position = position; }
 

@@ -262,8 +262,23 @@ public class Tameable : MonoBehaviour
     public float m_unsummonDistance;
     public float m_unsummonOnOwnerLogoutSeconds;
     public Sadle m_saddle;
+    private ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        if (m_nview.GetZDO() != null) m_nview.Register<bool>("RPC_SetTamed", RPC_SetTamed);
+    }
 
     public bool HaveRider() { return m_saddle && m_saddle.HaveValidUser(); }
+
+    // Fed to the full: asks the owner to tame the animal.
+    public void Tame() { m_nview.InvokeRPC(m_nview.GetZDO().GetOwner(), "RPC_SetTamed", true); }
+
+    private void RPC_SetTamed(long sender, bool tamed)
+    {
+        if (m_nview.IsOwner()) m_nview.GetZDO().Set(ZDOVars.s_tamed, tamed);
+    }
 }
 
 public class Sadle : MonoBehaviour

@@ -36,6 +36,32 @@ public class ItemDrop : MonoBehaviour
     public bool m_autoPickup = true;
     public ItemData m_itemData = new ItemData();
     public bool m_piece;
+    private ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        if (m_nview && m_nview.GetZDO() != null) m_nview.Register("RPC_RequestOwn", RPC_RequestOwn);
+    }
+
+    // A player's pickup: the owner takes the item into the inventory and removes it; anyone else asks the owner for it (and tries again).
+    public bool Pickup(Humanoid character)
+    {
+        if (!m_nview || !m_nview.IsValid()) return false;
+        if (!m_nview.IsOwner())
+        {
+            m_nview.InvokeRPC(m_nview.GetZDO().GetOwner(), "RPC_RequestOwn");
+            return false;
+        }
+        character.GetInventory().AddItem(m_itemData);
+        m_nview.Destroy();
+        return true;
+    }
+
+    private void RPC_RequestOwn(long uid)
+    {
+        if (m_nview.IsOwner()) m_nview.GetZDO().SetOwner(uid);
+    }
 
     public bool IsPiece() { return m_piece; }
 }
@@ -66,6 +92,8 @@ public class Inventory
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public List<ItemDrop.ItemData> GetAllItems() { return m_inventory; }
+
+    public void AddItem(ItemDrop.ItemData item) { m_inventory.Add(item); }
 
     public bool HaveItemType(ItemDrop.ItemData.ItemType type)
     {

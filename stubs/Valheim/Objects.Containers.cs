@@ -28,6 +28,12 @@ public class Container : MonoBehaviour, Interactable
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsInUse() { return m_inUse; }
 
+    // The owner keeps the ZDO's in-use flag on what its GUI shows (the game's UpdateUseVisual); ownership may arrive after the GUI opened.
+    private void Update()
+    {
+        if (m_nview.IsValid() && m_nview.IsOwner() && m_nview.GetZDO().GetInt(ZDOVars.s_inUse) != (m_inUse ? 1 : 0)) m_nview.GetZDO().Set(ZDOVars.s_inUse, m_inUse ? 1 : 0);
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetInUse(bool inUse)
     {
@@ -44,7 +50,8 @@ public class Container : MonoBehaviour, Interactable
     private bool Grant(long uid, long playerID, string response)
     {
         if (!m_nview.IsOwner()) return false;
-        bool granted = !m_loading && m_nview.GetZDO().GetInt(ZDOVars.s_inUse) == 0 && CheckAccess(playerID);
+        bool inUse = (m_inUse || m_nview.GetZDO().GetInt(ZDOVars.s_inUse) != 0) && uid != ZDOMan.GetSessionID();
+        bool granted = !m_loading && !inUse && CheckAccess(playerID);
         if (granted)
         {
             ZDOMan.instance.ForceSendZDO(uid, m_nview.GetZDO().m_uid);

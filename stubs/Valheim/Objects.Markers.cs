@@ -28,7 +28,6 @@ public class Barber : MonoBehaviour, Interactable { }
 public class Bed : MonoBehaviour, Interactable { }
 public class CraftingStation : MonoBehaviour, Interactable { }
 public class StationExtension : MonoBehaviour, Interactable { }
-public class Smelter : MonoBehaviour, Interactable { }
 public class CookingStation : MonoBehaviour, Interactable { }
 public class Fireplace : MonoBehaviour, Interactable { }
 public class Beehive : MonoBehaviour, Interactable { }

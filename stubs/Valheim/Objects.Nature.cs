@@ -6,11 +6,27 @@ public class Pickable : MonoBehaviour, Interactable
 {
     private static readonly int s_picked = "picked".GetStableHashCode();
     private static readonly System.Collections.Generic.KeyValuePair<int, int> s_picker = ZDO.GetHashZDOID("picker");
+    public GameObject m_itemPrefab;
+    public int m_amount = 1;
     private ZNetView m_nview;
 
-    private void Awake() { m_nview = GetComponent<ZNetView>(); }
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        if (m_nview.GetZDO() != null) m_nview.Register<int>("RPC_Pick", RPC_Pick);
+    }
 
-    // Owner side of a pick request: marks the pickable as picked in its ZDO and records who picked it.
+    public bool IsPicked() { return m_nview.IsValid() && m_nview.GetZDO().GetBool(s_picked); }
+
+    // A player's interact: asks the owner to pick it.
+    public bool Interact(Humanoid character, bool repeat, bool alt)
+    {
+        if (!m_nview.IsValid() || IsPicked()) return false;
+        m_nview.InvokeRPC(m_nview.GetZDO().GetOwner(), "RPC_Pick", 0);
+        return true;
+    }
+
+    // Owner side of a pick request: marks the pickable as picked in its ZDO, records who picked it and drops the item in front of that character.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Pick(long sender, int bonus)
     {
@@ -20,6 +36,9 @@ public class Pickable : MonoBehaviour, Interactable
         if (zdo.GetBool(s_picked)) return;
         zdo.Set(s_picked, true);
         zdo.Set(s_picker, actor);
+        ZDO picker = ZDOMan.instance.GetZDO(actor);
+        Vector3 at = picker != null ? picker.GetPosition() + picker.GetRotation() * Vector3.forward : transform.position;
+        for (int i = 0; i < m_amount + bonus; i++) Object.Instantiate(m_itemPrefab, at, Quaternion.identity);
     }
 }
 
