@@ -182,11 +182,13 @@ public class ZNetView : MonoBehaviour
     public bool m_distant;
     public ZDO.ObjectType m_type;
     private ZDO m_zdo;
-    private readonly Dictionary<int, Action<long, ZPackage>> m_functions = new Dictionary<int, Action<long, ZPackage>>();
+    private Dictionary<int, Action<long, ZPackage>> m_functions = new Dictionary<int, Action<long, ZPackage>>();
 
     // Takes the pending ZDO from ZNetScene.CreateObject, or creates and owns a new one for a locally spawned object.
     private void Awake()
     {
+        // Unity does not copy the RPC table (not serialized) into an instance: each instance registers its own handlers.
+        m_functions = new Dictionary<int, Action<long, ZPackage>>();
         if (m_forceDisableInit || ZDOMan.instance == null || !ZNetScene.instance) return;
         if (m_initZDO != null)
         {

@@ -81,6 +81,8 @@ public abstract class Host : IDisposable {
 
         public string Output { get { lock (lines) return lines.ToString(); } }
 
+        public int Id => process.Id;
+
         // A server started with --port 0 prints the port it listens on.
         public int Port {
             get {
