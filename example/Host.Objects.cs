@@ -8,8 +8,8 @@ using HarmonyLib;
 
 using UnityEngine;
 
-// The world objects of every kind that grid ownership moves (pickable, loose item, physics prop, tamed animal, refill station, portal,
-// static building piece), what `use` does with them, and the answers a player sees later: a chest's owner answering a request, an item
+// The world objects of every kind that grid ownership moves (pickable, loose item, physics prop, tamed animal, refill station, static
+// building piece), what `use` does with them, and the answers a player sees later: a chest's owner answering a request, an item
 // picked up once its owner handed it over, a smelter's owner taking the fuel.
 public sealed partial class Host {
     private const float AnswerSeconds = 5f;
@@ -33,8 +33,7 @@ public sealed partial class Host {
         wolf.GetComponent<Character>().m_faction = Character.Faction.AnimalsVeg;
         scene.m_prefabs.Add(wolf);
         scene.m_prefabs.Add(Template("smelter", true, ZDO.ObjectType.Default, typeof(Smelter)));
-        scene.m_prefabs.Add(Template("portal_wood", true, ZDO.ObjectType.Default, typeof(TeleportWorld)));
-        var wall = Template("stone_wall_2x1", true, ZDO.ObjectType.Default, typeof(WearNTear));
+        var wall = Piece("stone_wall_2x1", new Vector3(2f, 1f, 0.5f));
         wall.GetComponent<WearNTear>().m_staticPosition = true;
         scene.m_prefabs.Add(wall);
     }
@@ -115,10 +114,6 @@ public sealed partial class Host {
             Terminal.AddString("Asked " + OwnerName(zdo.GetOwner()) + " to add " + (addOre ? "ore" : "fuel") + " to " + id + ".");
             Await(() => smelter && (smelter.GetFuel() != fuel || smelter.GetQueueSize() != ore) && Say(id + " holds " + smelter.GetFuel() + " fuel and " + smelter.GetQueueSize() + " ore."),
                 id + " took nothing (full, or no answer from its owner).");
-        } else if (go.GetComponent<TeleportWorld>() is TeleportWorld portal) {
-            string tag = string.Join(" ", args, 2, Math.Max(0, args.Length - 2));
-            portal.SetText(tag);
-            Terminal.AddString("Portal " + id + " now has the tag '" + tag + "'.");
         } else {
             return false;
         }

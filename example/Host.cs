@@ -101,6 +101,7 @@ public sealed partial class Host : IDisposable {
             assemblies.Add(typeof(FiresGhettoNetworkMod.FiresGhettoNetworkMod).Assembly);
         }
         assemblies.Add(typeof(Plugin).Assembly);
+        assemblies.AddRange(ModsToLoad());
         Chainloader.Load(assemblies);
 
         world = new GameObject("_NetScene");
@@ -123,10 +124,13 @@ public sealed partial class Host : IDisposable {
             scene.m_prefabs.Add(Template("piece_chest_wood", true, ZDO.ObjectType.Default, typeof(Container)));
             scene.m_prefabs.Add(Template("wood_door", true, ZDO.ObjectType.Default, typeof(Door)));
             scene.m_prefabs.Add(Template("sign", true, ZDO.ObjectType.Default, typeof(Sign)));
+            scene.m_prefabs.Add(Template("portal_wood", true, ZDO.ObjectType.Default, typeof(TeleportWorld)));
             var boar = Template("Boar", true, ZDO.ObjectType.Default, typeof(ZSyncTransform), typeof(Character), typeof(MonsterAI));
             boar.GetComponent<Character>().m_faction = Character.Faction.AnimalsVeg;
             scene.m_prefabs.Add(boar);
             scene.m_prefabs.Add(Template("Greydwarf", true, ZDO.ObjectType.Default, typeof(ZSyncTransform), typeof(Character), typeof(MonsterAI)));
+            scene.m_prefabs.Add(Piece("wood_floor", new Vector3(2f, 0.5f, 2f)));
+            scene.m_prefabs.Add(Piece("wood_wall", new Vector3(2f, 2f, 0.2f)));
             AddObjectPrefabs(scene);
         } finally {
             ZNetView.m_forceDisableInit = false;
@@ -194,6 +198,7 @@ public sealed partial class Host : IDisposable {
     public void Tick() {
         EngineLoop.Tick(FrameSeconds);
         CheckAnswers();
+        TypeText();
         if (joined && ZNet.instance && ZNet.instance.GetServerPeer() == null) {
             joined = false;
             Terminal.AddString("Disconnected from the server.");
@@ -235,7 +240,7 @@ public sealed partial class Host : IDisposable {
     private bool RunHostCommand(string[] args) {
         switch (args[0].ToLowerInvariant()) {
         case "help":
-            Terminal.AddString("Host commands: help | objects | move <x> <z> | spawn <prefab> | use <zdo id> [text | open/stack/takeall/close | ore] | quit");
+            Terminal.AddString("Host commands: help | objects | move <x> <z> | look <degrees> | net | spawn <prefab> | use <zdo id> [text | open/stack/takeall/close | ore] | quit");
             Terminal.AddString("Prefabs: " + string.Join(", ", ZNetScene.instance.m_prefabs.Select(prefab => prefab.name)));
             Terminal.AddString("Console commands: " + string.Join(", ", Terminal.commands.Keys.OrderBy(key => key)));
             return true;
@@ -244,6 +249,12 @@ public sealed partial class Host : IDisposable {
             return true;
         case "move":
             Move(args);
+            return true;
+        case "look":
+            Look(args);
+            return true;
+        case "net":
+            NetStats();
             return true;
         case "spawn":
             Spawn(args);
@@ -274,9 +285,9 @@ public sealed partial class Host : IDisposable {
         foreach (var zdo in found.OrderBy(zdo => zdo.m_uid.UserID).ThenBy(zdo => zdo.m_uid.ID)) {
             var position = zdo.GetPosition();
             string player = zdo.GetString(PlayerName);
-            Terminal.AddString(zdo.m_uid + " " + PrefabName(zdo) + (player.Length > 0 ? " '" + player + "'" : "")
+            Terminal.AddString(zdo.m_uid + " " + PrefabName(zdo) + (player.Length > 0 ? " '" + player + "'" + Heading(zdo) : "")
                 + string.Format(CultureInfo.InvariantCulture, " ({0:0.0}, {1:0.0}, {2:0.0})", position.x, position.y, position.z)
-                + " owner=" + OwnerName(zdo.GetOwner()));
+                + " owner=" + OwnerName(zdo.GetOwner()) + Category(zdo) + Text(zdo));
         }
     }
 
@@ -319,6 +330,7 @@ public sealed partial class Host : IDisposable {
     }
 
     // Places an instance of the prefab 2 m in front of the player (of the reference point on the server); this peer owns its new ZDO.
+    // A building piece goes on top of the pieces there.
     private void Spawn(string[] args) {
         var template = args.Length == 2 ? ZNetScene.instance.m_prefabs.FirstOrDefault(prefab => string.Equals(prefab.name, args[1], StringComparison.OrdinalIgnoreCase)) : null;
         if (!template) {
@@ -326,6 +338,9 @@ public sealed partial class Host : IDisposable {
             return;
         }
         var position = player ? player.transform.position + player.transform.forward * 2f : ZNet.instance.GetReferencePosition() + Vector3.forward * 2f;
+        if (template.GetComponent<WearNTear>()) {
+            position.y = PieceTop(position, template);
+        }
         var instance = Object.Instantiate(template, position, Quaternion.identity);
         Terminal.AddString("Spawned " + template.name + " " + instance.GetComponent<ZNetView>().GetZDO().m_uid + ".");
     }
@@ -353,10 +368,8 @@ public sealed partial class Host : IDisposable {
         } else if (go.GetComponent<Door>()) {
             view.InvokeRPC(zdo.GetOwner(), "UseDoor", true);
             Terminal.AddString("Asked " + OwnerName(zdo.GetOwner()) + " to use door " + zdo.m_uid + ".");
-        } else if (go.GetComponent<Sign>()) {
-            string text = string.Join(" ", args.Skip(2));
-            go.GetComponent<Sign>().SetText(text);
-            Terminal.AddString("Sign " + zdo.m_uid + " now reads '" + text + "'.");
+        } else if (go.GetComponent<Sign>() || go.GetComponent<TeleportWorld>()) {
+            WriteText(view, string.Join(" ", args.Skip(2)));
         } else if (!UseObject(go, zdo, args)) {
             Terminal.AddString("Nothing to use on " + PrefabName(zdo) + ".");
         }
