@@ -29,7 +29,7 @@ public class GridOwnershipTests : Host {
     }
 
     [Fact]
-    public void ServerOwnedInteractivesByDefaultKeepANewChestOnTheServer() {
+    public void ServerOwnedInteractivesByDefaultGiveAnUnownedChestToTheServer() {
         WriteConfig(Plugin.Id, "[01 - Simulation Settings]\nServerOwnedInteractivesByDefault = true\n");
         using var server = Server();
         using var admin = Player(server, "admin1");
