@@ -204,6 +204,8 @@ public class ZDOMan
         if (m_tempToSync.Count == 0) return false;
         ZPackage pkg = new ZPackage();
         ZPackage body = new ZPackage();
+        // The game's package starts with the ids of objects whose sector must be invalidated; the stand-in has none.
+        pkg.Write(0);
         foreach (ZDO zdo in m_tempToSync)
         {
             body.Clear();
@@ -255,6 +257,8 @@ public class ZDOMan
         ZDOPeer peer = FindPeer(rpc);
         if (peer == null) return;
         ZPackage body = new ZPackage();
+        int invalidSectors = pkg.ReadInt();
+        for (int i = 0; i < invalidSectors; i++) pkg.ReadZDOID();
         while (true)
         {
             ZDOID id = pkg.ReadZDOID();
