@@ -196,7 +196,7 @@ public class Character : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit) { if (m_nview.IsValid()) m_nview.InvokeRPC(m_nview.GetZDO().GetOwner(), "RPC_Damage", hit); }
 
-    // Owner: the hit lowers health and gives its status effect.
+    // Owner: the hit lowers health and gives its status effect; a creature it kills is removed from the world.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Damage(long sender, HitData hit)
     {
@@ -204,7 +204,12 @@ public class Character : MonoBehaviour
         m_hitWorldTime = Time.time;
         SetHealth(GetHealth() - hit.m_damage);
         AddPushbackForce(hit);
-        if (hit.m_statusEffectHash != 0 && !IsDead()) m_seman.AddStatusEffect(hit.m_statusEffectHash, true);
+        if (IsDead())
+        {
+            if (!IsPlayer()) m_nview.Destroy();
+            return;
+        }
+        if (hit.m_statusEffectHash != 0) m_seman.AddStatusEffect(hit.m_statusEffectHash, true);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
