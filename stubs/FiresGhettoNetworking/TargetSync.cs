@@ -17,11 +17,12 @@ namespace FiresGhettoNetworkMod
             if (ai && ai.m_targetCreature) zdo.Set(s_targetKey, ai.m_targetCreature.GetZDOID());
         }
 
-        // New owner, on gaining the creature: take over the stored target when it is loaded here.
+        // New owner, on gaining the creature: take over the stored target when it is loaded here; it is used once.
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static void AdoptOnHandover(MonsterAI ai, ZDO zdo)
         {
             ZDOID target = zdo.GetZDOID(s_targetKey);
+            if (!target.IsNone()) zdo.Set(s_targetKey, ZDOID.None);
             GameObject go = target.IsNone() || !ZNetScene.instance ? null : ZNetScene.instance.FindInstance(target);
             Character character = go ? go.GetComponent<Character>() : null;
             if (character) ai.m_targetCreature = character;

@@ -52,9 +52,9 @@ public class MonoUpdaters : MonoBehaviour
 
     private void FixedUpdate()
     {
+        foreach (ZSyncTransform sync in ZSyncTransform.s_instances.ToArray()) if (sync && sync.isActiveAndEnabled) sync.CustomFixedUpdate(Time.fixedDeltaTime);
         foreach (BaseAI ai in BaseAI.GetAllInstances().ToArray()) if (ai && ai.isActiveAndEnabled) ai.CustomFixedUpdate(Time.fixedDeltaTime);
         foreach (Character character in Character.GetAllCharacters().ToArray()) if (character && character.isActiveAndEnabled) character.CustomFixedUpdate(Time.fixedDeltaTime);
-        foreach (ZSyncTransform sync in ZSyncTransform.s_instances.ToArray()) if (sync && sync.isActiveAndEnabled) sync.CustomFixedUpdate(Time.fixedDeltaTime);
     }
 
     private void LateUpdate()
