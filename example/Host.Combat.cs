@@ -14,11 +14,14 @@ public sealed partial class Host {
         mob.m_faction = faction;
         mob.m_boss = boss;
         mob.m_health = boss ? 500f : 40f;
-        var claws = new ItemDrop.ItemData();
-        claws.m_shared.m_name = "claws";
-        claws.m_shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
-        claws.m_shared.m_attack = new Attack { m_attackAnimation = "attack" };
-        mob.EquipItem(claws);
+        // Like the game's unarmed weapons, the claws are an item prefab of their own that every instance refers to.
+        var claws = new GameObject(prefab + "_claws");
+        claws.transform.SetParent(prefabs.transform, false);
+        mob.m_unarmedWeapon = claws.AddComponent<ItemDrop>();
+        var shared = mob.m_unarmedWeapon.m_itemData.m_shared;
+        shared.m_name = "claws";
+        shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
+        shared.m_attack = new Attack { m_attackAnimation = "attack" };
         return template;
     }
 

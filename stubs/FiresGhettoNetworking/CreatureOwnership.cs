@@ -235,11 +235,7 @@ namespace FiresGhettoNetworkMod
         {
             ZDO zdo = ZDOMan.instance == null ? null : ZDOMan.instance.GetZDO(id);
             string reason = zdo == null || !zdo.IsOwner() ? "not owner" : Veto(zdo, newOwner);
-            if (reason == null)
-            {
-                TargetSync.Export(zdo);
-                zdo.SetOwner(newOwner);
-            }
+            if (reason == null) zdo.SetOwner(newOwner);
             rpc.Invoke("OBBERIO_HandOffResult", new object[] { id, reason == null, reason ?? "" });
         }
 

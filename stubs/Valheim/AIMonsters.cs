@@ -30,7 +30,7 @@ public class BaseAI : MonoBehaviour
     public float m_randomFlyTimer;
     public float m_regenTimer;
     public int m_solidRayMask;
-    public List<Vector3> m_path = new List<Vector3>();
+    public readonly List<Vector3> m_path = new List<Vector3>();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected virtual void Awake()
@@ -210,6 +210,7 @@ public class MonsterAI : BaseAI
         m_timeSinceAttacking += dt;
         UpdateTarget(humanoid, dt, out bool canHearTarget, out bool canSeeTarget);
         Character target = m_targetCreature;
+        SetTargetInfo(target ? target.GetZDOID() : ZDOID.None);
         if (!target || humanoid.InAttack())
         {
             m_character.SetMoveDir(Vector3.zero);

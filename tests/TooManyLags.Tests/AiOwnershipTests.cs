@@ -77,6 +77,11 @@ public class AiOwnershipTests : Host {
         guest.Send("move 1 4");
         Assert.True(alice.RunUntil(() => Owner(greydwarf) == guestUid, 30), server.Output + guest.Output);
         Assert.True(Shows(alice, guest, greydwarf, "target=" + PlayerZdo(alice, "guest").m_uid), guest.Output);
+        // Closer again, alice gets it back, and it stays (owner revisions: spawn 0, guest 1, alice 2).
+        alice.Execute("move 1 2.6");
+        Assert.True(alice.RunUntil(() => Owner(greydwarf) == ZDOMan.GetSessionID(), 30), server.Output + guest.Output);
+        alice.RunUntil(() => false, 3);
+        Assert.Equal(2u, ZDOMan.instance.GetZDO(greydwarf).OwnerRevision);
 
         alice.Execute("move 1 -3");
         ZDOID eikthyr = Spawn(alice, "Eikthyr");
