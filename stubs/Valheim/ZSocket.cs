@@ -19,6 +19,11 @@ public class ZSocket : ISocket
     // Milliseconds each outgoing package waits before it leaves (a slow link); 0 sends at once.
     public int m_sendDelay;
     private readonly Queue<KeyValuePair<long, byte[]>> m_delayed = new Queue<KeyValuePair<long, byte[]>>();
+    // Network statistics of this connection: bytes and packages on the wire, length prefixes included.
+    public long m_totalSent;
+    public long m_totalRecv;
+    public int m_packagesSent;
+    public int m_packagesRecv;
 
     private ZSocket(TcpListener listener) { m_listener = listener; }
 
@@ -81,6 +86,8 @@ public class ZSocket : ISocket
 
     private void Write(byte[] frame)
     {
+        m_totalSent += frame.Length;
+        m_packagesSent++;
         try { m_stream.Write(frame, 0, frame.Length); }
         catch (IOException) { Close(); }
     }
@@ -101,6 +108,8 @@ public class ZSocket : ISocket
                 continue;
             }
             ZPackage pkg = new ZPackage(m_data);
+            m_totalRecv += 4 + m_data.Length;
+            m_packagesRecv++;
             m_data = null;
             if (!m_awaitHostName) return pkg;
             m_awaitHostName = false;
