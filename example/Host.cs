@@ -139,6 +139,7 @@ public sealed partial class Host : IDisposable {
             scene.m_prefabs.Add(Mob("Eikthyr", Character.Faction.Boss, true));
             scene.m_prefabs.Add(Piece("wood_floor", new Vector3(2f, 0.5f, 2f)));
             scene.m_prefabs.Add(Piece("wood_wall", new Vector3(2f, 2f, 0.2f)));
+            AddObjectPrefabs(scene);
         } finally {
             ZNetView.m_forceDisableInit = false;
         }
@@ -204,6 +205,7 @@ public sealed partial class Host : IDisposable {
     // One frame of the game loop. A client that lost its server leaves the session, as the game's logout does (ZNet.Shutdown).
     public void Tick() {
         EngineLoop.Tick(FrameSeconds);
+        CheckAnswers();
         TypeText();
         if (joined && ZNet.instance && ZNet.instance.GetServerPeer() == null) {
             joined = false;
@@ -246,7 +248,7 @@ public sealed partial class Host : IDisposable {
     private bool RunHostCommand(string[] args) {
         switch (args[0].ToLowerInvariant()) {
         case "help":
-            Terminal.AddString("Host commands: help | objects | move <x> <z> | look <degrees> | net | spawn <prefab> | use <zdo id> [text] | hit <zdo id> [damage] [status] | quit");
+            Terminal.AddString("Host commands: help | objects | move <x> <z> | look <degrees> | net | spawn <prefab> | use <zdo id> [text | open/stack/takeall/close | ore] | hit <zdo id> [damage] [status] | quit");
             Terminal.AddString("Prefabs: " + string.Join(", ", ZNetScene.instance.m_prefabs.Select(prefab => prefab.name)));
             Terminal.AddString("Console commands: " + string.Join(", ", Terminal.commands.Keys.OrderBy(key => key)));
             return true;
@@ -368,15 +370,19 @@ public sealed partial class Host : IDisposable {
             return;
         }
         var view = go.GetComponent<ZNetView>();
-        if (go.GetComponent<Container>()) {
-            view.InvokeRPC(zdo.GetOwner(), "RPC_RequestOpen", ZDOMan.GetSessionID());
-            Terminal.AddString("Asked " + OwnerName(zdo.GetOwner()) + " to open " + zdo.m_uid + ".");
+        if (go.GetComponent<Container>() && args.Length > 2 && args[2] == "close") {
+            InventoryGui.instance.Hide();
+            Terminal.AddString("Closed " + zdo.m_uid + ".");
+        } else if (go.GetComponent<Container>()) {
+            string request = args.Length > 2 && args[2] == "stack" ? "Stack" : args.Length > 2 && args[2] == "takeall" ? "TakeAll" : "Open";
+            Terminal.AddString("Asked " + OwnerName(zdo.GetOwner()) + " to " + request.ToLowerInvariant() + " " + zdo.m_uid + ".");
+            view.InvokeRPC(zdo.GetOwner(), "RPC_Request" + request, ZDOMan.GetSessionID());
         } else if (go.GetComponent<Door>()) {
             view.InvokeRPC(zdo.GetOwner(), "UseDoor", true);
             Terminal.AddString("Asked " + OwnerName(zdo.GetOwner()) + " to use door " + zdo.m_uid + ".");
         } else if (go.GetComponent<Sign>() || go.GetComponent<TeleportWorld>()) {
             WriteText(view, string.Join(" ", args.Skip(2)));
-        } else {
+        } else if (!UseObject(go, zdo, args)) {
             Terminal.AddString("Nothing to use on " + PrefabName(zdo) + ".");
         }
     }

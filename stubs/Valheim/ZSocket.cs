@@ -73,8 +73,6 @@ public class ZSocket : ISocket
         byte[] frame = new byte[4 + data.Length];
         BitConverter.TryWriteBytes(frame, data.Length);
         Buffer.BlockCopy(data, 0, frame, 4, data.Length);
-        m_totalSent += frame.Length;
-        m_packagesSent++;
         if (m_sendDelay <= 0 && m_delayed.Count == 0) Write(frame);
         else m_delayed.Enqueue(new KeyValuePair<long, byte[]>(Environment.TickCount64 + m_sendDelay, frame));
         Flush();
@@ -88,6 +86,8 @@ public class ZSocket : ISocket
 
     private void Write(byte[] frame)
     {
+        m_totalSent += frame.Length;
+        m_packagesSent++;
         try { m_stream.Write(frame, 0, frame.Length); }
         catch (IOException) { Close(); }
     }
