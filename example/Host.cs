@@ -177,9 +177,9 @@ public sealed partial class Host : IDisposable {
         __state = SessionActive();
     }
 
-    private static void AfterApply(bool __state, bool enabled, bool mobs, bool automaticObberio) {
+    private static void AfterApply(bool __state, bool enabled, bool mobs, bool automaticObberio, bool playerSimulation) {
         if (!__state && SessionActive()) {
-            Console.Out.WriteLine("[Host] TooManyLags server session applied: enabled=" + enabled + ", mobs=" + mobs + ", automatic FiresGhettoNetworking setup=" + automaticObberio);
+            Console.Out.WriteLine("[Host] TooManyLags server session applied: enabled=" + enabled + ", mobs=" + mobs + ", automatic FiresGhettoNetworking setup=" + automaticObberio + ", player simulation=" + playerSimulation);
         }
     }
 

@@ -40,7 +40,7 @@ internal static class ServerSession {
 				Send(peer, version);
 				return;
 			}
-			if (!peer.m_server || !object.ReferenceEquals(network.GetServerPeer(), peer) || flags < 0 || (flags & ~(version == 2 ? 15 : 7)) != 0 || (flags & 6) != 0 && (flags & 1) == 0 || (flags & 8) != 0 && (flags & 1) == 0) return;
+			if (!peer.m_server || !object.ReferenceEquals(network.GetServerPeer(), peer) || flags < 0 || (flags & ~(version == 2 ? 31 : 23)) != 0 || (flags & 6) != 0 && (flags & 1) == 0 || (flags & 8) != 0 && (flags & 1) == 0) return;
 			bool unchanged = object.ReferenceEquals(current, network) && object.ReferenceEquals(source, peer) && object.ReferenceEquals(socket, rpc);
 			if (unchanged && known) {
 				if (version == 2 && !visualKnown) {
@@ -56,7 +56,7 @@ internal static class ServerSession {
 			known = true;
 			visualKnown = version == 2 || flags == 0;
 			try {
-				Plugin.ApplyServerSession((flags & 1) != 0, (flags & 2) != 0, (flags & 4) == 0);
+				Plugin.ApplyServerSession((flags & 1) != 0, (flags & 2) != 0, (flags & 4) == 0, (flags & 16) != 0);
 				if (version == 2) Plugin.ApplyVisualSession((flags & 8) != 0);
 			} catch (Exception error) {
 				Plugin.ClearClientSession();

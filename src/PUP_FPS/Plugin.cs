@@ -339,14 +339,14 @@ public sealed class Plugin : BaseUnityPlugin {
                 }
                 bool mobsEnabled = useMobs && (playerSimulation || ObberioCombatOwnership.Enabled);
                 bool playerMobs = false;
-                if (playerSimulation && mobsEnabled) ObberioSessionSettings.CreatureBalancing(network.Instance.GetType().Assembly, network.Instance.Config, false, autoConfigureObberio);
+                if (playerSimulation && !client && mobsEnabled) ObberioSessionSettings.CreatureBalancing(network.Instance.GetType().Assembly, network.Instance.Config, false, autoConfigureObberio);
                 try {
-                    PlayerSimulation.Plugin.Initialize(runtimeConfig, network.Instance.GetType().Assembly, playerSimulation, mobsEnabled);
+                    PlayerSimulation.Plugin.Initialize(runtimeConfig, network.Instance.GetType().Assembly, playerSimulation && !client, mobsEnabled);
                     playerMobs = playerSimulation && mobsEnabled && PlayerSimulation.Plugin.Local != null
                         && PlayerSimulation.Plugin.Local.MobsEnabled;
                 } catch (Exception error) {
                     PlayerSimulation.Plugin.Stop();
-                    if (playerSimulation && mobsEnabled) ObberioSessionSettings.CreatureBalancing(network.Instance.GetType().Assembly, network.Instance.Config, true, autoConfigureObberio);
+                    if (playerSimulation && !client && mobsEnabled) ObberioSessionSettings.CreatureBalancing(network.Instance.GetType().Assembly, network.Instance.Config, true, autoConfigureObberio);
                     Logger.LogWarning("Player-simulation ownership mode inactive; native "
                         + "ownership retained. " + error.GetBaseException());
                 }
@@ -410,7 +410,7 @@ public sealed class Plugin : BaseUnityPlugin {
             return 0;
         }
         bool mobs = ObberioCombatOwnership.Enabled || instance!.playerSimulation && PlayerSimulation.Plugin.Local != null && PlayerSimulation.Plugin.Local.MobsEnabled;
-        return 1 | (mobs ? 2 : 0) | (instance!.autoConfigureObberio ? 0 : 4);
+        return 1 | (mobs ? 2 : 0) | (instance!.autoConfigureObberio ? 0 : 4) | (instance!.playerSimulation ? 16 : 0);
     }
 
     internal static int VisualSessionFlags() {
@@ -432,7 +432,7 @@ public sealed class Plugin : BaseUnityPlugin {
         }
     }
 
-    internal static void ApplyServerSession(bool enabled, bool mobs, bool automaticObberio = true) {
+    internal static void ApplyServerSession(bool enabled, bool mobs, bool automaticObberio = true, bool playerSimulation = false) {
         if (!instance || Application.isBatchMode || instance!.sessionStarted) {
             return;
         }
@@ -441,6 +441,7 @@ public sealed class Plugin : BaseUnityPlugin {
             return;
         }
         instance.autoConfigureObberio = automaticObberio;
+        instance.playerSimulation = playerSimulation;
         var network = instance.networkPlugin!.Instance.GetType().Assembly;
         instance.clientOverrides = ObberioSessionSettings.ApplyClient(network,
             instance.networkPlugin.Instance.Config, mobs, automaticObberio);

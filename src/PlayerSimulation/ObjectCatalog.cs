@@ -88,7 +88,7 @@ namespace TooManyLags.PlayerSimulation
             {
                 if (!component) continue;
                 var container = component as Container;
-                var owner = container && container.m_rootObjectOverride ? container.m_rootObjectOverride : component.GetComponentInParent<ZNetView>();
+                var owner = container && container.m_rootObjectOverride ? container.m_rootObjectOverride : component.GetComponentInParent<ZNetView>(true);
                 if (owner != view) continue;
                 var type = component.GetType(); interactable |= component is Interactable;
                 Kinds kind;
