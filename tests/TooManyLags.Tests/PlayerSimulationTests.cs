@@ -14,8 +14,8 @@ public class PlayerSimulationTests : Host {
     public void ObjectOnlyOneClientCoversIsCommittedToIt() {
         WriteConfig(Plugin.Id, Mode);
         using var server = Server();
-        using var admin = Join(server, "admin1");
-        using var guest = Join(server, "guest");
+        using var admin = Join(server.Port, "admin1");
+        using var guest = Join(server.Port, "guest");
         Assert.True(server.RunUntil(() => ZNet.instance.GetPeers().Count(peer => peer.IsReady()) == 2, 20), Log);
         admin.Send("spawn piece_chest_wood");
         admin.Send("move 40 40");
@@ -26,14 +26,41 @@ public class PlayerSimulationTests : Host {
         Assert.DoesNotContain("Ignored invalid standalone packet", admin.Output + guest.Output);
     }
 
-    Peer Join(TooManyLags.Example.Host server, string name, params string[] options) =>
-        new Peer(new[] { "client", "--port", server.Port.ToString(), "--name", name, "--config", Path.Combine(ConfigFolder, name) }.Concat(options).ToArray());
+    // Rules the mode rests on.
+
+    [Fact]
+    public void ContainerRequestToANonOwnerIsForwardedToTheOwner() {
+        Directory.CreateDirectory(Path.Combine(ConfigFolder, "server"));
+        File.WriteAllText(Path.Combine(ConfigFolder, "server", Plugin.Id + ".cfg"), Mode);
+        using var server = new Peer("server", "--port", "0", "--config", Path.Combine(ConfigFolder, "server"));
+        using var admin = Client(server.Port, "admin1");
+        using var guest = Join(server.Port, "guest");
+        using var other = Join(server.Port, "other");
+        guest.Send("spawn piece_chest_wood");
+        other.Send("move 40 -40");
+        admin.Execute("move 40 40");
+        ZDO chest = null;
+        Assert.True(admin.RunUntil(() => (chest = Find("piece_chest_wood")) != null && ZNetScene.instance.FindInstance(chest)
+            && Near("Player", 60).Count == 3, 20), Log + guest.Output);
+        long nonOwner = Near("Player", 60).Select(zdo => zdo.GetOwner()).First(uid => uid != chest.GetOwner() && uid != ZDOMan.GetSessionID());
+
+        ZRoutedRpc.instance.InvokeRoutedRPC(nonOwner, chest.m_uid, "RPC_RequestOpen", ZDOMan.GetSessionID());
+
+        var container = ZNetScene.instance.FindInstance(chest).GetComponent<Container>();
+        Assert.True(admin.RunUntil(() => container.IsInUse(), 10), Log + guest.Output + other.Output);
+    }
+
+    Peer Join(int port, string name, params string[] options) =>
+        new Peer(new[] { "client", "--port", port.ToString(), "--name", name, "--config", Path.Combine(ConfigFolder, name) }.Concat(options).ToArray());
 
     static long Uid(string name) => ZNet.instance.GetPeers().First(peer => peer.m_socket.GetHostName() == name).m_uid;
 
-    static ZDO Find(string prefab) {
+    static ZDO Find(string prefab) => Near(prefab, 8).FirstOrDefault();
+
+    // The ZDOs of a prefab within metres of the origin that this peer knows.
+    static List<ZDO> Near(string prefab, float metres) {
         var near = new List<ZDO>();
         ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(Vector3.zero), new SimulationDistance(2, 0, false), near);
-        return near.FirstOrDefault(zdo => zdo.GetPrefab() == prefab.GetStableHashCode());
+        return near.Where(zdo => zdo.GetPrefab() == prefab.GetStableHashCode() && zdo.GetPosition().magnitude <= metres).ToList();
     }
 }
