@@ -36,12 +36,13 @@ public class PlayerSimulationTests : Host {
         using var admin = Client(server.Port, "admin1");
         using var guest = Join(server.Port, "guest");
         using var other = Join(server.Port, "other");
-        guest.Send("spawn piece_chest_wood");
+        Assert.True(admin.RunUntil(() => Near("Player", 60).Count == 3, 20), Log);
+        admin.Execute("spawn piece_chest_wood");
         other.Send("move 40 -40");
         admin.Execute("move 40 40");
-        ZDO chest = null;
-        Assert.True(admin.RunUntil(() => (chest = Find("piece_chest_wood")) != null && ZNetScene.instance.FindInstance(chest)
-            && Near("Player", 60).Count == 3, 20), Log + guest.Output);
+        // The grid hands the chest to guest, the one player covering it.
+        ZDO chest = Find("piece_chest_wood");
+        Assert.True(admin.RunUntil(() => chest.GetOwner() == Find("Player").GetOwner(), 20), Log + guest.Output);
         long nonOwner = Near("Player", 60).Select(zdo => zdo.GetOwner()).First(uid => uid != chest.GetOwner() && uid != ZDOMan.GetSessionID());
 
         ZRoutedRpc.instance.InvokeRoutedRPC(nonOwner, chest.m_uid, "RPC_RequestOpen", ZDOMan.GetSessionID());
