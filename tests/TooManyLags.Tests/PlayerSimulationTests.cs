@@ -51,6 +51,38 @@ public class PlayerSimulationTests : Host {
         Assert.True(admin.RunUntil(() => container.IsInUse(), 10), Log + guest.Output + other.Output);
     }
 
+    [Fact]
+    public void LowerLatencyPlayerWinsASharedField() {
+        WriteConfig(Plugin.Id, Mode);
+        using var server = Server();
+        using var fast = Join(server.Port, "fast");
+        using var slow = Join(server.Port, "slow", "--lag", "300");
+        Assert.True(server.RunUntil(() => ZNet.instance.GetPeers().Count(peer => peer.IsReady()) == 2, 20), Log);
+        slow.Send("spawn wood_door");
+        ZDO door = null;
+        Assert.True(server.RunUntil(() => (door = Find("wood_door")) != null && door.GetOwner() == Uid("slow"), 10), Log);
+
+        Assert.True(server.RunUntil(() => door.GetOwner() == Uid("fast"), 20), Log + fast.Output + slow.Output);
+    }
+
+    [Fact]
+    public void MobFollowsItsTargetPlayer() {
+        WriteConfig(Plugin.Id, Mode);
+        using var server = Server();
+        using var admin = Join(server.Port, "admin1");
+        using var guest = Join(server.Port, "guest");
+        Assert.True(server.RunUntil(() => ZNet.instance.GetPeers().Count(peer => peer.IsReady()) == 2, 20), Log);
+        guest.Send("move 10 0");
+        guest.Send("spawn Greydwarf");
+        ZDO mob = null;
+        Assert.True(server.RunUntil(() => (mob = Near("Greydwarf", 30).FirstOrDefault()) != null, 10), Log);
+        // The Greydwarf turns to the closest player, admin1, and goes with its target.
+        admin.Send("move 10 4");
+        guest.Send("move 60 0");
+
+        Assert.True(server.RunUntil(() => mob.GetOwner() == Uid("admin1"), 20), Log + admin.Output + guest.Output);
+    }
+
     Peer Join(int port, string name, params string[] options) =>
         new Peer(new[] { "client", "--port", port.ToString(), "--name", name, "--config", Path.Combine(ConfigFolder, name) }.Concat(options).ToArray());
 
