@@ -14,6 +14,7 @@ namespace FiresGhettoNetworkMod
         {
             CreatureOwnership.Register(peer.m_rpc);
             ConnectionEcho.Register(peer.m_rpc);
+            ObberioVersionGate.Register(peer.m_rpc);
         }
     }
 
@@ -70,11 +71,22 @@ namespace FiresGhettoNetworkMod
 
     internal static class ObberioVersionGate
     {
-        // This stand-in expects FGN on every peer (TooManyLags requires it), so every connected, ready peer is matched.
+        // The version this FGN announces to its peers (its plugin version).
+        internal const string Version = "1.0.0";
+        private static readonly Dictionary<ZRpc, string> s_versions = new Dictionary<ZRpc, string>();
+
+        // Each side of a new connection tells the other which FGN it runs; a peer without FGN never does.
+        internal static void Register(ZRpc rpc)
+        {
+            rpc.Register<string>("OBBERIO_Version", (sender, version) => s_versions[sender] = version);
+            rpc.Invoke("OBBERIO_Version", Version);
+        }
+
+        // A ready peer that announced the same FGN version.
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static bool IsMatched(ZNetPeer peer)
         {
-            return peer != null && peer.m_rpc != null && peer.IsReady();
+            return peer != null && peer.m_rpc != null && peer.IsReady() && s_versions.TryGetValue(peer.m_rpc, out string version) && version == Version;
         }
     }
 }
