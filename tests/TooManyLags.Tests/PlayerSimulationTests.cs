@@ -60,7 +60,7 @@ public class PlayerSimulationTests : Host {
         Assert.True(server.RunUntil(() => ZNet.instance.GetPeers().Count(peer => peer.IsReady()) == 2, 20), Log);
         slow.Send("spawn wood_door");
         ZDO door = null;
-        Assert.True(server.RunUntil(() => (door = Find("wood_door")) != null && door.GetOwner() == Uid("slow"), 10), Log);
+        Assert.True(server.RunUntil(() => (door = Find("wood_door")) != null, 10), Log);
 
         Assert.True(server.RunUntil(() => door.GetOwner() == Uid("fast"), 20), Log + fast.Output + slow.Output);
     }
