@@ -14,6 +14,8 @@ public class PlayerSimulationTests : Host {
     public void ObjectOnlyOneClientCoversIsCommittedToIt() {
         WriteConfig(Plugin.Id, Mode);
         using var server = Server();
+        // FGN's own creature balancing is off: the players' mob handoffs replace it.
+        Assert.False((bool)Fgn("CreatureOwnership", "ConfigEnabled"));
         using var admin = Join(server.Port, "admin1");
         using var guest = Join(server.Port, "guest");
         Assert.True(server.RunUntil(() => ZNet.instance.GetPeers().Count(peer => peer.IsReady()) == 2, 20), Log);
