@@ -85,6 +85,26 @@ public class PlayerSimulationTests : Host {
         Assert.True(server.RunUntil(() => mob.GetOwner() == Uid("admin1"), 20), Log + admin.Output + guest.Output);
     }
 
+    [Fact]
+    public void TextEditWaitsUntilTheServerHandsTheSignToTheWriter() {
+        WriteConfig(Plugin.Id, Mode);
+        using var server = Server();
+        using var admin = Join(server.Port, "admin1");
+        using var guest = Join(server.Port, "guest");
+        Assert.True(server.RunUntil(() => ZNet.instance.GetPeers().Count(peer => peer.IsReady()) == 2, 20), Log);
+        admin.Send("spawn sign");
+        admin.Send("move 40 40");
+        ZDO sign = null;
+        Assert.True(server.RunUntil(() => (sign = Find("sign")) != null && sign.GetOwner() == Uid("guest"), 20), Log);
+        admin.Send("move 1 0");
+        Assert.True(server.RunUntil(() => Near("Player", 2).Count == 2, 10), Log);
+
+        admin.Send("use " + sign.m_uid + " hello");
+        Assert.True(server.RunUntil(() => admin.Output.Contains(sign.m_uid + " now reads 'hello'; owner=me (admin1)."), 20), admin.Output);
+        Assert.Contains("The text dialog of " + sign.m_uid + " waits for the server.", admin.Output);
+        Assert.True(server.RunUntil(() => sign.GetString("text".GetStableHashCode()) == "hello", 10));
+    }
+
     Peer Join(int port, string name, params string[] options) =>
         new Peer(new[] { "client", "--port", port.ToString(), "--name", name, "--config", Path.Combine(ConfigFolder, name) }.Concat(options).ToArray());
 
