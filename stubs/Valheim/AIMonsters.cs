@@ -30,7 +30,7 @@ public class BaseAI : MonoBehaviour
     public float m_randomFlyTimer;
     public float m_regenTimer;
     public int m_solidRayMask;
-    public List<Vector3> m_path = new List<Vector3>();
+    public readonly List<Vector3> m_path = new List<Vector3>();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected virtual void Awake()
@@ -210,6 +210,7 @@ public class MonsterAI : BaseAI
         m_timeSinceAttacking += dt;
         UpdateTarget(humanoid, dt, out bool canHearTarget, out bool canSeeTarget);
         Character target = m_targetCreature;
+        SetTargetInfo(target ? target.GetZDOID() : ZDOID.None);
         if (!target || humanoid.InAttack())
         {
             m_character.SetMoveDir(Vector3.zero);
@@ -294,8 +295,23 @@ public class Tameable : MonoBehaviour
     public float m_unsummonDistance;
     public float m_unsummonOnOwnerLogoutSeconds;
     public Sadle m_saddle;
+    private ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        if (m_nview.GetZDO() != null) m_nview.Register<bool>("RPC_SetTamed", RPC_SetTamed);
+    }
 
     public bool HaveRider() { return m_saddle && m_saddle.HaveValidUser(); }
+
+    // Fed to the full: asks the owner to tame the animal.
+    public void Tame() { m_nview.InvokeRPC(m_nview.GetZDO().GetOwner(), "RPC_SetTamed", true); }
+
+    private void RPC_SetTamed(long sender, bool tamed)
+    {
+        if (m_nview.IsOwner()) m_nview.GetZDO().Set(ZDOVars.s_tamed, tamed);
+    }
 }
 
 public class Sadle : MonoBehaviour
