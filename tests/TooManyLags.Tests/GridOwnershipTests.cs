@@ -107,6 +107,28 @@ public class GridOwnershipTests : Host {
         Assert.True(Run(server, () => guest.Output.Contains("Picked " + data.m_uid), 10), guest.Output);
     }
 
+    [Fact]
+    public void APickReachesTheNewOwnerOnlyOnceItHasLoadedThePickable() {
+        using var server = Server();
+        using var admin = Player(server, "admin1");
+        using var guest = Player(server, "guest");
+        admin.Send("spawn piece_chest_wood");
+        ZDO chest = Wait(server, () => Find("piece_chest_wood"));
+        Cooldown(server);
+        admin.Send("move 40 40");
+        Assert.True(Run(server, () => chest.GetOwner() == Uid("guest"), 10));
+        // The guest's game stalls before a new pickable in its cell reaches it: the server hands the pickable to the guest, which
+        // has not loaded it. admin1's pick waits (server readiness probe, or the guest relaying it back) until the guest has it loaded.
+        Freeze(guest, true);
+        var pickable = Object.Instantiate(ZNetScene.instance.GetPrefab("Pickable_Mushroom".GetStableHashCode()), new Vector3(0, 0, 3), Quaternion.identity);
+        ZDO data = pickable.GetComponent<ZNetView>().GetZDO();
+        Assert.True(Run(server, () => data.GetOwner() == Uid("guest"), 10));
+        admin.Send("use " + data.m_uid);
+        Run(server, () => false, 1);
+        Freeze(guest, false);
+        Assert.True(Run(server, () => admin.Output.Contains("Picked " + data.m_uid), 10), admin.Output);
+    }
+
     // Runs server frames at the clients' pace (a frame each 20 ms, as example/ runs), so the server's clock keeps to theirs.
     static bool Run(GameHost server, System.Func<bool> condition, double seconds) {
         var clock = System.Diagnostics.Stopwatch.StartNew();
