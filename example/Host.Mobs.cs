@@ -50,4 +50,15 @@ public sealed partial class Host {
         }
         return string.Format(CultureInfo.InvariantCulture, " shown at ({0:0.0}, {1:0.0}, {2:0.0})", drawn.x, drawn.y, drawn.z);
     }
+
+    // " nameplate at (x, y, z)" when this client's enemy hud stood the mob's nameplate elsewhere than over the mob itself in the last frame.
+    private static string Nameplate(ZDO zdo) {
+        var go = EnemyHud.instance ? ZNetScene.instance.FindInstance(zdo.m_uid) : null;
+        var character = go ? go.GetComponent<Character>() : null;
+        if (!character || !EnemyHud.instance.TryGetNameplate(character, out var plate)
+                || new Vector3(plate.x - go.transform.position.x, 0f, plate.z - go.transform.position.z).magnitude < 0.05f) {
+            return "";
+        }
+        return string.Format(CultureInfo.InvariantCulture, " nameplate at ({0:0.0}, {1:0.0}, {2:0.0})", plate.x, plate.y, plate.z);
+    }
 }

@@ -116,6 +116,7 @@ public sealed partial class Host : IDisposable {
         AddStatusEffects(world.AddComponent<ObjectDB>());
         if (!IsServer) {
             world.AddComponent<InventoryGui>();
+            world.AddComponent<EnemyHud>();
             camera = new GameObject("GameCamera");
             camera.AddComponent<GameCamera>();
             camera.AddComponent<Camera>();
@@ -298,7 +299,7 @@ public sealed partial class Host : IDisposable {
             string player = zdo.GetString(PlayerName);
             Terminal.AddString(zdo.m_uid + " " + PrefabName(zdo) + (player.Length > 0 ? " '" + player + "'" + Heading(zdo) : "")
                 + string.Format(CultureInfo.InvariantCulture, " ({0:0.0}, {1:0.0}, {2:0.0})", position.x, position.y, position.z)
-                + Shown(zdo) + " owner=" + OwnerName(zdo.GetOwner()) + Category(zdo) + Text(zdo)
+                + Shown(zdo) + Nameplate(zdo) + " owner=" + OwnerName(zdo.GetOwner()) + Category(zdo) + Text(zdo)
                 + CharacterState(zdo));
         }
     }

@@ -332,18 +332,28 @@ public class StaticTarget : MonoBehaviour { }
 
 public class EnemyHud : MonoBehaviour
 {
+    public static EnemyHud instance { get; private set; }
     public float m_maxShowDistance = 10f;
-    private readonly List<Character> m_huds = new List<Character>();
+    // Each shown hud and where its nameplate stands (the character's top point; there is no screen to project it on).
+    private readonly Dictionary<Character, Vector3> m_huds = new Dictionary<Character, Vector3>();
 
-    // Shows a hud for every living character near the player.
+    private void Awake() { instance = this; }
+
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    private void LateUpdate() { UpdateHuds(Player.m_localPlayer, null, Time.deltaTime); }
+
+    // Shows a hud for every living character near the player, its nameplate over the character's top point.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateHuds(Player player, Sadle sadle, float dt)
     {
         m_huds.Clear();
         if (!player) return;
         foreach (Character c in Character.GetAllCharacters())
-            if (c != player && !c.IsDead() && Vector3.Distance(c.transform.position, player.transform.position) <= m_maxShowDistance) m_huds.Add(c);
+            if (c != player && !c.IsDead() && Vector3.Distance(c.transform.position, player.transform.position) <= m_maxShowDistance) m_huds[c] = c.GetTopPoint();
     }
+
+    public bool TryGetNameplate(Character c, out Vector3 position) { return m_huds.TryGetValue(c, out position); }
 }
 
 public class AnimSetTrigger : StateMachineBehaviour

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -53,6 +54,13 @@ public class MobHandoffVisualTests : Host {
         return bob;
     }
 
+    // The (x, 0, z) after "shown at" or "nameplate at" in an `objects` line (none: below the ground).
+    static UnityEngine.Vector3 Place(string line, string what) {
+        var place = Regex.Match(line, what + @" \((-?[\d.]+), -?[\d.]+, (-?[\d.]+)\)").Groups;
+        return place[0].Success ? new UnityEngine.Vector3(float.Parse(place[1].Value, CultureInfo.InvariantCulture), 0f,
+            float.Parse(place[2].Value, CultureInfo.InvariantCulture)) : UnityEngine.Vector3.down * 1000f;
+    }
+
     static IEnumerable<string> Players(GameHost host) => host.Execute("objects").Split('\n').Where(line => line.Contains(" Player '"));
 
     static string MobLine(string objects) => objects.Split('\n').LastOrDefault(line => line.Contains(" " + Mob + " ")) ?? "";
@@ -90,6 +98,8 @@ public class MobHandoffVisualTests : Host {
         var (server, bob, carol, alice, mob) = Fight("[03 - AI Mob Ownership]\nEnableAIOwnership = false\n");
         using (server) using (bob) using (carol) using (alice) {
             long destination = ChasingBob(alice, mob);
+            // alice looks on from 60 m; her enemy hud shows the mob's nameplate from there.
+            EnemyHud.instance.m_maxShowDistance = 100f;
 
             MobFlightHandoff.Transfer(mob, destination);
             var shown = Watch(alice, 120, bob, carol);
@@ -99,6 +109,8 @@ public class MobHandoffVisualTests : Host {
             // alice, the old owner, goes on drawing its native simulation of the mob, slowed, then blends into bob's.
             var replay = shown.Where(line => line.Contains(" shown at ")).ToList();
             Assert.True(replay.Count > 3 && replay.Distinct().Count() > 3, string.Join("\n", shown));
+            // Her nameplate of the mob stands over the mob she draws, not over the mob itself.
+            Assert.All(replay, line => Assert.True((Place(line, "shown at") - Place(line, "nameplate at")).magnitude < 0.15f, line));
             Assert.DoesNotContain(" shown at ", shown.Last());
             Assert.Equal(-1, MobBridgeVisual.DebugPhase(mob));
             // bob, the new owner, goes on from the checkpoint with its own simulation; it draws the mob where it is.
