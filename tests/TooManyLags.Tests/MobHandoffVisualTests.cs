@@ -54,12 +54,14 @@ public class MobHandoffVisualTests : Host {
         return bob;
     }
 
-    // The (x, 0, z) after "shown at" or "nameplate at" in an `objects` line (none: below the ground).
+    // The (x, 0, z) after the mob's name, "shown at" or "nameplate at" in an `objects` line (none: below the ground).
     static UnityEngine.Vector3 Place(string line, string what) {
         var place = Regex.Match(line, what + @" \((-?[\d.]+), -?[\d.]+, (-?[\d.]+)\)").Groups;
         return place[0].Success ? new UnityEngine.Vector3(float.Parse(place[1].Value, CultureInfo.InvariantCulture), 0f,
             float.Parse(place[2].Value, CultureInfo.InvariantCulture)) : UnityEngine.Vector3.down * 1000f;
     }
+
+    static float LargestStep(List<UnityEngine.Vector3> places) => places.Zip(places.Skip(1), (from, to) => (to - from).magnitude).Max();
 
     static IEnumerable<string> Players(GameHost host) => host.Execute("objects").Split('\n').Where(line => line.Contains(" Player '"));
 
@@ -118,6 +120,10 @@ public class MobHandoffVisualTests : Host {
             Assert.Contains("owner=me (bob)", MobLine(bob));
             // carol receives the recording, replays it too, and ends on the mob once it has caught up with bob.
             Assert.Contains(MobLines(carol), line => line.Contains(" shown at "));
+            // Her display does not jump: between two looks it never moves further than the mob itself does at most.
+            var mobAt = MobLines(carol).Select(line => Place(line, Mob)).ToList();
+            var drawnAt = MobLines(carol).Select(line => line.Contains(" shown at ") ? Place(line, "shown at") : Place(line, Mob)).ToList();
+            Assert.True(LargestStep(drawnAt) <= LargestStep(mobAt) + 0.15f, string.Join("\n", MobLines(carol)));
             Assert.True(Settled(carol), MobLine(carol));
         }
     }
