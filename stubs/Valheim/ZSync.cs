@@ -42,7 +42,13 @@ public class ZSyncTransform : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CustomLateUpdate(float dt)
     {
-        if (!m_nview.IsValid() || m_nview.IsOwner()) return;
+        if (!m_nview.IsValid()) return;
+        // Owner: its body simulates again (a gain is seen here, in the owner's late sync, before the next fixed step).
+        if (m_nview.IsOwner())
+        {
+            if (m_body && !m_isKinematicBody) m_body.isKinematic = false;
+            return;
+        }
         ZDO zdo = m_nview.GetZDO();
         transform.SetPositionAndRotation(m_syncPosition ? zdo.GetPosition() : transform.position, m_syncRotation ? zdo.GetRotation() : transform.rotation);
         if (m_syncBodyVelocity && m_body) m_body.linearVelocity = zdo.GetVec3(s_velHash, Vector3.zero);
