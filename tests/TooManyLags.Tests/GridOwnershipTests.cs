@@ -129,6 +129,25 @@ public class GridOwnershipTests : Host {
         Assert.True(Run(server, () => admin.Output.Contains("Picked " + data.m_uid), 10), admin.Output);
     }
 
+    // A physics prop goes to the covering player once its body sleeps (physics-sleep guard), and stays where it lay.
+    [Fact]
+    public void ALogGoesToTheCoveringPlayerAndStaysWhereItLay() {
+        using var server = Server();
+        using var admin = Player(server, "admin1");
+        using var guest = Player(server, "guest");
+        admin.Send("spawn beech_log");
+        ZDO log = Wait(server, () => Find("beech_log"));
+        Assert.True(Run(server, () => log.GetOwner() == ZDOMan.GetSessionID(), 10), "the overlap keeps the log on the server");
+        Cooldown(server);
+
+        // admin1, the first peer, walks off with the log still in its area; the grid hands it to guest once the server's body sleeps.
+        admin.Send("move 40 40");
+        Assert.True(Run(server, () => log.GetOwner() == Uid("guest"), 10), "owner " + log.GetOwner());
+        Run(server, () => false, 2);
+        Assert.Equal(Uid("guest"), log.GetOwner());
+        Assert.Equal(new Vector3(0, 0, 2), log.GetPosition());
+    }
+
     // Runs server frames at the clients' pace (a frame each 20 ms, as example/ runs), so the server's clock keeps to theirs.
     static bool Run(GameHost server, System.Func<bool> condition, double seconds) {
         var clock = System.Diagnostics.Stopwatch.StartNew();
