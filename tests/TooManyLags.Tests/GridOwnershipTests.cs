@@ -11,21 +11,28 @@ namespace TooManyLags.Tests;
 // Grid ownership on the dedicated server (jobs J4-J7b): the server runs in this process, the players are example clients in their own.
 public class GridOwnershipTests : Host {
     [Fact]
-    public void CoveringPlayerGetsTheChestOverlapStaysWithTheServerAndCellExitKeepsIt() {
+    public void CoveringPlayerGetsTheChestAndTheLogOverlapStaysWithTheServerAndCellExitKeepsThem() {
         using var server = Server();
         using var admin = Player(server, "admin1");
         using var guest = Player(server, "guest");
         admin.Send("spawn piece_chest_wood");
+        admin.Send("spawn beech_log");
         ZDO chest = Wait(server, () => Find("piece_chest_wood"));
-        Assert.True(Run(server, () => chest.GetOwner() == ZDOMan.GetSessionID(), 10), "the overlap of both players keeps the chest on the server");
+        ZDO log = Wait(server, () => Find("beech_log"));
+        Assert.True(Run(server, () => chest.GetOwner() == ZDOMan.GetSessionID() && log.GetOwner() == ZDOMan.GetSessionID(), 10),
+            "the overlap of both players keeps the chest and the log on the server");
         Cooldown(server);
 
+        // admin1, the first peer, walks off with both still in its area; the log, a physics prop, goes once the server's body sleeps.
         admin.Send("move 40 40");
-        Assert.True(Run(server, () => chest.GetOwner() == Uid("guest"), 10), "the chest follows the player whose cell covers it");
+        Assert.True(Run(server, () => chest.GetOwner() == Uid("guest") && log.GetOwner() == Uid("guest"), 10),
+            "the chest and the log follow the player whose cell covers them");
 
         guest.Send("move 0 24");
         Run(server, () => false, 3);
         Assert.Equal(Uid("guest"), chest.GetOwner());
+        Assert.Equal(Uid("guest"), log.GetOwner());
+        Assert.Equal(new Vector3(0, 0, 2), log.GetPosition());
     }
 
     [Fact]
@@ -127,25 +134,6 @@ public class GridOwnershipTests : Host {
         Run(server, () => false, 1);
         Freeze(guest, false);
         Assert.True(Run(server, () => admin.Output.Contains("Picked " + data.m_uid), 10), admin.Output);
-    }
-
-    // A physics prop goes to the covering player once its body sleeps (physics-sleep guard), and stays where it lay.
-    [Fact]
-    public void ALogGoesToTheCoveringPlayerAndStaysWhereItLay() {
-        using var server = Server();
-        using var admin = Player(server, "admin1");
-        using var guest = Player(server, "guest");
-        admin.Send("spawn beech_log");
-        ZDO log = Wait(server, () => Find("beech_log"));
-        Assert.True(Run(server, () => log.GetOwner() == ZDOMan.GetSessionID(), 10), "the overlap keeps the log on the server");
-        Cooldown(server);
-
-        // admin1, the first peer, walks off with the log still in its area; the grid hands it to guest once the server's body sleeps.
-        admin.Send("move 40 40");
-        Assert.True(Run(server, () => log.GetOwner() == Uid("guest"), 10), "owner " + log.GetOwner());
-        Run(server, () => false, 2);
-        Assert.Equal(Uid("guest"), log.GetOwner());
-        Assert.Equal(new Vector3(0, 0, 2), log.GetPosition());
     }
 
     // Runs server frames at the clients' pace (a frame each 20 ms, as example/ runs), so the server's clock keeps to theirs.
