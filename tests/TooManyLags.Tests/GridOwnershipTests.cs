@@ -55,11 +55,7 @@ public class GridOwnershipTests : Host {
         using var server = Server();
         using var admin = Player(server, "admin1");
         using var guest = Player(server, "guest");
-        admin.Send("spawn piece_chest_wood");
-        ZDO chest = Wait(server, () => Find("piece_chest_wood"));
-        Cooldown(server);
-        admin.Send("move 40 40");
-        Assert.True(Run(server, () => chest.GetOwner() == Uid("guest"), 10));
+        ZDO chest = ChestOfGuest(server, admin);
         guest.Send("use " + chest.m_uid);
         Assert.True(Run(server, () => guest.Output.Contains("Chest " + chest.m_uid + ": open granted."), 10), guest.Output);
 
@@ -119,11 +115,7 @@ public class GridOwnershipTests : Host {
         using var server = Server();
         using var admin = Player(server, "admin1");
         using var guest = Player(server, "guest");
-        admin.Send("spawn piece_chest_wood");
-        ZDO chest = Wait(server, () => Find("piece_chest_wood"));
-        Cooldown(server);
-        admin.Send("move 40 40");
-        Assert.True(Run(server, () => chest.GetOwner() == Uid("guest"), 10));
+        ZDO chest = ChestOfGuest(server, admin);
         // The guest's game stalls before a new pickable in its cell reaches it: the server hands the pickable to the guest, which
         // has not loaded it. admin1's pick waits (server readiness probe, or the guest relaying it back) until the guest has it loaded.
         Freeze(guest, true);
@@ -149,13 +141,19 @@ public class GridOwnershipTests : Host {
         return true;
     }
 
-    // Guest owns a chest and stalls while the server takes it back for the overlap; then admin1 asks to open it.
-    ZDO StallTransfer(GameHost server, Peer admin, Peer guest) {
+    // admin1 spawns a chest at the origin and walks off (40, 40): the grid hands it to guest, the one player covering it.
+    ZDO ChestOfGuest(GameHost server, Peer admin) {
         admin.Send("spawn piece_chest_wood");
         ZDO chest = Wait(server, () => Find("piece_chest_wood"));
         Cooldown(server);
         admin.Send("move 40 40");
         Assert.True(Run(server, () => chest.GetOwner() == Uid("guest"), 10));
+        return chest;
+    }
+
+    // Guest owns a chest and stalls while the server takes it back for the overlap; then admin1 asks to open it.
+    ZDO StallTransfer(GameHost server, Peer admin, Peer guest) {
+        ZDO chest = ChestOfGuest(server, admin);
         Freeze(guest, true);
         admin.Send("move 0 0");
         Assert.True(Run(server, () => Plugin.Controller.TransferPending(chest), 10));
@@ -173,8 +171,6 @@ public class GridOwnershipTests : Host {
         Assert.True(Run(server, () => TooManyLags.GridHandoffs.Protocol.Capable(ZNet.instance.GetPeer(Uid(name))), 20));
         return peer;
     }
-
-    static long Uid(string name) => ZNet.instance.GetPeers().Where(peer => peer.m_socket.GetHostName() == name).Select(peer => peer.m_uid).FirstOrDefault();
 
     // The first object of the prefab near the origin (other than the one given).
     static ZDO Find(string prefab, ZDO other = null) {

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -43,6 +44,9 @@ public abstract class Host : IDisposable {
     }
 
     protected string Log => output.ToString();
+
+    // On the server: the peer id of the client that joined as `name` (0 while it has not).
+    protected static long Uid(string name) => ZNet.instance.GetPeers().Where(peer => peer.m_socket.GetHostName() == name).Select(peer => peer.m_uid).FirstOrDefault();
 
     protected string ConfigText(string guid) => File.ReadAllText(Path.Combine(ConfigFolder, guid + ".cfg"));
 

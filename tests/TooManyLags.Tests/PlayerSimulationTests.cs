@@ -108,8 +108,6 @@ public class PlayerSimulationTests : Host {
     Peer Join(int port, string name, params string[] options) =>
         new Peer(new[] { "client", "--port", port.ToString(), "--name", name, "--config", Path.Combine(ConfigFolder, name) }.Concat(options).ToArray());
 
-    static long Uid(string name) => ZNet.instance.GetPeers().First(peer => peer.m_socket.GetHostName() == name).m_uid;
-
     static ZDO Find(string prefab) => Near(prefab, 8).FirstOrDefault();
 
     // The ZDOs of a prefab within metres of the origin that this peer knows.
