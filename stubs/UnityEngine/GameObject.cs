@@ -31,7 +31,27 @@ namespace UnityEngine
             get { return !destroyed && active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy); }
         }
 
-        public void SetActive(bool value) { active = value; }
+        // Unity runs a script's Awake when its object is first active in the hierarchy: on AddComponent, or later on activation.
+        public void SetActive(bool value)
+        {
+            active = value;
+            if (activeInHierarchy) AwakeTree(this);
+        }
+
+        internal static void AwakeTree(GameObject go)
+        {
+            foreach (Component c in go.components.ToArray())
+                if (c is MonoBehaviour behaviour) Wake(behaviour);
+            foreach (Transform child in go.transform.children.ToArray()) if (child.gameObject.activeSelf) AwakeTree(child.gameObject);
+        }
+
+        internal static void Wake(MonoBehaviour behaviour)
+        {
+            if (behaviour.awoken || !behaviour.gameObject.activeInHierarchy) return;
+            behaviour.awoken = true;
+            MagicMethods.Call(behaviour, "Awake");
+            if (behaviour.isActiveAndEnabled) MagicMethods.Call(behaviour, "OnEnable");
+        }
 
         public T AddComponent<T>() where T : Component
         {
@@ -41,8 +61,7 @@ namespace UnityEngine
             if (component is MonoBehaviour behaviour)
             {
                 EngineLoop.Register(behaviour);
-                MagicMethods.Call(behaviour, "Awake");
-                if (behaviour.isActiveAndEnabled) MagicMethods.Call(behaviour, "OnEnable");
+                Wake(behaviour);
             }
             return component;
         }
@@ -182,6 +201,7 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal bool started;
+        internal bool awoken;
 
         public bool IsInvoking(string methodName) { return false; }
     }

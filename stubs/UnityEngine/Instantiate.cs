@@ -28,8 +28,8 @@ namespace UnityEngine
             foreach (MonoBehaviour script in scripts)
             {
                 EngineLoop.Register(script);
-                MagicMethods.Call(script, "Awake");
-                if (script.isActiveAndEnabled) MagicMethods.Call(script, "OnEnable");
+                script.awoken = false;
+                GameObject.Wake(script);
             }
             return (T)map[original];
         }

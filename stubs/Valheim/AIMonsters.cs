@@ -35,8 +35,7 @@ public class BaseAI : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected virtual void Awake()
     {
-        // As for Character: inactive prefab templates are not among the game's AI instances.
-        if (gameObject.activeInHierarchy) s_instances.Add(this);
+        s_instances.Add(this);
         m_nview = GetComponent<ZNetView>();
         m_character = GetComponent<Character>();
         m_tamable = GetComponent<Tameable>();

@@ -97,8 +97,7 @@ public class Character : MonoBehaviour
 
     protected virtual void Awake()
     {
-        // Unity runs Awake only on active objects; the stand-in also runs it on inactive prefab templates, which the game never lists.
-        if (gameObject.activeInHierarchy) s_characters.Add(this);
+        s_characters.Add(this);
         m_nview = GetComponent<ZNetView>();
         m_zanim = GetComponent<ZSyncAnimation>();
         m_body = GetComponent<Rigidbody>();
