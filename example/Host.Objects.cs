@@ -82,7 +82,7 @@ public sealed partial class Host {
                 return true;
             }
             Terminal.AddString("Asked " + OwnerName(zdo.GetOwner()) + " to pick " + id + ".");
-            Await(() => pickable && pickable.IsPicked() && Say("Picked " + id + "; the item dropped in front of the picker (see objects)."), id + " was not picked.");
+            Await(() => pickable && pickable.IsPicked() && Say("Picked " + id + "."), id + " was not picked.");
         } else if (go.GetComponent<ItemDrop>() is ItemDrop item) {
             if (!player) {
                 Terminal.AddString("Only a player picks items up.");

@@ -358,11 +358,12 @@ public sealed partial class Host : IDisposable {
         Terminal.AddString("Spawned " + template.name + " " + instance.GetComponent<ZNetView>().GetZDO().m_uid + ".");
     }
 
-    // What a player does with the object: ask a chest's owner to open it, use a door, write on a sign.
+    // What a player's interact does with the object: ask a chest's owner to open (stack, take all) it or close it, use a door,
+    // write on a sign or portal, or, through UseObject, pick, pick up, tame or fill it.
     private void Use(string[] args) {
         ZDO zdo = args.Length >= 2 ? Find(args[1]) : null;
         if (zdo == null) {
-            Terminal.AddString("Usage: use <zdo id> [text]; ids are listed by objects.");
+            Terminal.AddString("Usage: use <zdo id> [text | open/stack/takeall/close | ore]; ids are listed by objects.");
             return;
         }
         var go = ZNetScene.instance.FindInstance(zdo.m_uid);

@@ -48,7 +48,7 @@ public class ItemDrop : MonoBehaviour
         if (m_nview && m_nview.GetZDO() != null) m_nview.Register("RPC_RequestOwn", RPC_RequestOwn);
     }
 
-    // A player's pickup: the owner takes the item into the inventory and removes it; anyone else asks the owner for it (and tries again).
+    // A player's pickup: the owner takes the item into the inventory and removes it; anyone else asks the owner for it and gets false.
     public bool Pickup(Humanoid character)
     {
         if (!m_nview || !m_nview.IsValid()) return false;

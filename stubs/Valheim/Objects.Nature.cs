@@ -26,7 +26,7 @@ public class Pickable : MonoBehaviour, Interactable
         return true;
     }
 
-    // Owner side of a pick request: marks the pickable as picked in its ZDO, records who picked it and drops the item in front of that character.
+    // Owner side of a pick request: marks the pickable as picked in its ZDO, records the local player as the picker and drops the item in front of it.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Pick(long sender, int bonus)
     {

@@ -26,7 +26,7 @@ public class ZSyncTransform : MonoBehaviour
 
     private void OnDestroy() { s_instances.Remove(this); }
 
-    // Owner: write the transform into the ZDO each fixed step.
+    // Each fixed step: only the owner simulates a dynamic body (kinematic elsewhere), and the owner writes its transform into the ZDO.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CustomFixedUpdate(float dt)
     {
@@ -38,7 +38,7 @@ public class ZSyncTransform : MonoBehaviour
         m_wasOwner = owner;
     }
 
-    // Non-owner: follow the ZDO.
+    // Each late step: the owner's dynamic body simulates again; a non-owner follows the ZDO.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CustomLateUpdate(float dt)
     {
