@@ -358,7 +358,7 @@ public sealed partial class Host : IDisposable {
         Terminal.AddString("Spawned " + template.name + " " + instance.GetComponent<ZNetView>().GetZDO().m_uid + ".");
     }
 
-    // What a player's interact does with the object: ask a chest's owner to open (stack, take all) it or close it, use a door,
+    // What a player's interact does with the object: ask a chest's owner to open it (or stack, take all) or close it, use a door,
     // write on a sign or portal, or, through UseObject, pick, pick up, tame or fill it.
     private void Use(string[] args) {
         ZDO zdo = args.Length >= 2 ? Find(args[1]) : null;

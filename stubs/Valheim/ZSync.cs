@@ -32,7 +32,6 @@ public class ZSyncTransform : MonoBehaviour
     {
         if (!m_nview.IsValid()) return;
         bool owner = m_nview.IsOwner();
-        // Only the owner simulates the body; elsewhere it follows the ZDO.
         if (m_body && !m_isKinematicBody) m_body.isKinematic = !owner;
         if (owner) SyncNow();
         m_wasOwner = owner;
