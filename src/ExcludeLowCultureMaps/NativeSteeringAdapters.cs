@@ -135,7 +135,7 @@ namespace NativeMobPreviewAudit
             }
             else if (attack.m_attackRandomAnimations >= 2)
             {
-                trigger += UnityEngine.Random.Range(0,
+                trigger += RandomRangeInt(0,
                     attack.m_attackRandomAnimations);
             }
             c.Weapons.Attacked(c.NativeTime);
