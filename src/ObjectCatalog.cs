@@ -66,8 +66,8 @@ namespace TooManyLags { internal sealed class ObjectCatalog {
   Kinds cached;if(prefabs.TryGetValue(hash,out cached))return !view.m_distant||cached==Kinds.StaticBuildings||cached==Kinds.PhysicsObjects&&PhysicsObjects.FixedSource(view.gameObject)?cached:Kinds.None;
   if(view.GetComponent<ItemDrop>())looseDrops.Add(hash);
   cached=Classify(view.gameObject);
-  if((cached&enabled)==0||cached==Kinds.WorldMarkers||(view.m_distant&&cached!=Kinds.StaticBuildings&&(cached!=Kinds.PhysicsObjects||!PhysicsObjects.FixedSource(view.gameObject))))cached=Kinds.None;
-  prefabs.Add(hash,cached);return cached;}
+  if((cached&enabled)==0||cached==Kinds.WorldMarkers)cached=Kinds.None;
+  prefabs.Add(hash,cached);return !view.m_distant||cached==Kinds.StaticBuildings||cached==Kinds.PhysicsObjects&&PhysicsObjects.FixedSource(view.gameObject)?cached:Kinds.None;}
  internal static Kinds Classify(GameObject root){
   ZNetView view=root.GetComponent<ZNetView>();if(!view||!view.m_persistent)return Kinds.None;
   if(root.GetComponent<Projectile>())return Kinds.None;
