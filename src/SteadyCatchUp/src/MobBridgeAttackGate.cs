@@ -29,7 +29,7 @@ namespace TooManyLags
             bool fallbackReached = MobBridgeTimeline.Finite(destinationSimulation) &&
                 destinationSimulation + 1E-05f >= simulation &&
                 destinationTick >= decisionTick;
-            bool reached = fallbackReached && MobBridgeTimeline.Finite(destinationAttackTime) &&
+            bool reached = fallbackReached || MobBridgeTimeline.Finite(destinationAttackTime) &&
                 destinationAttackTime >= 0f && destinationSimulation + 1E-05f >= destinationAttackTime;
             if (!reached) return false;
             held = false;
