@@ -26,6 +26,16 @@ public class PlayerSimulationTests : Host {
 
         Assert.True(server.RunUntil(() => chest.GetOwner() == Uid("guest"), 20), Log + admin.Output + guest.Output);
         Assert.DoesNotContain("Ignored invalid standalone packet", admin.Output + guest.Output);
+
+        // Open on guest, the chest stays with it when admin1 alone covers it, and goes to admin1 once closed.
+        guest.Send("use " + chest.m_uid);
+        Assert.True(server.RunUntil(() => guest.Output.Contains("Chest " + chest.m_uid + ": open granted."), 10), guest.Output);
+        guest.Send("move -40 -40");
+        admin.Send("move 0 0");
+        server.RunUntil(() => false, 3);
+        Assert.Equal(Uid("guest"), chest.GetOwner());
+        guest.Send("use " + chest.m_uid + " close");
+        Assert.True(server.RunUntil(() => chest.GetOwner() == Uid("admin1"), 10), Log + admin.Output + guest.Output);
     }
 
     // Rules the mode rests on.

@@ -197,7 +197,7 @@ internal sealed class Handoffs
             return;
         int result = packet.ReadInt();
         if (result == 1) { state.Next = now + 2; Observe(job.Data); return; }
-        if (job.Kind != Kinds.NativeMob)
+        if (result == 3 && job.Kind != Kinds.NativeMob)
         {
             if (state.Observe(job.Data.GetOwner(), job.Data.OwnerRevision))
             { Finish(job); return; }
