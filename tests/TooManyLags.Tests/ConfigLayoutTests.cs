@@ -12,7 +12,7 @@ public class ConfigLayoutTests : Host {
     // First start writes the same layout (PluginStartTests); an older file also keeps its values and a backup.
     [Fact]
     public void OlderLayoutIsMigratedIntoOrderedSectionsKeepingValuesAndABackup() {
-        const string old = "[General]\nEnabled = false\nServerOwnedStaticBuildings = true\n";
+        const string old = "[General]\nEnabled = false\nServerOwnedStaticBuildings = true\nHighTargetPingMs = 350\n";
         WriteConfig(Plugin.Id, old);
         using (Server()) {
             string config = ConfigText(Plugin.Id);
@@ -24,6 +24,9 @@ public class ConfigLayoutTests : Host {
             Assert.Contains("\nServerOwnedStaticBuildingsByDefault = true\n", config);
             Assert.DoesNotContain("[General]", config);
             Assert.DoesNotContain("ServerOwnedStaticBuildings =", config);
+            // A setting under its previous name keeps its value under the current one.
+            Assert.Contains("\nServerFallbackPingMs = 350\n", config);
+            Assert.DoesNotContain("HighTargetPingMs", config);
             Assert.Equal(old, File.ReadAllText(Path.Combine(ConfigFolder, Plugin.Id + ".cfg.pre-layout.bak")));
         }
     }

@@ -399,12 +399,12 @@ namespace TooManyLags
                     if (key == "ServerOwnedStaticBuildings")
                         key = "ServerOwnedStaticBuildingsByDefault";
                     if (!schema.ContainsKey(key)) {
-                        if (key == "ServerFallbackPingMs")
-                            key = "HighTargetPingMs";
-                        else if (key == "ServerFallbackRadius")
-                            key = "NearbyAlternativeOwnerRadiusMeters";
-                        else if (key == "ServerOverlapCooldownSeconds")
-                            key = "OverlapOwnershipCooldownSeconds";
+                        if (key == "HighTargetPingMs")
+                            key = "ServerFallbackPingMs";
+                        else if (key == "NearbyAlternativeOwnerRadiusMeters")
+                            key = "ServerFallbackRadius";
+                        else if (key == "OverlapOwnershipCooldownSeconds")
+                            key = "ServerOverlapCooldownSeconds";
                     }
                     if (!schema.TryGetValue(key, out var option))
                         continue;
