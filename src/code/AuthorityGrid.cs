@@ -164,7 +164,7 @@ namespace TooManyLags {
     private void Evaluate(Cell cell, float now) {
       Policy policy = policies[cell];
       if (discardVacant && policy.Count == 0) { SetDeferred(policy, false); policy.Candidate = 0L; Commit(cell, policy); return; }
-      float cooldownRemaining = policy.CooldownUntil; if (cooldownRemaining != 0f) { if (policy.Count != 0 && now < policy.CooldownUntil) { policy.Candidate = server; pending.Remove(cell); return; } policy.CooldownUntil = 0f; }
+      float cooldownRemaining = policy.CooldownUntil; if (cooldownRemaining != 0f) { if (policy.Count != 0 && now < policy.CooldownUntil) { policy.Candidate = server; policy.Deadline = policy.CooldownUntil; pending.Add(cell); nextDue = Math.Min(nextDue, policy.Deadline); return; } policy.CooldownUntil = 0f; }
       PeerState state;
       if (directional && discardVacant && policy.Count == 1 && policy.First.Tier != FieldTier.Inner && (policy.Deferred || policy.Candidate == server) && previous.TryGetValue(policy.Uids, out state) && !state.Refreshed) { SetDeferred(policy, true); policy.Candidate = policy.Owner; policy.Wait = FieldWait(policy); pending.Remove(cell); return; }
       SetDeferred(policy, false);
@@ -215,7 +215,7 @@ namespace TooManyLags {
       if (now < nextDue) return;
       due.Clear(); foreach (Cell cell in pending) due.Add(cell);
       nextDue = float.PositiveInfinity;
-      foreach (Cell cell in due) { Policy policy; if (!policies.TryGetValue(cell, out policy)) continue; if (now >= policy.Deadline) Commit(cell, policy); else nextDue = Math.Min(nextDue, policy.Deadline); }
+      foreach (Cell cell in due) { Policy policy; if (!policies.TryGetValue(cell, out policy)) continue; if (now >= policy.Deadline) { if (policy.CooldownUntil != 0f) Evaluate(cell, now); else Commit(cell, policy); } else nextDue = Math.Min(nextDue, policy.Deadline); }
       due.Clear();
     }
     internal bool Directional { get { return directional; } }

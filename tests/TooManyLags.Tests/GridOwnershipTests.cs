@@ -36,6 +36,18 @@ public class GridOwnershipTests : Host {
     }
 
     [Fact]
+    public void APlayerLeavingDuringTheOverlapCooldownLeavesTheChestToTheOtherOnceItEnds() {
+        using var server = Server();
+        using var admin = Player(server, "admin1");
+        using var guest = Player(server, "guest");
+        admin.Send("spawn piece_chest_wood");
+        ZDO chest = Wait(server, () => Find("piece_chest_wood"));
+        Assert.True(Run(server, () => chest.GetOwner() == ZDOMan.GetSessionID(), 10));
+        admin.Send("move 40 40");
+        Assert.True(Run(server, () => chest.GetOwner() == Uid("guest"), 10), "no move of guest is needed after the cooldown");
+    }
+
+    [Fact]
     public void ServerOwnedInteractivesByDefaultGiveAnUnownedChestToTheServer() {
         WriteConfig(Plugin.Id, "[01 - Simulation Settings]\nServerOwnedInteractivesByDefault = true\n");
         using var server = Server();
@@ -161,7 +173,7 @@ public class GridOwnershipTests : Host {
         return chest;
     }
 
-    // After an overlap the server keeps the field for ServerOverlapCooldownSeconds (1 s); only a move after that hands it on.
+    // After an overlap the server keeps the field for ServerOverlapCooldownSeconds (1 s).
     static void Cooldown(GameHost server) => Run(server, () => false, 1.5);
 
     Peer Player(GameHost server, string name) {
