@@ -8,7 +8,7 @@ using GameHost = TooManyLags.Example.Host;
 
 namespace TooManyLags.Tests;
 
-// Hostile mob ownership (J9-J12): a dedicated server and the other players as child processes, the player "alice" in this process.
+// Hostile mob ownership: a dedicated server and the other players as child processes, the player "alice" in this process.
 public class AiOwnershipTests : Host {
     static readonly int PlayerName = "playerName".GetStableHashCode();
 

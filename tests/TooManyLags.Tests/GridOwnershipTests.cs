@@ -8,7 +8,7 @@ using GameHost = TooManyLags.Example.Host;
 
 namespace TooManyLags.Tests;
 
-// Grid ownership on the dedicated server (jobs J4-J7b): the server runs in this process, the players are example clients in their own.
+// Grid ownership on the dedicated server: the server runs in this process, the players are example clients in their own.
 public class GridOwnershipTests : Host {
     [Fact]
     public void CoveringPlayerGetsTheChestAndTheLogOverlapStaysWithTheServerAndCellExitKeepsThem() {

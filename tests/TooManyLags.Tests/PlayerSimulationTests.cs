@@ -6,7 +6,7 @@ using Xunit;
 
 namespace TooManyLags.Tests;
 
-// J8: a server with NoServerSideSimulation = true coordinates; its clients own objects and mobs.
+// Player simulation: a server with NoServerSideSimulation = true coordinates; its clients own objects and mobs.
 public class PlayerSimulationTests : Host {
     const string Mode = "[01 - Simulation Settings]\nNoServerSideSimulation = true\n";
 
