@@ -119,7 +119,7 @@ namespace TooManyLags {
     internal int RememberedCells { get { return remembered.Count; } }
 
     private void Contribute(long uid, PeerState peer, bool add, float now) {
-      Offset relative; foreach (Offset offset in footprints[peer.Heading]) { relative = offset; Contribution(uid, new Cell(peer.Cell.X + relative.Cell.X, peer.Cell.Z + relative.Cell.Z), relative.Tier, add, now); }
+      foreach (Offset offset in footprints[peer.Heading]) { Contribution(uid, new Cell(peer.Cell.X + offset.Cell.X, peer.Cell.Z + offset.Cell.Z), offset.Tier, add, now); }
     }
     private void Contribution(long uid, Cell cell, FieldTier tier, bool add, float now) {
       Policy policy; if (!policies.TryGetValue(cell, out policy)) { policy = reusable.Count != 0 ? reusable.Pop() : new Policy(); policies.Add(cell, policy); }
@@ -146,9 +146,9 @@ namespace TooManyLags {
       dirty.Add(cell);
     }
     private void MoveContribution(long uid, PeerState old, Cell next, int heading, float now) {
-      Offset relative; Cell cell; FieldTier tier;
-      foreach (Offset offset in footprints[old.Heading]) { relative = offset; cell = new Cell(old.Cell.X + relative.Cell.X, old.Cell.Z + relative.Cell.Z); if (maskTypes[heading].TryGetValue(new Cell(cell.X - next.X, cell.Z - next.Z), out tier)) { if (Renewed != null) Renewed(cell); if (tier != relative.Tier) Reclassify(uid, cell, relative.Tier, tier); else if (deferredCells != 0 && policies[cell].Deferred) dirty.Add(cell); } else Contribution(uid, cell, relative.Tier, false, now); }
-      foreach (Offset offset in footprints[heading]) { relative = offset; cell = new Cell(next.X + relative.Cell.X, next.Z + relative.Cell.Z); if (!maskTypes[old.Heading].ContainsKey(new Cell(cell.X - old.Cell.X, cell.Z - old.Cell.Z))) Contribution(uid, cell, relative.Tier, true, now); }
+      Cell cell; FieldTier tier;
+      foreach (Offset offset in footprints[old.Heading]) { cell = new Cell(old.Cell.X + offset.Cell.X, old.Cell.Z + offset.Cell.Z); if (maskTypes[heading].TryGetValue(new Cell(cell.X - next.X, cell.Z - next.Z), out tier)) { if (Renewed != null) Renewed(cell); if (tier != offset.Tier) Reclassify(uid, cell, offset.Tier, tier); else if (deferredCells != 0 && policies[cell].Deferred) dirty.Add(cell); } else Contribution(uid, cell, offset.Tier, false, now); }
+      foreach (Offset offset in footprints[heading]) { cell = new Cell(next.X + offset.Cell.X, next.Z + offset.Cell.Z); if (!maskTypes[old.Heading].ContainsKey(new Cell(cell.X - old.Cell.X, cell.Z - old.Cell.Z))) Contribution(uid, cell, offset.Tier, true, now); }
     }
     private void Commit(Cell cell, Policy policy) {
       pending.Remove(cell); if (policy.Owner != policy.Candidate) { policy.Owner = policy.Candidate; Changes.Add(cell);
@@ -164,7 +164,7 @@ namespace TooManyLags {
     private void Evaluate(Cell cell, float now) {
       Policy policy = policies[cell];
       if (discardVacant && policy.Count == 0) { SetDeferred(policy, false); policy.Candidate = 0L; Commit(cell, policy); return; }
-      float cooldownRemaining = policy.CooldownUntil; if (cooldownRemaining != 0f) { if (policy.Count != 0 && now < policy.CooldownUntil) { policy.Candidate = server; policy.Deadline = policy.CooldownUntil; pending.Add(cell); nextDue = Math.Min(nextDue, policy.Deadline); return; } policy.CooldownUntil = 0f; }
+      if (policy.CooldownUntil != 0f) { if (policy.Count != 0 && now < policy.CooldownUntil) { policy.Candidate = server; policy.Deadline = policy.CooldownUntil; pending.Add(cell); nextDue = Math.Min(nextDue, policy.Deadline); return; } policy.CooldownUntil = 0f; }
       PeerState state;
       if (directional && discardVacant && policy.Count == 1 && policy.First.Tier != FieldTier.Inner && (policy.Deferred || policy.Candidate == server) && previous.TryGetValue(policy.Uids, out state) && !state.Refreshed) { SetDeferred(policy, true); policy.Candidate = policy.Owner; policy.Wait = FieldWait(policy); pending.Remove(cell); return; }
       SetDeferred(policy, false);
@@ -197,14 +197,14 @@ namespace TooManyLags {
       bool changed = false;
       foreach (GridPeer peer in peers) {
         if (peer.Uid == 0 || peer.Uid == server || !seen.Add(peer.Uid)) continue;
-        PeerState state; bool movedPeer = previous.TryGetValue(peer.Uid, out state);
-        if (movedPeer) state.Refreshed = false;
-        float yaw = Yaw(peer.Yaw, movedPeer ? state.Yaw : 0f);
-        int heading = !directional ? 0 : peer.Coverage >= 0 && peer.Coverage < CoverageCount ? peer.Coverage : movedPeer && (float.IsNaN(peer.Yaw) || float.IsInfinity(peer.Yaw)) ? state.Heading : ((int)((yaw + 22.5f) / 45f)) & 7;
-        if (movedPeer && state.Cell.Equals(peer.Cell) && state.Heading == heading) continue;
-        if (movedPeer) MoveContribution(peer.Uid, state, peer.Cell, heading, now);
+        PeerState state; bool known = previous.TryGetValue(peer.Uid, out state);
+        if (known) state.Refreshed = false;
+        float yaw = Yaw(peer.Yaw, known ? state.Yaw : 0f);
+        int heading = !directional ? 0 : peer.Coverage >= 0 && peer.Coverage < CoverageCount ? peer.Coverage : known && (float.IsNaN(peer.Yaw) || float.IsInfinity(peer.Yaw)) ? state.Heading : ((int)((yaw + 22.5f) / 45f)) & 7;
+        if (known && state.Cell.Equals(peer.Cell) && state.Heading == heading) continue;
+        if (known) MoveContribution(peer.Uid, state, peer.Cell, heading, now);
         else { state = new PeerState(); previous.Add(peer.Uid, state); }
-        state.Cell = peer.Cell; state.Yaw = yaw; state.Heading = heading; state.Refreshed = true; if (!movedPeer) Contribute(peer.Uid, state, true, now);
+        state.Cell = peer.Cell; state.Yaw = yaw; state.Heading = heading; state.Refreshed = true; if (!known) Contribute(peer.Uid, state, true, now);
         changed = true;
       }
       foreach (KeyValuePair<long, PeerState> old in previous) if (!seen.Contains(old.Key)) departed.Add(old.Key);
