@@ -147,12 +147,12 @@ namespace TooManyLags
         }
 
         internal static bool TryGetValue(
-            Dictionary<ZDOID, TStamp> unused,
+            Dictionary<ZDOID, TStamp> table,
             ZDOID id,
             out TStamp value)
         {
             if (!ObberioCombatOwnership.ShouldOverride(id))
-                return unused.TryGetValue(id, out value);
+                return table.TryGetValue(id, out value);
 
             long target;
             if (!ObberioCombatOwnership.TryTargetPeer(id, out target) || target == 0L) {

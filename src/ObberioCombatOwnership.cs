@@ -2069,7 +2069,7 @@ namespace TooManyLags
                 prefab, out cached);
             if (hadCached &&
                 (ReferenceEquals(cached, null) ||
-                    cached as UnityEngine.Object))
+                    cached))
                 return cached;
             GameObject prefabObject = scene.GetPrefab(prefab);
             if (!prefabObject)
@@ -2422,9 +2422,9 @@ namespace TooManyLags
                     Player target = ai.GetTargetCreature() as Player;
                     if (!target || target.IsDead())
                         return;
-                    ZNetView player = target.GetComponent<ZNetView>();
-                    ZDO playerData = player && player.IsValid()
-                        ? player.GetZDO()
+                    ZNetView playerView = target.GetComponent<ZNetView>();
+                    ZDO playerData = playerView && playerView.IsValid()
+                        ? playerView.GetZDO()
                         : null;
                     if (playerData == null || !playerData.IsValid() ||
                         !ReferenceEquals(
@@ -2491,19 +2491,19 @@ namespace TooManyLags
                 CodeInstruction copy = new CodeInstruction(item);
                 if (copy.opcode == OpCodes.Ldsfld)
                     table = copy.operand as FieldInfo;
-                MethodInfo field = copy.operand as MethodInfo;
-                if (field != null && field.IsStatic &&
-                    field.DeclaringType == Obberio.TryHandOff.DeclaringType &&
-                    field.Name == "CombatReason" &&
-                    field.ReturnType == typeof(string))
+                MethodInfo method = copy.operand as MethodInfo;
+                if (method != null && method.IsStatic &&
+                    method.DeclaringType == Obberio.TryHandOff.DeclaringType &&
+                    method.Name == "CombatReason" &&
+                    method.ReturnType == typeof(string))
                 {
-                    ParameterInfo[] ps = field.GetParameters();
+                    ParameterInfo[] ps = method.GetParameters();
                     if (ps.Length == 2 && ps[0].ParameterType == typeof(ZDO) &&
                         ps[1].ParameterType == typeof(double)) reasonSites++;
                 }
                 if (table != null && table.Name == "s_lastHitBy" &&
-                    field != null && field.Name == "TryGetValue" &&
-                    field.DeclaringType == table.FieldType)
+                    method != null && method.Name == "TryGetValue" &&
+                    method.DeclaringType == table.FieldType)
                 {
                     copy.opcode = OpCodes.Call;
                     copy.operand = Obberio.TargetReader;

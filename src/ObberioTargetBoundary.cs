@@ -150,7 +150,7 @@ namespace TooManyLags
                     var ai = instance ? instance.GetComponent<BaseAI>() : null;
                     Intent intent;
                     if (!ai || !intents.TryGetValue(ai, out intent) || !Current(intent) ||
-                        intent.Token != token || (long)intent.Revision != revision ||
+                        intent.Token != token || intent.Revision != revision ||
                         intent.Target != target) return;
                     if (!proceed) intent.Holding = false;
                 }
@@ -172,16 +172,16 @@ namespace TooManyLags
 
             // Preserve no-follow: no new boss-owner player target. A previously
             // injected distant owner is released through the ordinary probe path.
-            var view2 = player ? player.GetComponent<ZNetView>() : null;
-            ZDO owner = view2 && view2.IsValid() ? view2.GetZDO() : null;
+            var playerView = player ? player.GetComponent<ZNetView>() : null;
+            ZDO playerData = playerView && playerView.IsValid() ? playerView.GetZDO() : null;
             ZDOID target = player && !player.IsDead() ? player.GetZDOID() : ZDOID.None;
             Intent intent = intents.GetOrCreateValue(ai);
             intent.Ai = ai; intent.Data = data; intent.World = ZDOMan.instance;
             intent.Network = ZNet.instance; intent.Source = data.GetOwner();
             intent.Revision = data.OwnerRevision; intent.Target = target; intent.Token = 0L;
             intent.Until = UnityEngine.Time.realtimeSinceStartupAsDouble + MaximumHoldSeconds;
-            intent.Holding = player && !player.IsDead() && owner != null && owner.IsValid()
-                && owner.GetOwner() != 0L && owner.GetOwner() != intent.Source;
+            intent.Holding = player && !player.IsDead() && playerData != null && playerData.IsValid()
+                && playerData.GetOwner() != 0L && playerData.GetOwner() != intent.Source;
         }
         internal static bool Send(BaseAI ai, ZDO data, ZDOID target, ZNetPeer server)
         {

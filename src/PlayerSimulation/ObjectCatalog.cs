@@ -147,27 +147,27 @@ namespace TooManyLags.PlayerSimulation
 
         static Dictionary<Kinds, HashSet<int>> BuildRequests()
         {
-            var groups = new Dictionary<Kinds, HashSet<int>>();
-            Add(groups, Kinds.Doors, "UseDoor"); Add(groups, Kinds.Beds, "SetOwner"); Add(groups,
-                Kinds.Beehives, "RPC_Extract"); Add(groups, Kinds.SapCollectors, "RPC_Extract");
-            Add(groups, Kinds.Smelters, "RPC_AddOre", "RPC_AddFuel", "RPC_EmptyProcessed");
-            Add(groups, Kinds.CookingStations, "RPC_AddItem", "RPC_AddFuel", "RPC_RemoveDoneItem");
-            Add(groups, Kinds.Fireplaces, "RPC_AddFuel", "RPC_AddFuelAmount", "RPC_SetFuelAmount", "RPC_ToggleOn");
-            Add(groups, Kinds.Wards, "ToggleEnabled", "TogglePermitted"); Add(groups, Kinds.MapTables, "MapData");
-            Add(groups, Kinds.Containers, "RPC_RequestOpen", "RPC_RequestStack", "RPC_RequestTakeAll", "RPC_Discovered", "discovered");
-            Add(groups, Kinds.ItemStands, "RPC_RequestOwn", "RPC_DropItem", "RPC_DropItemByName", "RPC_DestroyAttachment");
-            Add(groups, Kinds.Portals, "RPC_SetTag", "RPC_SetConnected"); Add(groups, Kinds.Fermenters, "RPC_AddItem", "RPC_Tap");
-            Add(groups, Kinds.Incinerators, "RPC_RequestIncinerate", "RPC_RequestOpen", "RPC_RequestStack", "RPC_RequestTakeAll");
-            Add(groups, Kinds.Defenses, "RPC_RequestStateChange", "RPC_AddAmmo", "RPC_SetTarget");
-            Add(groups, Kinds.ShieldGenerators, "RPC_AddFuel", "RPC_SetFuel", "RPC_Attack", "RPC_HitNow");
-            Add(groups, Kinds.Pickables, "RPC_Pick", "Pick", "RPC_RequestOwn", "RPC_TryEat");
-            Add(groups, Kinds.LooseItems, "RPC_RequestOwn"); Add(groups, Kinds.Offerings, "RPC_SpawnBoss");
-            Add(groups, Kinds.Vehicles, "RequestControl", "ReleaseControl", "Controls", "RPC_RequestOwn",
+            var result = new Dictionary<Kinds, HashSet<int>>();
+            Add(result, Kinds.Doors, "UseDoor"); Add(result, Kinds.Beds, "SetOwner"); Add(result,
+                Kinds.Beehives, "RPC_Extract"); Add(result, Kinds.SapCollectors, "RPC_Extract");
+            Add(result, Kinds.Smelters, "RPC_AddOre", "RPC_AddFuel", "RPC_EmptyProcessed");
+            Add(result, Kinds.CookingStations, "RPC_AddItem", "RPC_AddFuel", "RPC_RemoveDoneItem");
+            Add(result, Kinds.Fireplaces, "RPC_AddFuel", "RPC_AddFuelAmount", "RPC_SetFuelAmount", "RPC_ToggleOn");
+            Add(result, Kinds.Wards, "ToggleEnabled", "TogglePermitted"); Add(result, Kinds.MapTables, "MapData");
+            Add(result, Kinds.Containers, "RPC_RequestOpen", "RPC_RequestStack", "RPC_RequestTakeAll", "RPC_Discovered", "discovered");
+            Add(result, Kinds.ItemStands, "RPC_RequestOwn", "RPC_DropItem", "RPC_DropItemByName", "RPC_DestroyAttachment");
+            Add(result, Kinds.Portals, "RPC_SetTag", "RPC_SetConnected"); Add(result, Kinds.Fermenters, "RPC_AddItem", "RPC_Tap");
+            Add(result, Kinds.Incinerators, "RPC_RequestIncinerate", "RPC_RequestOpen", "RPC_RequestStack", "RPC_RequestTakeAll");
+            Add(result, Kinds.Defenses, "RPC_RequestStateChange", "RPC_AddAmmo", "RPC_SetTarget");
+            Add(result, Kinds.ShieldGenerators, "RPC_AddFuel", "RPC_SetFuel", "RPC_Attack", "RPC_HitNow");
+            Add(result, Kinds.Pickables, "RPC_Pick", "Pick", "RPC_RequestOwn", "RPC_TryEat");
+            Add(result, Kinds.LooseItems, "RPC_RequestOwn"); Add(result, Kinds.Offerings, "RPC_SpawnBoss");
+            Add(result, Kinds.Vehicles, "RequestControl", "ReleaseControl", "Controls", "RPC_RequestOwn",
                 "RPC_RequestOpen", "RPC_RequestStack", "RPC_RequestTakeAll");
-            Add(groups, Kinds.TamedAnimals, "Command", "SetName", "AddSaddle", "RequestControl", "ReleaseControl",
+            Add(result, Kinds.TamedAnimals, "Command", "SetName", "AddSaddle", "RequestControl", "ReleaseControl",
                 "RemoveSaddle", "Controls", "RPC_Damage", "RPC_Heal", "RPC_Stagger", "RPC_AddNoise", "RPC_AddAdrenaline",
                 "RPC_SetTamed", "Alert", "OnNearProjectileHit", "SetAggravated");
-            return groups;
+            return result;
         }
 
         static void Add(Dictionary<Kinds, HashSet<int>> groups, Kinds kind, params string[] names) { groups.Add(kind, Hashes(names)); }

@@ -520,23 +520,23 @@ namespace TooManyLags.TextEditing
         }
 
         private static void Unloaded(ZNetView __instance) { Destroyed(__instance.GetZDO()); }
-        private static void Destroyed(ZDO __instance)
+        private static void Destroyed(ZDO data)
         {
-            if (__instance == null) return;
+            if (data == null) return;
             Entry entry;
-            if (server.Count != 0 && server.TryGetValue(__instance.m_uid, out entry) && ReferenceEquals(entry.Data, __instance))
+            if (server.Count != 0 && server.TryGetValue(data.m_uid, out entry) && ReferenceEquals(entry.Data, data))
                 RemoveServer(entry, true);
-            if (local.Count != 0 && local.TryGetValue(__instance.m_uid, out entry) && ReferenceEquals(entry.Data, __instance))
+            if (local.Count != 0 && local.TryGetValue(data.m_uid, out entry) && ReferenceEquals(entry.Data, data))
                 Release(entry);
         }
-        private static void OwnerChanged(ZDO __instance)
+        private static void OwnerChanged(ZDO data)
         {
-            if (__instance == null) return;
+            if (data == null) return;
             Entry entry;
-            if (server.Count != 0 && server.TryGetValue(__instance.m_uid, out entry) &&
-                ReferenceEquals(entry.Data, __instance) && entry.Granted &&
-                (__instance.GetOwner() != entry.Peer.m_uid ||
-                 __instance.OwnerRevision != entry.Revision)) RemoveServer(entry, true);
+            if (server.Count != 0 && server.TryGetValue(data.m_uid, out entry) &&
+                ReferenceEquals(entry.Data, data) && entry.Granted &&
+                (data.GetOwner() != entry.Peer.m_uid ||
+                 data.OwnerRevision != entry.Revision)) RemoveServer(entry, true);
         }
         private static void DestroyedId(ZDOID id)
         {
