@@ -49,9 +49,8 @@ namespace TooManyLags
         private Vector3 Shape(Vector3 position, Quaternion rotation)
         {
             Vector3 scale = capsule.transform.lossyScale;
-            Vector3 absolute = scale;
-            absolute = new Vector3(
-                Math.Abs(absolute.x), Math.Abs(absolute.y), Math.Abs(absolute.z));
+            Vector3 absolute = new Vector3(
+                Math.Abs(scale.x), Math.Abs(scale.y), Math.Abs(scale.z));
             Vector3 axis = capsule.direction == 0 ? Vector3.right :
                 capsule.direction == 2 ? Vector3.forward : Vector3.up;
             float along = capsule.direction == 0 ? absolute.x :

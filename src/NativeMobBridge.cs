@@ -188,7 +188,7 @@ namespace TooManyLags
             CapturedAt = now;
             GameTime = Time.time;
             Weapons = new NativeMobPreviewAudit.MobBridgeWeaponState(actor);
-            InAttack = ((Character)actor).InAttack();
+            InAttack = actor.InAttack();
         }
     }
 

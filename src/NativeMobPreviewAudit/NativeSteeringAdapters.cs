@@ -108,7 +108,7 @@ namespace NativeMobPreviewAudit
         { return InAttack(actor); }
 
         private static readonly Func<Humanoid, ItemDrop.ItemData, bool> haveAmmo =
-            (Func<Humanoid, ItemDrop.ItemData, bool>)(object)Delegate.CreateDelegate(
+            (Func<Humanoid, ItemDrop.ItemData, bool>)Delegate.CreateDelegate(
                 typeof(Func<Humanoid, ItemDrop.ItemData, bool>),
                 AccessTools.Method(typeof(Attack), "HaveAmmo"));
 
@@ -228,7 +228,7 @@ namespace NativeMobPreviewAudit
         internal static bool Aggravated(BaseAI actor)
         {
             ZNetView view = actor.GetComponent<ZNetView>();
-            return actor.m_aggravatable && (bool)view && view.IsValid() &&
+            return actor.m_aggravatable && view && view.IsValid() &&
                 view.GetZDO().GetBool(ZDOVars.s_aggravated, false);
         }
 
