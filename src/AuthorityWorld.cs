@@ -167,7 +167,7 @@ internal sealed class AuthorityWorld
             bucket.Target = keepOnExit && owner != server ? owner : 0;
             bucket.Unconfirmed = bucket.Target == 0 ? 0 : bucket.Nodes.Count;
             bool directionalRetry = false;
-            float directionalWhen = 0f;
+            float directionalWait = 0f;
             foreach (var node in bucket.Nodes)
             {
                 node.ConfirmedFieldOwner = 0;
@@ -182,12 +182,12 @@ internal sealed class AuthorityWorld
                 {
                     if (!directionalRetry)
                     {
-                        directionalWhen = Grid.Wait(cell);
+                        directionalWait = Grid.Wait(cell);
                         directionalRetry = true;
                     }
                     node.NotBefore = Math.Min(
                         node.NotBefore,
-                        now + directionalWhen);
+                        now + directionalWait);
                 }
             }
         }

@@ -27,8 +27,8 @@ internal static class MobBridgeWarmup
 {
     private static FieldInfo[] fields;
     private static MethodBase[] methods;
-    private static int field;
-    private static int method;
+    private static int fieldIndex;
+    private static int methodIndex;
     private static bool active;
     private static bool failed;
 
@@ -66,12 +66,12 @@ internal static class MobBridgeWarmup
             };
             active = true;
         }
-        catch (Exception candidate)
+        catch (Exception error)
         {
             failed = true;
             Plugin.Warn(
                 "Mob bridge warmup unavailable; runtime setup retained: " +
-                candidate.GetBaseException().Message);
+                error.GetBaseException().Message);
         }
     }
 
@@ -80,8 +80,8 @@ internal static class MobBridgeWarmup
         active = false;
         fields = null;
         methods = null;
-        field = 0;
-        method = 0;
+        fieldIndex = 0;
+        methodIndex = 0;
     }
 
     [SuppressMessage(
@@ -97,21 +97,21 @@ internal static class MobBridgeWarmup
 
         try
         {
-            if (field < fields.Length)
+            if (fieldIndex < fields.Length)
             {
-                MobBridgeNativeActor.WarmField(fields[field++]);
+                MobBridgeNativeActor.WarmField(fields[fieldIndex++]);
             }
 
-            if (method < methods.Length)
+            if (methodIndex < methods.Length)
             {
-                MethodBase current = methods[method++];
+                MethodBase current = methods[methodIndex++];
                 if (current != null && !current.IsGenericMethodDefinition)
                 {
                     RuntimeHelpers.PrepareMethod(current.MethodHandle);
                 }
             }
 
-            if (field >= fields.Length && method >= methods.Length)
+            if (fieldIndex >= fields.Length && methodIndex >= methods.Length)
             {
                 active = false;
                 fields = null;
@@ -120,8 +120,8 @@ internal static class MobBridgeWarmup
         }
         catch (Exception)
         {
-            field++;
-            method++;
+            fieldIndex++;
+            methodIndex++;
         }
     }
 }

@@ -33,11 +33,11 @@ namespace TooManyLags
             if (!decision && recordingEnd > 0d && bodyTime < recordingEnd - 1e-07 &&
                 bodyTime <= horizon + 1e-07)
             {
-                double remainingEnd = Math.Min(nextBody, recordingEnd);
-                controller = remainingEnd == nextBody;
-                time = (float)remainingEnd;
-                dt = (float)(remainingEnd - bodyTime);
-                bodyTime = remainingEnd;
+                double stepEnd = Math.Min(nextBody, recordingEnd);
+                controller = stepEnd == nextBody;
+                time = (float)stepEnd;
+                dt = (float)(stepEnd - bodyTime);
+                bodyTime = stepEnd;
                 return true;
             }
             if (next > horizon + 1e-07)

@@ -610,16 +610,16 @@ namespace TooManyLags
                 case TypeCode.Char:
                     return (char)reader.ReadUInt16();
                 case TypeCode.Single:
-                    object floatValue = reader.ReadSingle();
-                    if (float.IsNaN((float)floatValue) || float.IsInfinity((float)floatValue))
+                    float floatValue = reader.ReadSingle();
+                    if (float.IsNaN(floatValue) || float.IsInfinity(floatValue))
                     {
                         throw new InvalidDataException("Non-finite status field.");
                     }
 
                     return floatValue;
                 case TypeCode.Double:
-                    object doubleValue = reader.ReadDouble();
-                    if (double.IsNaN((double)doubleValue) || double.IsInfinity((double)doubleValue))
+                    double doubleValue = reader.ReadDouble();
+                    if (double.IsNaN(doubleValue) || double.IsInfinity(doubleValue))
                     {
                         throw new InvalidDataException("Non-finite status field.");
                     }
@@ -821,7 +821,7 @@ namespace TooManyLags
             }
 
             List<StatusEffect> incoming = new();
-            int hashes = 0;
+            int attributeMask = 0;
             ZNetView netView = actor.GetComponent<ZNetView>();
             ZDO data = netView && netView.IsValid() ? netView.GetZDO() : null;
             if (data == null || !data.IsOwner())
@@ -832,7 +832,7 @@ namespace TooManyLags
             foreach (Snapshot snapshot in stored)
             {
                 snapshot.Effect.m_character = actor;
-                hashes |= (int)snapshot.Effect.m_attributes;
+                attributeMask |= (int)snapshot.Effect.m_attributes;
                 incoming.Add(snapshot.Effect);
             }
 
@@ -840,13 +840,13 @@ namespace TooManyLags
             Detach(manager);
             List<StatusEffect> effects = manager.GetStatusEffects();
             effects.AddRange(incoming);
-            HashSet<int> addedHashes = MobStatusState.hashes(manager);
+            HashSet<int> addedHashes = hashes(manager);
             foreach (StatusEffect effect in incoming)
             {
                 addedHashes.Add(effect.NameHash());
             }
 
-            attributes(manager, hashes);
+            attributes(manager, attributeMask);
             previousAttributes(manager, -1);
 
             foreach (Snapshot snapshot in stored)

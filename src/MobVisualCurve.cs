@@ -127,9 +127,9 @@ namespace TooManyLags
         // The part of the offset not yet covered by native recovery motion.
         internal static Vector3 Consume(Vector3 offset, Vector3 nativeProgress)
         {
-            float length = offset.sqrMagnitude;
-            if (length < 0.0000000001f) { return default(Vector3); }
-            float progress = Vector3.Dot(nativeProgress, offset) / length;
+            float sqrLength = offset.sqrMagnitude;
+            if (sqrLength < 0.0000000001f) { return default(Vector3); }
+            float progress = Vector3.Dot(nativeProgress, offset) / sqrLength;
             return offset * Math.Max(0f, 1f - Math.Max(0f, progress));
         }
 

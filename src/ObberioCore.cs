@@ -153,8 +153,8 @@ namespace TooManyLags
                     {
                         continue;
                     }
-                    float distance = (character.transform.position - playerPosition).sqrMagnitude;
-                    if (distance > 900f)
+                    float sqrDistance = (character.transform.position - playerPosition).sqrMagnitude;
+                    if (sqrDistance > 900f)
                     {
                         continue;
                     }
@@ -165,7 +165,7 @@ namespace TooManyLags
                         excludedTamedBosses++;
                         continue;
                     }
-                    candidates.Add(new KeyValuePair<float, Character>(distance, character));
+                    candidates.Add(new KeyValuePair<float, Character>(sqrDistance, character));
                 }
                 candidates.Sort(delegate(KeyValuePair<float, Character> a, KeyValuePair<float, Character> b)
                 {

@@ -21,12 +21,12 @@ namespace NativeMobPreviewAudit
         {
             if (actor == null || fields == null) throw new ArgumentNullException("snapshot input");
             IShadowSlot[] values = new IShadowSlot[fields.Length];
-            HashSet<FieldInfo> names = new HashSet<FieldInfo>();
+            HashSet<FieldInfo> seenFields = new HashSet<FieldInfo>();
             for (int i = 0; i < fields.Length; i++)
             {
                 FieldInfo field = fields[i];
                 if (field == null || field.IsStatic || !field.DeclaringType.IsAssignableFrom(typeof(A)) ||
-                    !names.Add(field))
+                    !seenFields.Add(field))
                     throw new NotSupportedException("Snapshot field is invalid or duplicated.");
                 if (field.FieldType == typeof(List<Vector3>) && field.IsInitOnly)
                 {

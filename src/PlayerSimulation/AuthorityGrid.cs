@@ -96,7 +96,7 @@ internal sealed class AuthorityGrid
         this.forwardDelay = SafeDelay(forwardDelay, 0.2f);
         int radius = pattern == GridCoveragePattern.Rounded7x7 ? 3 : pattern == GridCoveragePattern.Rounded5x5 ? 2 : 1;
         forward = directional && forward && radius > 1;
-        int[] dx = { 0, 1, 1, 1, 0, -1, -1, -1 }, zx = { 1, 1, 0, -1, -1, -1, 0, 1 };
+        int[] dx = { 0, 1, 1, 1, 0, -1, -1, -1 }, dz = { 1, 1, 0, -1, -1, -1, 0, 1 };
         for (int h = 0; h < 8; h++)
         {
             var cells = new List<Offset>(37);
@@ -104,10 +104,10 @@ internal sealed class AuthorityGrid
             {
                 for (int s = -radius; s <= radius; s++)
                 {
-                    int u = a * dx[h] + s * zx[h], r = -a * zx[h] + s * dx[h];
-                    bool diagonal = dx[h] != 0 && zx[h] != 0;
+                    int u = a * dx[h] + s * dz[h], r = -a * dz[h] + s * dx[h];
+                    bool diagonal = dx[h] != 0 && dz[h] != 0;
                     bool forwardCell = forward && (diagonal
-                        ? (a == 2 * dx[h] && (s == zx[h] || s == 2 * zx[h])) || (a == dx[h] && s == 2 * zx[h])
+                        ? (a == 2 * dx[h] && (s == dz[h] || s == 2 * dz[h])) || (a == dx[h] && s == 2 * dz[h])
                         : u == 2 && Math.Abs(r) <= 1);
                     if (radius != 1 && a * a + s * s > radius * (radius + 1) && !forwardCell) continue;
                     if (directional && !fullRear && u < 0 && !(u >= -1 && Math.Abs(r) > 1)) continue;
@@ -115,9 +115,9 @@ internal sealed class AuthorityGrid
                     if (directional)
                     {
                         if (fullRear) coreCell = Math.Abs(a) <= 1 && Math.Abs(s) <= 1;
-                        else if ((dx[h] == 0) || (zx[h] == 0)) coreCell = u >= 0 && u <= 1 && !(Math.Abs(r) > 1);
+                        else if ((dx[h] == 0) || (dz[h] == 0)) coreCell = u >= 0 && u <= 1 && !(Math.Abs(r) > 1);
                         else coreCell = a == 0 && s == 0 || (u == 0 && Math.Abs(a) == 1 && Math.Abs(s) == 1) ||
-                            a == dx[h] && s == zx[h] || (a == dx[h] && s == 0) || (a == 0 && s == zx[h]);
+                            a == dx[h] && s == dz[h] || (a == dx[h] && s == 0) || (a == 0 && s == dz[h]);
                     }
                     cells.Add(new Offset(a, s, coreCell ? FieldTier.Inner : forwardCell ? FieldTier.Forward : FieldTier.Outer));
                 }

@@ -11,10 +11,10 @@ namespace TooManyLags.PupCompatibility
 
         internal static CellReadiness Create(MonoBehaviour pup)
         {
-            Type device = pup.GetType();
-            Type storageType = device.GetField("multiplayerRemoteCells", BindingFlags.Instance | BindingFlags.NonPublic).FieldType.GetGenericArguments()[1];
-            Type colliderType = device.GetField("fastColliderCells", BindingFlags.Instance | BindingFlags.NonPublic).FieldType.GetGenericArguments()[1];
-            Type recordType = device.GetField("records", BindingFlags.Instance | BindingFlags.NonPublic).FieldType.GetGenericArguments()[1].GetGenericArguments()[0];
+            Type pupType = pup.GetType();
+            Type storageType = pupType.GetField("multiplayerRemoteCells", BindingFlags.Instance | BindingFlags.NonPublic).FieldType.GetGenericArguments()[1];
+            Type colliderType = pupType.GetField("fastColliderCells", BindingFlags.Instance | BindingFlags.NonPublic).FieldType.GetGenericArguments()[1];
+            Type recordType = pupType.GetField("records", BindingFlags.Instance | BindingFlags.NonPublic).FieldType.GetGenericArguments()[1].GetGenericArguments()[0];
             Type type = typeof(TypedCellReadiness<,,>).MakeGenericType(storageType, colliderType, recordType);
             return (CellReadiness)Activator.CreateInstance(type, new object[] { pup });
         }
