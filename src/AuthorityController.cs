@@ -93,8 +93,8 @@ namespace TooManyLags; internal sealed class AuthorityController {
   active=Context()&&compatibility.Enabled();
   if(!active){Router.Flush();return;}
   indexed.PriorityLaneCompleted=FlushNetworkBatch;
-  var desiredCoverage=!defaultInteractives&&ZoneSystem.instance.m_zoneSize==64f;
-  if(coarseEnabled!=desiredCoverage){coarseEnabled=desiredCoverage;regions.Clear();}
+  var desiredCoarse=!defaultInteractives&&ZoneSystem.instance.m_zoneSize==64f;
+  if(coarseEnabled!=desiredCoarse){coarseEnabled=desiredCoarse;regions.Clear();}
   available.Clear();defaultAreas.Clear();if(statics!=null)statics.Begin(network,scene,server,0,true);if(!primed){foreach(var pair in instances(scene))Register(pair.Key,pair.Value);primed=true;}
   peers.Clear();peerIds.Clear();regionPeers.Clear();characters.Clear();
   var native=network.GetPeers();
@@ -385,7 +385,7 @@ namespace TooManyLags; internal sealed class AuthorityController {
   Vector3 point=character!=null&&character.IsValid()?character.GetPosition():peer.GetRefPos();
   if(!Finite(point))return text.Append("\nPlayer position unavailable.").ToString();
   var center=ZoneSystem.GetZone(point);var sector=new List<ZDO>();world.FindSectorObjects(center,new SimulationDistance(0,0,false),sector,null);
-  int eligible=0,server=0,player=0,unowned=0,unmanaged=0,liveOnly=0;
+  int eligible=0,serverOwned=0,playerOwned=0,unowned=0,unmanaged=0,liveOnly=0;
   var samples=new List<OwnerSample>(8);
   foreach(var data in sector) {
    if(data==null||!data.IsValid()||!data.Persistent)continue;
@@ -399,20 +399,20 @@ namespace TooManyLags; internal sealed class AuthorityController {
    long currentOwner=data.GetOwner();
    if(defaultObject) {
    if(nativeDefault)eligible++;else liveOnly++;
-   if(currentOwner==this.server)server++;else if(currentOwner==0)unowned++;else player++;
+   if(currentOwner==server)serverOwned++;else if(currentOwner==0)unowned++;else playerOwned++;
    if(!known)unmanaged++;}
-   if((!filtered||named)&&Cell.At(data.GetPosition().x,data.GetPosition().z,cellSize,out Cell samplePosition)) {
-    long candidate=indexed.Grid.Candidate(samplePosition),candidateOwner=indexed.Grid.Owner(samplePosition)
+   if((!filtered||named)&&Cell.At(data.GetPosition().x,data.GetPosition().z,cellSize,out Cell sampleCell)) {
+    long candidate=indexed.Grid.Candidate(sampleCell),candidateOwner=indexed.Grid.Owner(sampleCell)
      ,rank=candidate!=0&&candidateOwner==requester&&currentOwner!=requester?0:candidate==requester&&currentOwner!=requester?1:!nativeDefault?2:3;
     AddOwnerSample(samples,data,(int)rank,point);
    }
   }
-  text.Append("\nzone=(").Append(center.x).Append(',').Append(center.y).Append("); server=").Append(this.server)
+  text.Append("\nzone=(").Append(center.x).Append(',').Append(center.y).Append("); server=").Append(server)
    .Append("; player=").Append(requester).Append("; serverAreaReady=").Append(scene.IsAreaReady(point))
    .Append("; loadedNodes=").Append(nodes.Count-loadingObjects.Count).Append("; loadingObjects=").Append(loadingObjects.Count)
    .Append("\nsector ZDOs=").Append(sector.Count).Append("; initialEligible=").Append(eligible)
-   .Append("; liveOnly=").Append(liveOnly).Append("; serverOwned=").Append(server)
-   .Append("; playerOwned=").Append(player).Append("; unowned=").Append(unowned)
+   .Append("; liveOnly=").Append(liveOnly).Append("; serverOwned=").Append(serverOwned)
+   .Append("; playerOwned=").Append(playerOwned).Append("; unowned=").Append(unowned)
    .Append("; withoutNode=").Append(unmanaged).Append("; filteredSamples=").Append(filtered).Append("; samples=").Append(samples.Count);
   foreach(var sample in samples) {
    ZDO data=sample.Data;Vector3 position=data.GetPosition();Cell.At(position.x,position.z,cellSize,out Cell cell);
@@ -574,7 +574,7 @@ namespace TooManyLags; internal sealed class AuthorityController {
     +"; inUse="+(Data.GetInt(ZDOVars.s_inUse,0)==1||(container&&container.IsInUse()))
     +"; refillLease="+(now<refillUntil)+"; openingLease="+(now<inventoryUntil)
     +"; requests="+Requests+"; awaitRequest="+WaitingForRequest
-    +"; jobDelay="+Math.Max(0,(float)NotBefore-now).ToString("0.0",CultureInfo.InvariantCulture)
+    +"; jobDelay="+Math.Max(0,NotBefore-now).ToString("0.0",CultureInfo.InvariantCulture)
     +"; stationary="+stationary+"; serverStation="+serverStation
     +"; awaitingInstance="+AwaitingInstance;
   }

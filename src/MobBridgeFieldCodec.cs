@@ -28,8 +28,8 @@ namespace TooManyLags
             }
             fs.Sort(delegate(FieldInfo a, FieldInfo b)
             {
-                int ai = StringComparer.Ordinal.Compare(a.DeclaringType.FullName, b.DeclaringType.FullName);
-                return ai == 0 ? StringComparer.Ordinal.Compare(a.Name, b.Name) : ai;
+                int byType = StringComparer.Ordinal.Compare(a.DeclaringType.FullName, b.DeclaringType.FullName);
+                return byType == 0 ? StringComparer.Ordinal.Compare(a.Name, b.Name) : byType;
             });
             foreach (FieldInfo f in fs)
             {
@@ -109,19 +109,19 @@ namespace TooManyLags
         private static void WriteField(ZPackage packet, FieldInfo field, object value, float sourceTime)
         {
             if (!AbsoluteClock(field.Name)) { WriteValue(packet, value, field.FieldType); return; }
-            float age = (float)value;
-            bool exists = age > 0f && Finite(age);
+            float stamp = (float)value;
+            bool exists = stamp > 0f && Finite(stamp);
             packet.Write(exists);
-            packet.Write(exists ? sourceTime - age : age);
+            packet.Write(exists ? sourceTime - stamp : stamp);
         }
 
         private static object ReadField(ZPackage packet, FieldInfo field, float sourceTime)
         {
             if (!AbsoluteClock(field.Name)) { return ReadValue(packet, field.FieldType); }
             bool exists = packet.ReadBool();
-            float time = packet.ReadSingle();
-            if (!Finite(time)) { throw new InvalidOperationException("Invalid bridge clock state."); }
-            return exists ? Time.time - time : time;
+            float age = packet.ReadSingle();
+            if (!Finite(age)) { throw new InvalidOperationException("Invalid bridge clock state."); }
+            return exists ? Time.time - age : age;
         }
 
         private static bool AbsoluteClock(string name)

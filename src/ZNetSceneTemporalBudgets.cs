@@ -78,10 +78,10 @@ namespace TooManyLags {
                 if (!hasMemory || memory == null || memory.Count == 0 || !this.ids(this.pup).TryGetValue(cell, out string memoryId)
                     || string.IsNullOrEmpty(memoryId) || memoryId=="RESTORE_PENDING" || (hasRemote && memoryId != this.remoteId(remoteCell))) return false;
                 if (hasRemote) {
-                    UnityEngine.GameObject value;
+                    UnityEngine.GameObject remoteRoot;
                     if (!this.physics(this.pup).Contains(cell) || !this.verified(this.pup).Contains(cell)
-                        || !root.TryGetValue(cell, out value) || !value || !value.activeInHierarchy
-                        || !this.validated(this.pup).TryGetValue(value, out string validated) || validated != this.remoteId(remoteCell))
+                        || !root.TryGetValue(cell, out remoteRoot) || !remoteRoot || !remoteRoot.activeInHierarchy
+                        || !this.validated(this.pup).TryGetValue(remoteRoot, out string validated) || validated != this.remoteId(remoteCell))
                         return false;
                 } else {
                     if (ZNet.instance.IsDedicated()) {
@@ -91,13 +91,13 @@ namespace TooManyLags {
                     }
                     if (!this.ids(this.pup).ContainsKey(cell)
                         && !root.ContainsKey(cell)) continue;
-                    F fast; UnityEngine.GameObject value2;
+                    F fast; UnityEngine.GameObject localRoot;
                     if (this.fasts(this.pup).TryGetValue(cell, out fast)) {
-                        value2=this.fastRoot(fast);
-                        if (!value2 || !value2.activeInHierarchy || !this.ids(this.pup).TryGetValue(cell, out string active) || active != this.fastId(fast)
+                        localRoot=this.fastRoot(fast);
+                        if (!localRoot || !localRoot.activeInHierarchy || !this.ids(this.pup).TryGetValue(cell, out string active) || active != this.fastId(fast)
                             || !this.loaded(this.pup).TryGetValue(cell, out var loaded)) return false;
                         foreach (string key in this.required(fast)) if (!loaded.Contains(key)) return false;
-                    } else if (!root.TryGetValue(cell, out value2) || !value2 || !value2.activeInHierarchy
+                    } else if (!root.TryGetValue(cell, out localRoot) || !localRoot || !localRoot.activeInHierarchy
                         || this.loading(this.pup).Contains(cell) || (this.queued(this.pup)>0 && this.pending(cell))) return false;
                 }
                 if (collider.TryGetValue(cell, out bool hasCollider) && !hasCollider) return false;

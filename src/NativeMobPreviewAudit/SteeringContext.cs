@@ -160,11 +160,11 @@ namespace NativeMobPreviewAudit
         }
         internal float ReadBaseFloat(string name)
         {
-            return baseRead[name]((BaseAI)Ai);
+            return baseRead[name](Ai);
         }
         internal void WriteBaseFloat(string name, float value)
         {
-            baseWrite[name]((BaseAI)Ai, value);
+            baseWrite[name](Ai, value);
         }
         internal float ReadAiFloat(string name)
         {
@@ -257,7 +257,7 @@ namespace NativeMobPreviewAudit
         internal readonly List<ItemDrop.ItemData> Optimal = new List<ItemDrop.ItemData>();
         internal readonly List<ItemDrop.ItemData> OutOfRange = new List<ItemDrop.ItemData>();
         internal readonly List<ItemDrop.ItemData> All = new List<ItemDrop.ItemData>();
-        private readonly Dictionary<ItemDrop.ItemData, float> cooldowns = new Dictionary<ItemDrop.ItemData, float>();
+        private readonly Dictionary<ItemDrop.ItemData, float> lastAttackTimes = new Dictionary<ItemDrop.ItemData, float>();
         internal MobBridgeWeaponState(Humanoid actor)
         {
             foreach (ItemDrop.ItemData candidate in actor.GetInventory()
@@ -266,7 +266,7 @@ namespace NativeMobPreviewAudit
                 if (candidate.IsWeapon())
                 {
                     Items.Add(candidate);
-                    cooldowns[candidate] = candidate.m_lastAttackTime;
+                    lastAttackTimes[candidate] = candidate.m_lastAttackTime;
                 }
             }
             Fallback = actor.m_unarmedWeapon
@@ -274,10 +274,10 @@ namespace NativeMobPreviewAudit
                 : null;
             if (Fallback != null)
             {
-                cooldowns[Fallback] = Fallback.m_lastAttackTime;
+                lastAttackTimes[Fallback] = Fallback.m_lastAttackTime;
             }
             Current = actor.GetCurrentWeapon();
-            if (Current != null && !cooldowns.ContainsKey(Current))
+            if (Current != null && !lastAttackTimes.ContainsKey(Current))
             {
                 throw new NotSupportedException(
                     "Equipped mob weapon is absent from its inventory/fallback."
@@ -287,7 +287,7 @@ namespace NativeMobPreviewAudit
         internal float LastAttack(ItemDrop.ItemData item)
         {
             float value;
-            if (!cooldowns.TryGetValue(item, out value))
+            if (!lastAttackTimes.TryGetValue(item, out value))
             {
                 throw new NotSupportedException(
                     "Uncaptured mob weapon cooldown."
@@ -299,7 +299,7 @@ namespace NativeMobPreviewAudit
         {
             if (Current != null)
             {
-                cooldowns[Current] = time;
+                lastAttackTimes[Current] = time;
             }
         }
 

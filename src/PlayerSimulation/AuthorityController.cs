@@ -635,9 +635,9 @@ namespace TooManyLags.PlayerSimulation
             int subdivisions = Subdivisions(size);
             if (subdivisions == 0) return false;
             if (float.IsNaN(x) || float.IsNaN(z) || float.IsInfinity(x) || float.IsInfinity(z)) return false;
-            double cells = subdivisions / 64d;
-            double xc = Math.Floor((x + 32d) * cells);
-            double zc = Math.Floor((z + 32d) * cells);
+            double scale = subdivisions / 64d;
+            double xc = Math.Floor((x + 32d) * scale);
+            double zc = Math.Floor((z + 32d) * scale);
             int limit = 256 * subdivisions;
             if (xc < -limit || xc >= limit || zc < -limit || zc >= limit) return false;
             cell = new Cell((int)xc, (int)zc);

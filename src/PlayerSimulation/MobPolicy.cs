@@ -36,7 +36,7 @@ namespace TooManyLags.PlayerSimulation
             if (!Eligible(data) || data.GetOwner() != sender || data.OwnerRevision != revision || !Plugin.Network.MobCapable(sender)) return;
             if (target.IsNone()) { Forget(id); controller.Handoffs.Cancel(id, false); return; }
             bool declared = false;
-            for (int parent = 0; parent < controller.Players.Count; parent++) if (controller.Players[parent].Character.m_uid == target) { declared = true; break; }
+            for (int i = 0; i < controller.Players.Count; i++) if (controller.Players[i].Character.m_uid == target) { declared = true; break; }
             if (!declared) return;
             Record old;
             if (records.TryGetValue(id, out old) && ReferenceEquals(old.Data, data) && old.Target == target && old.Writer == sender && old.Revision == revision) return;
@@ -48,16 +48,16 @@ namespace TooManyLags.PlayerSimulation
             if (!Plugin.Options.Mobs || data == null || data.GetPrefab() == 0) return;
             if (!Eligible(data)) { if (records.ContainsKey(data.m_uid)) Forget(data.m_uid); return; }
             Record record; if (records.TryGetValue(data.m_uid, out record) && (record.Writer != data.GetOwner() || record.Revision != data.OwnerRevision)) Wake(data.m_uid);
-            if ((long)data.GetLong(WriterKey, 0) == data.GetOwner() && data.GetLong(RevisionKey, -1) == data.OwnerRevision) Report(data.GetOwner(), data.m_uid, data.OwnerRevision, data.GetZDOID(TargetKey));
+            if (data.GetLong(WriterKey, 0) == data.GetOwner() && data.GetLong(RevisionKey, -1) == data.OwnerRevision) Report(data.GetOwner(), data.m_uid, data.OwnerRevision, data.GetZDOID(TargetKey));
         }
         internal long Desired(ZDO data, ZDOID target)
         {
             if (!Plugin.Options.Mobs || !Eligible(data) || target.IsNone() || !Plugin.Network.MobCapable(data.GetOwner())) return 0;
             var targeted = default(PlayerPeer);
             int candidates = 0;
-            for (int parent = 0; parent < controller.Players.Count; parent++)
+            for (int i = 0; i < controller.Players.Count; i++)
             {
-                var peer = controller.Players[parent];
+                var peer = controller.Players[i];
                 if (peer.Character.m_uid == target) targeted = peer;
                 if (Plugin.Network.MobCapable(peer.Uid) && controller.Available(peer.Uid, data.GetPosition())) candidates++;
             }
@@ -66,9 +66,9 @@ namespace TooManyLags.PlayerSimulation
             if (float.IsInfinity(targetLatency) || Plugin.Options.HighPing > 0 && targetLatency <= Plugin.Options.HighPing) return targeted.Uid;
             long best = targeted.Uid; float bestLatency = targetLatency, ownerLatency = float.PositiveInfinity;
             float radiusSquared = Plugin.Options.MobRadius * Plugin.Options.MobRadius;
-            for (int parent = 0; parent < controller.Players.Count; parent++)
+            for (int i = 0; i < controller.Players.Count; i++)
             {
-                var peer = controller.Players[parent];
+                var peer = controller.Players[i];
                 if (peer.Uid == targeted.Uid || !Plugin.Network.MobCapable(peer.Uid) || !controller.Available(peer.Uid, data.GetPosition()) || (peer.Character.GetPosition() - data.GetPosition()).sqrMagnitude > radiusSquared) continue;
                 float latency = Plugin.Network.Latency(peer.Uid);
                 if (peer.Uid == data.GetOwner()) ownerLatency = latency;
@@ -92,7 +92,7 @@ namespace TooManyLags.PlayerSimulation
                 if (owner == 0) { removing.Add(pair.Key); controller.Handoffs.Cancel(pair.Key, false); continue; }
                 if (record.Data.GetOwner() != owner) controller.Handoffs.Request(record.Data, owner, Kinds.None, record.Target);
                 bool refresh = false;
-                for (int parent = 0; parent < controller.Players.Count; parent++) if (controller.Players[parent].Character.m_uid == record.Target) refresh = owner != controller.Players[parent].Uid || Plugin.Network.Latency(controller.Players[parent].Uid) > Plugin.Options.HighPing;
+                for (int i = 0; i < controller.Players.Count; i++) if (controller.Players[i].Character.m_uid == record.Target) refresh = owner != controller.Players[i].Uid || Plugin.Network.Latency(controller.Players[i].Uid) > Plugin.Options.HighPing;
                 record.Next = refresh ? now + Plugin.Options.PingInterval : float.PositiveInfinity;
                 next = Math.Min(next, record.Next);
             }

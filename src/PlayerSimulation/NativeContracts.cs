@@ -19,7 +19,7 @@ namespace TooManyLags.PlayerSimulation
             var expected = new[] { typeof(Vector2s), typeof(System.Collections.Generic.List<ZDO>), typeof(System.Collections.Generic.HashSet<ZoneSystem.SectorIndex>) };
             var actual = method.GetParameters();
             if (actual.Length != expected.Length) throw new NotSupportedException("Native sector lookup changed.");
-            for (int parent = 0; parent < expected.Length; parent++) if (actual[parent].ParameterType != expected[parent]) throw new NotSupportedException("Native sector lookup changed.");
+            for (int i = 0; i < expected.Length; i++) if (actual[i].ParameterType != expected[i]) throw new NotSupportedException("Native sector lookup changed.");
         }
         private static void Required(Type type, string method)
         { if (type.GetMethod(method, Flags) == null) throw new NotSupportedException("Native method unavailable: " + type.Name + "." + method); }

@@ -108,7 +108,7 @@ namespace TooManyLags.PlayerSimulation
                 }
                 Flush(connection);
             }
-            foreach (var uid in gone) { connections.Remove(uid); RankVersion++; }
+            foreach (var rpc in gone) { connections.Remove(rpc); RankVersion++; }
             gone.Clear();
         }
 

@@ -70,14 +70,14 @@ namespace TooManyLags.PlayerSimulation
         static IEnumerable<CodeInstruction> RewriteAssignments(IEnumerable<CodeInstruction> instructions, MethodBase __originalMethod)
         {
             List<CodeInstruction> code = new List<CodeInstruction>();
-            int count = 0, target = expected.TryGetValue(__originalMethod, out int wanted) ? wanted : -1;
+            int count = 0, expectedCount = expected.TryGetValue(__originalMethod, out int wanted) ? wanted : -1;
             MethodInfo hook = AccessTools.Method(typeof(TargetEvents), nameof(AssignTarget));
             foreach (CodeInstruction item in instructions)
             {
                 if (IsAssignment(item)) { item.opcode = OpCodes.Call; item.operand = hook; count++; }
                 code.Add(item);
             }
-            if (count != target) throw new NotSupportedException("Monster target assignments changed while patching " + __originalMethod + ".");
+            if (count != expectedCount) throw new NotSupportedException("Monster target assignments changed while patching " + __originalMethod + ".");
             return code;
         }
 
