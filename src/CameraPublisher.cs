@@ -46,7 +46,7 @@ internal static class CameraHeading
         {
             if (owned) wake.Track(player.m_uid, peer, stale);
         }
-        return stale >= 0 && stale < 56 ? stale :
+        return stale >= 0 && stale < AuthorityGrid.CoverageCount ? stale :
             Coverage(player.GetRotation().eulerAngles.y);
     }
 }
@@ -66,7 +66,7 @@ internal sealed class CameraWake
 
     private static int Valid(int value)
     {
-        return value < 0 || value >= 56 ? -1 : value;
+        return value < 0 || value >= AuthorityGrid.CoverageCount ? -1 : value;
     }
     internal void Clear()
     {
@@ -195,7 +195,7 @@ internal sealed class CameraPrediction
 
     internal static int Bits(int coverage)
     {
-        if (coverage < 0 || coverage >= 56) return 0;
+        if (coverage < 0 || coverage >= AuthorityGrid.CoverageCount) return 0;
         if (coverage >= 24)
         {
             var code = (coverage - 24) & 15;

@@ -710,7 +710,7 @@ namespace TooManyLags
                     Velocity = character.GetVelocity(),
                     Latency = deltaLatency,
                     Destination = destination,
-                    Until = Time.realtimeSinceStartupAsDouble + 5.0,
+                    Until = Time.realtimeSinceStartupAsDouble + Lifetime,
                     InitialRealRate = ratio,
                     InitialAiRate = AiRateFor(destination),
                     Revision = data.OwnerRevision,
@@ -818,16 +818,15 @@ namespace TooManyLags
             }
             if (pending.Count >= Limit) { Prune(); }
             if (pending.Count >= Limit) { return; }
-            ZDO pendingData = world.GetZDO(id);
             pending[id] = new Pending
             {
-                Data = pendingData,
+                Data = world.GetZDO(id),
                 State = checkpoint,
                 Source = source,
                 Destination = destination,
                 Revision = revision,
                 Prefab = prefab,
-                Until = Time.realtimeSinceStartupAsDouble + 5.0,
+                Until = Time.realtimeSinceStartupAsDouble + Lifetime,
                 ReceivedAt = Time.realtimeSinceStartupAsDouble,
                 Origin = checkpoint.Origin,
                 Rotation = checkpoint.Rotation,
@@ -903,8 +902,8 @@ namespace TooManyLags
                 }
                 if (sourcePresented)
                 {
-                    random[id] = new RandomEpoch { Id = id, State = MobBridgeRandom.Create(entry.State.Seed), Destination = entry.Destination, Revision = entry.Revision, Remaining = entry.State.Horizon, Until = Time.realtimeSinceStartupAsDouble + 5.0 };
-                    targets[id] = new TargetEpoch { Target = target, Destination = entry.Destination, Revision = entry.Revision, Remaining = entry.State.Horizon, Until = Time.realtimeSinceStartupAsDouble + 5.0 };
+                    random[id] = new RandomEpoch { Id = id, State = MobBridgeRandom.Create(entry.State.Seed), Destination = entry.Destination, Revision = entry.Revision, Remaining = entry.State.Horizon, Until = Time.realtimeSinceStartupAsDouble + Lifetime };
+                    targets[id] = new TargetEpoch { Target = target, Destination = entry.Destination, Revision = entry.Revision, Remaining = entry.State.Horizon, Until = Time.realtimeSinceStartupAsDouble + Lifetime };
                 }
                 clocks[id] = new ClockEpoch
                 {
@@ -997,7 +996,7 @@ namespace TooManyLags
                 VisualPosition = visualPosition,
                 VisualRotation = visualRotation,
                 GainSeconds = gainSeconds,
-                Until = Time.realtimeSinceStartupAsDouble + 5.0
+                Until = Time.realtimeSinceStartupAsDouble + Lifetime
             };
             MobBridgeEffects.AfterOwnerSync = OwnerSyncPost;
         }
@@ -1477,7 +1476,7 @@ namespace TooManyLags
                 }
                 else if (reason == 1)
                 {
-                    clock.Until = Math.Max(clock.Until, Time.realtimeSinceStartupAsDouble + 5.0);
+                    clock.Until = Math.Max(clock.Until, Time.realtimeSinceStartupAsDouble + Lifetime);
                 }
             }
             Pending entry;
