@@ -12,7 +12,7 @@ namespace TooManyLags
         [HarmonyPriority(Priority.Last)]
         static void Before(List<ZDO> __1, out int __state) => __state = __1.Count;
         [HarmonyPostfix]
-        [HarmonyPriority(800)]
+        [HarmonyPriority(Priority.First)]
         static void After(ZDOMan __instance, List<ZDO> __1, int __state, bool __runOriginal)
         { if (__runOriginal && Plugin.Controller != null) Plugin.Controller.PrioritizeForced(__instance, __1, __1.Count - __state); }
     }

@@ -179,7 +179,7 @@ internal static class MobBridgeObserver
             var server = network.GetServerPeer();
             if (!Capable(server) || !capabilities.TryGetValue(server.m_rpc, out var capability) ||
                 capability.Clients <= (destination == server.m_uid ? 1 : 2) ||
-                entries.Count >= Limit || animation.BoneCount > 1024) return;
+                entries.Count >= Limit || animation.BoneCount > MobBridgeObserverPacket.MaxBones) return;
             animation.History.SampleRoot(0f, out Vector3 modelPosition, out Quaternion modelRotation);
             var packet = new MobBridgeObserverPacket
             {
@@ -227,7 +227,7 @@ internal static class MobBridgeObserver
         if (!closed && entry.Batches >= 2 && now < entry.NextSend) return;
         var server = network.GetServerPeer();
         if (!Capable(server)) return;
-        var descriptor = Header(entry, MobBridgeObserverPacket.SampleBatch);
+        var batch = Header(entry, MobBridgeObserverPacket.SampleBatch);
         int payload = 32 + 8;
         int index = cursor;
         int count = closed ? animation.History.Count : Math.Max(2, animation.History.Count - 1);
@@ -237,19 +237,19 @@ internal static class MobBridgeObserver
             var exported = animation.History.Export(index);
             recording.Sample(exported.Time, out exported.Position, out exported.Rotation);
             int bytes = 32 + 48 + (exported.Positions == null ? 0 : exported.Positions.Length * 41);
-            if (descriptor.Samples.Count > 0 && (payload + bytes > 60000 || descriptor.Samples.Count == 128))
+            if (batch.Samples.Count > 0 && (payload + bytes > 60000 || batch.Samples.Count == MobBridgeObserverPacket.MaxFrames))
             {
-                SendBatch(server, data.m_uid, entry, descriptor);
+                SendBatch(server, data.m_uid, entry, batch);
                 cursor = index;
-                descriptor = Header(entry, MobBridgeObserverPacket.SampleBatch);
+                batch = Header(entry, MobBridgeObserverPacket.SampleBatch);
                 payload = 32 + 8;
             }
-            descriptor.Samples.Add(exported);
+            batch.Samples.Add(exported);
             payload += bytes;
         }
-        if (descriptor.Samples.Count > 0)
+        if (batch.Samples.Count > 0)
         {
-            SendBatch(server, data.m_uid, entry, descriptor);
+            SendBatch(server, data.m_uid, entry, batch);
             cursor = index;
         }
         entry.NextSend = now + 0.05;

@@ -69,7 +69,7 @@ namespace TooManyLags
             p.Write(Revision);
             p.Write(Token);
             p.Write(Sequence);
-            if (Kind == 0)
+            if (Kind == Descriptor)
             {
                 p.Write(Prefab);
                 p.Write(Window);
@@ -90,7 +90,7 @@ namespace TooManyLags
                 p.Write(Effects.Length);
                 foreach (ZDOID effect in Effects) p.Write(effect);
             }
-            else if (Kind == 1)
+            else if (Kind == SampleBatch)
             {
                 p.Write(Samples.Count);
                 Sample previous = null;
@@ -121,7 +121,7 @@ namespace TooManyLags
                     if (count != 0) previous = sample;
                 }
             }
-            else if (Kind == 2 || Kind == 3)
+            else if (Kind == RecordingClosed || Kind == ControlDemand)
             {
                 p.Write(End);
             }
@@ -152,11 +152,11 @@ namespace TooManyLags
             r.Revision = p.ReadUInt();
             r.Token = p.ReadUInt();
             r.Sequence = p.ReadUInt();
-            if (r.Kind > 5 || r.Source == 0L ||
+            if (r.Kind > WatcherGone || r.Source == 0L ||
                 r.Destination == 0L || r.Source == r.Destination ||
                 r.Revision >= 65535U || r.Token == 0U)
                 throw new ArgumentException("Invalid observer epoch.");
-            if (r.Kind == 0)
+            if (r.Kind == Descriptor)
             {
                 r.Prefab = p.ReadInt();
                 r.Window = p.ReadSingle();
@@ -203,7 +203,7 @@ namespace TooManyLags
                 r.Effects = new ZDOID[effects];
                 for (int i = 0; i < effects; i++) r.Effects[i] = p.ReadZDOID();
             }
-            else if (r.Kind == 1)
+            else if (r.Kind == SampleBatch)
             {
                 int count = p.ReadInt();
                 if (count < 1 || count > MaxFrames)
@@ -274,7 +274,7 @@ namespace TooManyLags
                     r.Samples.Add(s);
                 }
             }
-            else if (r.Kind == 2 || r.Kind == 3)
+            else if (r.Kind == RecordingClosed || r.Kind == ControlDemand)
             {
                 r.End = p.ReadSingle();
                 if (!MobBridgeTimeline.Finite(r.End) || r.End < 0f)
