@@ -83,7 +83,7 @@ internal static class ObberioSimulationStartup
             Type? owner = patch.PatchMethod.DeclaringType;
             while (owner?.DeclaringType != null) owner = owner.DeclaringType;
             if (patch.owner == harmony.Id && owner?.Assembly == assembly && IsSimulationGroup(owner))
-                selected.Add(new KeyValuePair<MethodBase, MethodInfo>(method, (MethodInfo)patch.PatchMethod));
+                selected.Add(new KeyValuePair<MethodBase, MethodInfo>(method, patch.PatchMethod));
         }
         foreach (KeyValuePair<MethodBase, MethodInfo> hook in selected) harmony.Unpatch(hook.Key, hook.Value);
     }
@@ -157,8 +157,8 @@ internal static class ObberioSimulationStartup
             HashSet<MethodInfo> alreadyInstalled = new();
             foreach (MethodBase method in Harmony.GetAllPatchedMethods())
                 foreach (Patch patch in All(Harmony.GetPatchInfo(method)))
-                    if (patch.owner == dispatcherOwner.Id && dispatcherPatches.Contains((MethodInfo)patch.PatchMethod))
-                        alreadyInstalled.Add((MethodInfo)patch.PatchMethod);
+                    if (patch.owner == dispatcherOwner.Id && dispatcherPatches.Contains(patch.PatchMethod))
+                        alreadyInstalled.Add(patch.PatchMethod);
             List<Type> installing = new();
             foreach (Type candidate in pendingDispatchers)
             {
@@ -183,9 +183,9 @@ internal static class ObberioSimulationStartup
             {
                 foreach (MethodBase method in Harmony.GetAllPatchedMethods())
                     foreach (Patch patch in All(Harmony.GetPatchInfo(method)))
-                        if (patch.owner == dispatcherOwner.Id && dispatcherPatches.Contains((MethodInfo)patch.PatchMethod)
-                            && !alreadyInstalled.Contains((MethodInfo)patch.PatchMethod))
-                            installed.Add(new KeyValuePair<MethodBase, MethodInfo>(method, (MethodInfo)patch.PatchMethod));
+                        if (patch.owner == dispatcherOwner.Id && dispatcherPatches.Contains(patch.PatchMethod)
+                            && !alreadyInstalled.Contains(patch.PatchMethod))
+                            installed.Add(new KeyValuePair<MethodBase, MethodInfo>(method, patch.PatchMethod));
             }
         }
         catch

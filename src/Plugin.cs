@@ -150,12 +150,12 @@ public sealed class Plugin : BaseUnityPlugin {
         ConfigLayout.Finish(Config);
         mobVisualBridge = visualBridge;
         autoConfigureObberio = automaticObberio;
-        var communityPatch = Chainloader.PluginInfos.TryGetValue(PupId, out var pup) ? pup.Instance : null;
+        var pupInstance = Chainloader.PluginInfos.TryGetValue(PupId, out var pup) ? pup.Instance : null;
         // A separately loaded BotanicPupPatch supplies these guards itself.
         bool basePatchLoaded = ((Chainloader.PluginInfos.TryGetValue("botanic.pup.patch", out var patchInfo) && patchInfo.Instance)
             || (Chainloader.PluginInfos.TryGetValue("ixvilin.pup.cartguard", out patchInfo) && patchInfo.Instance));
         this.pupCompatibility = TooManyLags.PupCompatibility.Plugin.Start(pupCompatibility,
-            communityPatch, Chainloader.PluginInfos.TryGetValue(ObberioId, out var networkInfo) && networkInfo.Instance ? networkInfo.Instance.GetType().Assembly : null, basePatchLoaded);
+            pupInstance, Chainloader.PluginInfos.TryGetValue(ObberioId, out var networkInfo) && networkInfo.Instance ? networkInfo.Instance.GetType().Assembly : null, basePatchLoaded);
         this.configuredAI = configuredAI;
         if (!Chainloader.PluginInfos.TryGetValue(ObberioId, out networkPlugin) || !networkPlugin!.Instance) {
             enabledMod = false;
@@ -165,7 +165,7 @@ public sealed class Plugin : BaseUnityPlugin {
         if (!Application.isBatchMode || !pluginEnabled) {
             return;
         }
-        MobCollisionReadiness.Start(communityPatch, pupCompatibility);
+        MobCollisionReadiness.Start(pupInstance, pupCompatibility);
         enabledMod = true;
         playerSimulation = noServerSimulation;
         if (!retainOwnership && !ConfigCommands.CanReturnOnExit(!playerSimulation, serverInteractives, serverStructures)) {
@@ -175,23 +175,23 @@ public sealed class Plugin : BaseUnityPlugin {
         }
         try {
             bool vpoCombinerLoaded = Chainloader.PluginInfos.ContainsKey("dev.ontrigger.vpo");
-            if (autoConfigureObberio && !playerSimulation && !vpoCombinerLoaded && Chainloader.PluginInfos.TryGetValue("MidnightsFX.ValheimCommunityPatch", out var communityPatch2) && communityPatch2.Instance) {
+            if (autoConfigureObberio && !playerSimulation && !vpoCombinerLoaded && Chainloader.PluginInfos.TryGetValue("MidnightsFX.ValheimCommunityPatch", out var communityPatch) && communityPatch.Instance) {
                 communityPatchCompatibility = CommunityPatchSceneCompatibility.Start(
-                    networkPlugin!.Instance.GetType().Assembly, communityPatch2.Instance.GetType().Assembly);
+                    networkPlugin!.Instance.GetType().Assembly, communityPatch.Instance.GetType().Assembly);
             }
             bool serverSimulationStarted = ObberioSessionSettings.Apply(networkPlugin!.Instance.GetType().Assembly,
                     networkPlugin.Instance.Config,
                     Application.isBatchMode, configuredAI, vpoCombinerLoaded,
                     playerSimulation,
                     autoConfigureObberio);
-            if ((object?)communityPatchCompatibility != null) {
+            if (communityPatchCompatibility != null) {
                 Logger.LogWarning("TooManyLags coordinated CommunityPatch scene scheduling for this server session. FiresGhettoNetworking manages player areas; CommunityPatch's unload crash guard and unrelated fixes retain their settings.");
             }
             if (serverSimulationStarted) {
                 Logger.LogWarning("TooManyLags enabled FiresGhettoNetworking Server-Side Simulation for this session. This can increase server CPU usage; its saved config is unchanged.");
             }
         } catch (Exception error) {
-            if ((object?)communityPatchCompatibility != null) {
+            if (communityPatchCompatibility != null) {
                 communityPatchCompatibility.Dispose();
                 communityPatchCompatibility = null;
             }
@@ -490,7 +490,7 @@ public sealed class Plugin : BaseUnityPlugin {
         instance.camera = null;
         instance.Cleanup();
         instance.harmony = null;
-        if ((object?)instance.clientOverrides != null) {
+        if (instance.clientOverrides != null) {
             instance.clientOverrides.Dispose();
             instance.clientOverrides = null;
         }
@@ -595,9 +595,9 @@ public sealed class Plugin : BaseUnityPlugin {
             logs = Diagnostics = ConfigValue<bool>("09 - Logs", key);
             if (logs) {
                 ObberioCombatStatus.Register();
-                if ((bool)ZNet.instance) {
-                    foreach (var peerStatus in ZNet.instance.GetPeers()) {
-                        ObberioCombatStatus.Connect(peerStatus);
+                if (ZNet.instance) {
+                    foreach (var peer in ZNet.instance.GetPeers()) {
+                        ObberioCombatStatus.Connect(peer);
                     }
                 }
             }
@@ -715,7 +715,7 @@ public sealed class Plugin : BaseUnityPlugin {
         StopCombatState();
         MobHandoffVisual.Stop();
         MobCollisionReadiness.Stop();
-        if ((object?)communityPatchCompatibility != null) {
+        if (communityPatchCompatibility != null) {
             communityPatchCompatibility.Dispose();
             communityPatchCompatibility = null;
         }

@@ -339,8 +339,8 @@ internal sealed class RequestRouter {
 		Type peer = method.ReturnType;
 		Type? info = peer.GetNestedType("PeerZDOInfo", BindingFlags.Public | BindingFlags.NonPublic);
 		FieldInfo? zdos = peer.GetField("m_zdos", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-		FieldInfo? owner = info == null ? null : info.GetField("m_ownerRevision", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-		if (zdos == null || owner == null || owner.FieldType != typeof(ushort) || zdos.FieldType != typeof(Dictionary<,>).MakeGenericType(typeof(ZDOID), info!))
+		FieldInfo? ownerRevision = info == null ? null : info.GetField("m_ownerRevision", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+		if (zdos == null || ownerRevision == null || ownerRevision.FieldType != typeof(ushort) || zdos.FieldType != typeof(Dictionary<,>).MakeGenericType(typeof(ZDOID), info!))
 			throw new NotSupportedException("Native owner replication contract changed.");
 		DynamicMethod generated = new(
 			"BotanicOwnerWasSent",
@@ -367,7 +367,7 @@ internal sealed class RequestRouter {
 		il.Emit(OpCodes.Callvirt, zdos.FieldType.GetMethod("TryGetValue")!);
 		il.Emit(OpCodes.Brfalse, missing);
 		il.Emit(OpCodes.Ldloca, infoLocal);
-		il.Emit(OpCodes.Ldfld, owner);
+		il.Emit(OpCodes.Ldfld, ownerRevision);
 		il.Emit(OpCodes.Ldarg_2);
 		il.Emit(OpCodes.Call, AccessTools.PropertyGetter(typeof(ZDO), "OwnerRevision"));
 		il.Emit(OpCodes.Ceq);

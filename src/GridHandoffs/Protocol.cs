@@ -306,9 +306,9 @@ namespace TooManyLags.GridHandoffs
                             (inventoryLoading != null ? 4 : 0) |
                             (TextEditingAvailable ? 8 : 0) |
                             16 |
-                            BatchRecords |
+                            32 |
                             64 |
-                            ControlBytes |
+                            256 |
                             (TooManyLags.NetworkSavings.StateTransfer.Active ? 128 : 0));
                     });
                 }
@@ -578,27 +578,27 @@ namespace TooManyLags.GridHandoffs
                     if (message == Message.Hello)
                     {
                         int flags = packet.Size() >= 8 ? packet.ReadInt() : 0;
-                        bool incompatible = (flags & 1) != 0;
+                        bool loadedProof = (flags & 1) != 0;
                         bool incinerator = (flags & 2) != 0;
                         bool initial = (flags & 4) != 0;
-                        bool translatorChanged =
+                        bool capabilityChanged =
                             !connection.Capable ||
-                            (!connection.LoadedProof && incompatible) ||
+                            (!connection.LoadedProof && loadedProof) ||
                             connection.IncineratorGuard != incinerator ||
                             connection.InitialProof != initial;
                         connection.Capable = true;
-                        connection.LoadedProof = incompatible;
+                        connection.LoadedProof = loadedProof;
                         connection.IncineratorGuard = incinerator;
                         connection.InitialProof = initial;
                         connection.TextEditing = (flags & 8) != 0;
                         connection.LooseItems = (flags & 16) != 0;
-                        translatorChanged |= connection.PhysicsGuard != ((flags & BatchRecords) != 0);
-                        connection.PhysicsGuard = (flags & BatchRecords) != 0;
+                        capabilityChanged |= connection.PhysicsGuard != ((flags & 32) != 0);
+                        connection.PhysicsGuard = (flags & 32) != 0;
                         connection.Batching = (flags & 64) != 0;
-                        translatorChanged |= connection.TamedGuard != ((flags & ControlBytes) != 0);
-                        connection.TamedGuard = (flags & ControlBytes) != 0;
+                        capabilityChanged |= connection.TamedGuard != ((flags & 256) != 0);
+                        connection.TamedGuard = (flags & 256) != 0;
                         StateTransfer.Enable(rpc, (flags & 128) != 0);
-                        if (translatorChanged && Plugin.Controller != null)
+                        if (capabilityChanged && Plugin.Controller != null)
                             Plugin.Controller.CapabilityChanged(connection.Peer.m_uid);
                         Send(connection.Peer, Message.Welcome, reply => Welcome(reply, true));
                         return;
@@ -671,7 +671,7 @@ namespace TooManyLags.GridHandoffs
                     !ReferenceEquals(ZNet.instance.GetServerPeer(), connection.Peer)) return;
                 if (message == Message.Welcome)
                 {
-                    bool? owner = packet.Size() > 4 ? packet.ReadBool() : (bool?)null;
+                    bool? acknowledged = packet.Size() > 4 ? packet.ReadBool() : (bool?)null;
                     connection.StaticGrid = packet.GetPos() < packet.Size() && packet.ReadBool();
                     connection.TextEditing = packet.GetPos() < packet.Size() && packet.ReadBool();
                     connection.LooseItems = packet.GetPos() < packet.Size() && packet.ReadBool();
@@ -680,7 +680,7 @@ namespace TooManyLags.GridHandoffs
                     PhysicsObjects.Enabled = connection.PhysicsObjects;
                     connection.Batching = packet.GetPos() < packet.Size() && packet.ReadBool();
                     StateTransfer.Enable(rpc, packet.GetPos() < packet.Size() && packet.ReadBool());
-                    if (connection.Greeting.Welcome(owner))
+                    if (connection.Greeting.Welcome(acknowledged))
                     {
                         connection.Capable = true;
                         clientGreetingPending = false;
@@ -849,9 +849,9 @@ namespace TooManyLags.GridHandoffs
         internal static void FlushDeferred()
         {
             if (localPending.Count == 0) return;
-            var ready = localWork;
+            var previousWork = localWork;
             localWork = localPending;
-            localPending = ready;
+            localPending = previousWork;
             BeginBatch();
             try
             {
@@ -1066,13 +1066,13 @@ namespace TooManyLags.GridHandoffs
                     kinds.Add(view, cache);
                 }
                 if (cache.Kind == Kinds.StaticBuildings &&
-                    (!connections.TryGetValue(peer.m_rpc, out var gate) || !gate.StaticGrid))
+                    (!connections.TryGetValue(peer.m_rpc, out var staticLink) || !staticLink.StaticGrid))
                 {
                     return true;
                 }
                 if (cache.Kind == Kinds.PhysicsObjects &&
-                    (!connections.TryGetValue(peer.m_rpc, out var translator) ||
-                    !translator.PhysicsObjects)) return true;
+                    (!connections.TryGetValue(peer.m_rpc, out var physicsLink) ||
+                    !physicsLink.PhysicsObjects)) return true;
                 if (cache.Kind == Kinds.Unknown || cache.Kind == Kinds.TamedAnimals ||
                     !ObjectCatalog.OwnerRequest(cache.Kind, request.m_methodHash))
                     return true;
