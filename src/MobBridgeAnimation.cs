@@ -63,24 +63,24 @@ namespace TooManyLags {
     internal int NextTag {
       get { return controller.IsInTransition(0) ? controller.GetNextAnimatorStateInfo(0).tagHash : 0; }
     }
-    internal float MoveFactor { get { return (object)attack != null && InAttack ? (stopped ? 0f : attack.m_speedFactor) : 1f; } }
+    internal float MoveFactor { get { return attack != null && InAttack ? (stopped ? 0f : attack.m_speedFactor) : 1f; } }
     internal float TurnFactor {
-      get { return (object)attack != null && InAttack ? (stopped ? 0f : attack.m_speedFactorRotation) : 1f; }
+      get { return attack != null && InAttack ? (stopped ? 0f : attack.m_speedFactorRotation) : 1f; }
     }
 
     internal MobBridgeAnimation(Character actor, Transform parent) {
-      Animator a = actor.GetComponentInChildren<Animator>(); sourceAnimator = a;
-      Transform b = actor.GetVisual().transform;
-      if (!a || !a.runtimeAnimatorController) throw new NotSupportedException("Visual attack preview requires an Animator controller.");
+      Animator source = actor.GetComponentInChildren<Animator>(); sourceAnimator = source;
+      Transform visualRoot = actor.GetVisual().transform;
+      if (!source || !source.runtimeAnimatorController) throw new NotSupportedException("Visual attack preview requires an Animator controller.");
       // Only behaviours whose effects are mirrored below are accepted.
-      foreach (StateMachineBehaviour m in a.GetBehaviours<StateMachineBehaviour>())
+      foreach (StateMachineBehaviour m in source.GetBehaviours<StateMachineBehaviour>())
         if (m.GetType() != typeof(RandomIdle) && m.GetType() != typeof(AnimSetTrigger) &&
             m.GetType() != typeof(StateController))
           throw new NotSupportedException("Unreviewed visual animation behaviour: " + m.GetType().Name);
 
       Dictionary<Transform, Transform> map = new Dictionary<Transform, Transform>();
       List<Transform> actual = new List<Transform>(), copies = new List<Transform>();
-      CopyRig(b, parent, map, actual, copies); visible = actual.ToArray(); shadow = copies.ToArray();
+      CopyRig(visualRoot, parent, map, actual, copies); visible = actual.ToArray(); shadow = copies.ToArray();
       for (int i = 0; i < visible.Length; i++) poseIndices.Add(visible[i], i);
       positions = new Vector3[visible.Length]; rotations = new Quaternion[visible.Length];
       scales = new Vector3[visible.Length]; savedPositions = new Vector3[visible.Length];
@@ -95,7 +95,7 @@ namespace TooManyLags {
       Current = this;
       try {
         try {
-          Animator = map[a.transform].gameObject.AddComponent<Animator>(); Animator.avatar = a.avatar;
+          Animator = map[source.transform].gameObject.AddComponent<Animator>(); Animator.avatar = source.avatar;
           Animator.applyRootMotion = true; Animator.fireEvents = true;
           Animator.cullingMode = AnimatorCullingMode.AlwaysAnimate; Animator.logWarnings = false;
           Animator.gameObject.AddComponent<MobBridgeAnimationRoot>().Recording = this;
@@ -103,23 +103,23 @@ namespace TooManyLags {
           // Animator.Play on a source Animator does not populate a second Animator's state cache,
           // so an AnimatorControllerPlayable supplies the same state machine and transition rules.
           // This lets Evaluate run without touching the real character's Animator.
-          controller = AnimatorControllerPlayable.Create(graph, a.runtimeAnimatorController);
+          controller = AnimatorControllerPlayable.Create(graph, source.runtimeAnimatorController);
           AnimationPlayableOutput output = AnimationPlayableOutput.Create(graph, "Recording", Animator);
           output.SetSourcePlayable(controller);
           // Duplicate every snapshot parameter without altering the real controller.
-          foreach (AnimatorControllerParameter p in a.parameters) {
+          foreach (AnimatorControllerParameter p in source.parameters) {
             parameters.Add(p.nameHash, p.type);
-            if (p.type == AnimatorControllerParameterType.Float) controller.SetFloat(p.nameHash, a.GetFloat(p.nameHash));
-            else if (p.type == AnimatorControllerParameterType.Bool) controller.SetBool(p.nameHash, a.GetBool(p.nameHash));
-            else if (p.type == AnimatorControllerParameterType.Int) controller.SetInteger(p.nameHash, a.GetInteger(p.nameHash));
+            if (p.type == AnimatorControllerParameterType.Float) controller.SetFloat(p.nameHash, source.GetFloat(p.nameHash));
+            else if (p.type == AnimatorControllerParameterType.Bool) controller.SetBool(p.nameHash, source.GetBool(p.nameHash));
+            else if (p.type == AnimatorControllerParameterType.Int) controller.SetInteger(p.nameHash, source.GetInteger(p.nameHash));
           }
-          for (int layer = 0; layer < a.layerCount; layer++) {
+          for (int layer = 0; layer < source.layerCount; layer++) {
             // Preserve the captured state, its normalized time and the source layer weight.
-            AnimatorStateInfo current = a.GetCurrentAnimatorStateInfo(layer);
-            controller.SetLayerWeight(layer, a.GetLayerWeight(layer));
+            AnimatorStateInfo current = source.GetCurrentAnimatorStateInfo(layer);
+            controller.SetLayerWeight(layer, source.GetLayerWeight(layer));
             if (current.fullPathHash != 0) controller.Play(current.fullPathHash, layer, current.normalizedTime);
           }
-          speed = a.speed; controller.SetSpeed(speed); graph.Play();
+          speed = source.speed; controller.SetSpeed(speed); graph.Play();
           Evaluate(0f);
           // Behaviour callbacks during the initial evaluation do not change parameters.
           Initialising = false;
@@ -132,8 +132,8 @@ namespace TooManyLags {
     internal MobBridgeAnimation(Character actor, string[] paths, MobBridgeObserverPacket.Sample initial) {
       receiving = true;
       sourceAnimator = null;
-      Transform b = actor.GetVisual().transform;
-      Transform[] bones = b.GetComponentsInChildren<Transform>(true);
+      Transform visualRoot = actor.GetVisual().transform;
+      Transform[] bones = visualRoot.GetComponentsInChildren<Transform>(true);
       // The sent paths may name bones this client lacks.
       int[] mapping = MapRig(paths, RigPaths(bones));
       // A bone missing on this client is marked -1 and skipped.
@@ -294,10 +294,10 @@ namespace TooManyLags {
       if (disposed || dt <= 0f) return;
       Evaluate(dt);
       AnimatorStateInfo state = controller.GetCurrentAnimatorStateInfo(0);
-      bool attack = state.tagHash == attackTag || NextTag == attackTag;
-      AttackAge = attack ? 0f : AttackAge + dt;
-      InAttack = attack;
-      if (!attack && !pending && entered) entered = false;
+      bool inAttackState = state.tagHash == attackTag || NextTag == attackTag;
+      AttackAge = inAttackState ? 0f : AttackAge + dt;
+      InAttack = inAttackState;
+      if (!inAttackState && !pending && entered) entered = false;
       if (!InAttack && speed != 1f) { speed = 1f; controller.SetSpeed(1d); }
     }
     internal void EndVisualAttack() {
@@ -321,12 +321,12 @@ namespace TooManyLags {
         AttackAge = InAttack ? 0f : AttackAge + dt;
         Evaluate(dt); simulation = time;
         AnimatorStateInfo state = controller.GetCurrentAnimatorStateInfo(0);
-        bool attack = state.tagHash == attackTag || NextTag == attackTag;
+        bool inAttackState = state.tagHash == attackTag || NextTag == attackTag;
         // Accumulate root motion while the attack is pending or playing.
-        if (attack || pending) RootMotion += Animator.deltaPosition;
-        if (attack) { entered = true; pending = false; }
-        if (entered && !attack) { entered = pending = false; this.attack = null; stopped = false; }
-        InAttack = attack;
+        if (inAttackState || pending) RootMotion += Animator.deltaPosition;
+        if (inAttackState) { entered = true; pending = false; }
+        if (entered && !inAttackState) { entered = pending = false; attack = null; stopped = false; }
+        InAttack = inAttackState;
         if (!InAttack && speed != 1f) { speed = 1f; controller.SetSpeed(1d); }
       }
       if (record) Record(time);

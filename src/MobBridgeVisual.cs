@@ -973,7 +973,7 @@ namespace TooManyLags
                 }
                 if (simulationAdvanced &&
                     simulationTime < track.MatchingHorizon &&
-                    track.MatchingHorizon - simulationTime < 0.05)
+                    track.MatchingHorizon - simulationTime < MobBridgeClockCadence.Interval)
                 {
                     track.PhysicsInterval = Math.Max(
                         track.PhysicsInterval, sampleGap);
@@ -1132,17 +1132,17 @@ namespace TooManyLags
             float distance = correction.magnitude;
             float turn = Quaternion.Angle(item.PresentedRotation, rotation);
             float priorSeconds = Math.Max(0.001f, item.History.End);
-            float rate = Math.Max(item.Actor.m_speed, motion.magnitude);
+            float speed = Math.Max(item.Actor.m_speed, motion.magnitude);
             float frame = RenderFrameSeconds();
             float readySeconds = OwnerReadySeconds(item, frame);
             float seconds = MobBridgeTakeover.SettleForPlaybackCapped(
-                2.0f * priorSeconds, distance, turn, rate,
+                2.0f * priorSeconds, distance, turn, speed,
                 item.Actor.m_turnSpeed, readySeconds, frame);
             seconds = Math.Max(seconds, MobBridgeTakeover.SettleForPlaybackCapped(
                 2.0f * priorSeconds,
                 (item.LocalPosition - item.Visual.localPosition).magnitude,
                 Quaternion.Angle(item.LocalRotation, item.Visual.localRotation),
-                rate, item.Actor.m_groundTiltSpeed, readySeconds, frame));
+                speed, item.Actor.m_groundTiltSpeed, readySeconds, frame));
             item.Ownership.ModelPosition = item.LocalPosition;
             item.Ownership.ModelRotation = item.LocalRotation;
             item.Takeover.RebaseOwnership(now, seconds, item.PresentedRotation,
@@ -1173,7 +1173,7 @@ namespace TooManyLags
                 float physicsInterval = item.OwnerStep;
                 if (item.ClockSeen && item.DestinationSimulation <
                     item.MatchingHorizon &&
-                    item.MatchingHorizon - item.DestinationSimulation < 0.05)
+                    item.MatchingHorizon - item.DestinationSimulation < MobBridgeClockCadence.Interval)
                 {
                     destinationInterval = Math.Min(destinationInterval,
                         Math.Max(item.PhysicsInterval,
@@ -1410,8 +1410,8 @@ namespace TooManyLags
             {
                 float delta = (float)Math.Max(0.0, now - visual.LastVisualAt);
                 visual.LastVisualAt = now;
-                bool duration = now - visual.StartedAt >= visual.Length;
-                if (!duration)
+                bool finished = now - visual.StartedAt >= visual.Length;
+                if (!finished)
                 {
                     item.Animation.AdvanceVisual(delta);
                 }
@@ -1437,7 +1437,7 @@ namespace TooManyLags
                         item.VisualAttack = null;
                     }
                 }
-                if (duration && !item.DestinationFrame.AttackActiveObserved)
+                if (finished && !item.DestinationFrame.AttackActiveObserved)
                 {
                     item.Animation.EndVisualAttack();
                     item.VisualAttack = null;
@@ -1490,18 +1490,18 @@ namespace TooManyLags
                 priorRotation, rotation);
             Vector3 correction = priorPosition - position;
             float distance = correction.magnitude;
-            float rate = Math.Max(item.Actor.m_speed, velocity.magnitude);
+            float speed = Math.Max(item.Actor.m_speed, velocity.magnitude);
             float priorSeconds = Math.Max(0.001f, joinTime);
             float frame = RenderFrameSeconds();
             float readySeconds = OwnerReadySeconds(item, frame);
             float seconds = MobBridgeTakeover.SettleForPlaybackCapped(
-                2.0f * priorSeconds, distance, correctionYaw, rate,
+                2.0f * priorSeconds, distance, correctionYaw, speed,
                 item.Actor.m_turnSpeed, readySeconds, frame);
             seconds = Math.Max(seconds, MobBridgeTakeover.SettleForPlaybackCapped(
                 2.0f * priorSeconds,
                 (item.JoinModelPosition - item.Visual.localPosition).magnitude,
                 Quaternion.Angle(item.JoinModelRotation, item.Visual.localRotation),
-                rate, item.Actor.m_groundTiltSpeed, readySeconds, frame));
+                speed, item.Actor.m_groundTiltSpeed, readySeconds, frame));
             item.Takeover = new MobBridgeTakeover(
                 now, seconds, priorPosition, priorRotation, position, rotation,
                 velocity, (item.History.End > 0.0f
@@ -1731,12 +1731,12 @@ namespace TooManyLags
             if (item.Takeover != null)
             {
                 Vector3 target;
-                Quaternion priorDestination;
+                Quaternion targetRotation;
                 Vector3 velocity;
-                TakeoverTarget(item, now, out target, out priorDestination,
+                TakeoverTarget(item, now, out target, out targetRotation,
                     out velocity);
                 position = item.Takeover.Position;
-                rotation = item.Takeover.Rotation(priorDestination, now);
+                rotation = item.Takeover.Rotation(targetRotation, now);
                 return;
             }
             float sample = Math.Min(item.History.End, item.Timeline.FakeTime(now));
@@ -1779,7 +1779,7 @@ namespace TooManyLags
 
         private static void UpdatePresentation(Track item, double now)
         {
-            Vector3 terrainPosition = item.PresentedPosition;
+            Vector3 previousPosition = item.PresentedPosition;
             ComputePose(item, now, out item.PresentedPosition,
                 out item.PresentedRotation);
             if (!item.InheritedOffset.Equals(Vector3.zero))
@@ -1789,7 +1789,7 @@ namespace TooManyLags
                     item.Placement = new MobBridgePlacement(
                         item.Actor, item.PhysicsLayer);
                 }
-                item.PresentedPosition = item.Placement.Resolve(terrainPosition,
+                item.PresentedPosition = item.Placement.Resolve(previousPosition,
                     item.PresentedPosition, item.PresentedRotation);
             }
             float sample = item.Takeover == null

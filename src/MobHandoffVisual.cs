@@ -154,19 +154,19 @@ namespace TooManyLags {
       AfterCommit(item as Track);
     }
 
-    private static Track Capture(ZDOID __1, long __2) {
-      if (!Current() || __2 == 0 || __2 == ZDOMan.GetSessionID()) return null;
-      ZDO data = world.GetZDO(__1);
+    private static Track Capture(ZDOID id, long destination) {
+      if (!Current() || destination == 0 || destination == ZDOMan.GetSessionID()) return null;
+      ZDO data = world.GetZDO(id);
       if (data == null || !data.IsValid() || !data.IsOwner()) return null;
       ZNetView view = ZNetScene.instance.FindInstance(data);
       Character actor = view ? view.GetComponent<Character>() : null;
       if (!actor || actor is Player || Busy(actor)) return null;
       BaseAI ai = view.GetComponent<BaseAI>();
       bool fresh = ai && ObberioTargetBoundary.FreshTarget(ai);
-      return CaptureModel(data, __2, data.OwnerRevision, actor.GetVelocity(),
+      return CaptureModel(data, destination, data.OwnerRevision, actor.GetVelocity(),
         actor.GetMoveDir(), fresh ? ai.GetTargetCreature() : null, fresh,
         actor.IsFlying(), MobVisualCurve.Window(LatencyWindow == null ? Rtt() :
-          LatencyWindow(__2, Rtt())));
+          LatencyWindow(destination, Rtt())));
     }
 
     private static bool Current() {
@@ -359,11 +359,11 @@ namespace TooManyLags {
       Quaternion rotation = item.Actor.transform.rotation;
       if (!MobVisualCurve.Finite(root) || !MobVisualCurve.Finite(rotation) ||
           (root - item.LastRoot).sqrMagnitude > 25f) return false;
-      bool target = (!item.Observer && item.Flight != item.Actor.IsFlying()) ||
+      bool targetChanged = (!item.Observer && item.Flight != item.Actor.IsFlying()) ||
         item.TargetAim && (!item.Target || item.Target.IsDead() ||
         (!item.TargetId.IsNone() && item.Target.GetZDOID() != item.TargetId) ||
         (item.CheckTarget && item.Ai && !object.ReferenceEquals(item.Ai.GetTargetCreature(), item.Target)));
-      if (target && !item.TargetChanged) {
+      if (targetChanged && !item.TargetChanged) {
         item.TargetChanged = true;
         item.HasState = true;
         item.Received = now;

@@ -185,7 +185,7 @@ namespace TooManyLags.NetworkSavings
             try
             {
                 int count = 0;
-                for (int item = 0; item < items.Count; item++) { ZDO value = items[item]; if (value != null && distinct.Add(value)) items[count++] = value; }
+                for (int i = 0; i < items.Count; i++) { ZDO value = items[i]; if (value != null && distinct.Add(value)) items[count++] = value; }
                 if (count != items.Count) items.RemoveRange(count, items.Count - count);
             }
             finally { distinct.Clear(); filtering = false; }
@@ -265,7 +265,7 @@ namespace TooManyLags.NetworkSavings
             if (count < 1 || count > RepairLimit || packet.Size() != 4 + count * 12) return;
             object peer = findPeer(ZDOMan.instance, rpc);
             if (peer == null) return;
-            for (int item = 0; item < count; item++)
+            for (int i = 0; i < count; i++)
             {
                 ZDOID id = packet.ReadZDOID();
                 if (ZDOMan.instance.GetZDO(id) != null) { forget(peer, id); ZDOMan.instance.ForceSendZDO(link.Peer.m_uid, id); }
@@ -276,9 +276,9 @@ namespace TooManyLags.NetworkSavings
         internal static List<CodeInstruction> RewriteSend(IEnumerable<CodeInstruction> source)
         {
             List<CodeInstruction> code = new List<CodeInstruction>(); int writes = 0, dedup = 0;
-            foreach (CodeInstruction item0 in source)
+            foreach (CodeInstruction original in source)
             {
-                CodeInstruction item = new CodeInstruction(item0); MethodInfo called = item.operand as MethodInfo;
+                CodeInstruction item = new CodeInstruction(original); MethodInfo called = item.operand as MethodInfo;
                 if (called != null && called.DeclaringType == typeof(ZDO) && called.Name == "Serialize") { item.opcode = OpCodes.Call; item.operand = typeof(StateTransfer).GetMethod("Serialize", BindingFlags.Static | BindingFlags.NonPublic); writes++; }
                 code.Add(item);
                 if (called != null && called.DeclaringType == typeof(ZDOMan) && called.Name == "CreateSyncList")
@@ -300,14 +300,14 @@ namespace TooManyLags.NetworkSavings
         {
             List<CodeInstruction> code = new List<CodeInstruction>(); foreach (CodeInstruction item in source) code.Add(new CodeInstruction(item));
             int load = -1, uid = -1, body = -1, nested = -1, ahead = -1;
-            for (int item = 0; item < code.Count; item++)
+            for (int i = 0; i < code.Count; i++)
             {
-                MethodInfo called = code[item].operand as MethodInfo;
+                MethodInfo called = code[i].operand as MethodInfo;
                 if (called == null) continue;
-                if (called.DeclaringType == typeof(ZPackage) && called.Name == "ReadUInt") uid = item + 1;
-                if (called.DeclaringType == typeof(ZPackage) && called.Name == "ReadPackage" && called.GetParameters()[0].ParameterType.IsByRef) body = item - 1;
-                if (called.DeclaringType == typeof(ZPackage) && called.Name == "ReadZDOID") { nested = item - 1; ahead = item + 1; }
-                if (called.DeclaringType == typeof(ZDOMan) && called.Name == "GetZDO" && uid >= 0 && body >= 0) { load = item + 1; break; }
+                if (called.DeclaringType == typeof(ZPackage) && called.Name == "ReadUInt") uid = i + 1;
+                if (called.DeclaringType == typeof(ZPackage) && called.Name == "ReadPackage" && called.GetParameters()[0].ParameterType.IsByRef) body = i - 1;
+                if (called.DeclaringType == typeof(ZPackage) && called.Name == "ReadZDOID") { nested = i - 1; ahead = i + 1; }
+                if (called.DeclaringType == typeof(ZDOMan) && called.Name == "GetZDO" && uid >= 0 && body >= 0) { load = i + 1; break; }
             }
             if (load < 0 || uid < 0 || body < 0 || nested < 0 || ahead < 0 || !code[load].IsStloc() || !code[uid].IsStloc() || !code[ahead].IsStloc()) throw new NotSupportedException("Native ordered state receiver changed.");
             if (generator == null) return code;
