@@ -36,18 +36,6 @@ public class GridOwnershipTests : Host {
     }
 
     [Fact]
-    public void APlayerLeavingDuringTheOverlapCooldownLeavesTheChestToTheOtherOnceItEnds() {
-        using var server = Server();
-        using var admin = Player(server, "admin1");
-        using var guest = Player(server, "guest");
-        admin.Send("spawn piece_chest_wood");
-        ZDO chest = Wait(server, () => Find("piece_chest_wood"));
-        Assert.True(Run(server, () => chest.GetOwner() == ZDOMan.GetSessionID(), 10));
-        admin.Send("move 40 40");
-        Assert.True(Run(server, () => chest.GetOwner() == Uid("guest"), 10), "no move of guest is needed after the cooldown");
-    }
-
-    [Fact]
     public void ServerOwnedInteractivesByDefaultGiveAnUnownedChestToTheServer() {
         WriteConfig(Plugin.Id, "[01 - Simulation Settings]\nServerOwnedInteractivesByDefault = true\n");
         using var server = Server();
@@ -153,13 +141,14 @@ public class GridOwnershipTests : Host {
         return true;
     }
 
-    // admin1 spawns a chest at the origin and walks off (40, 40): the grid hands it to guest, the one player covering it.
+    // admin1 spawns a chest at the origin, which the overlap gives the server, and walks off (40, 40) during the overlap
+    // cooldown: once it ends, the grid hands the chest to guest, the one player covering it.
     ZDO ChestOfGuest(GameHost server, Peer admin) {
         admin.Send("spawn piece_chest_wood");
         ZDO chest = Wait(server, () => Find("piece_chest_wood"));
-        Cooldown(server);
+        Assert.True(Run(server, () => chest.GetOwner() == ZDOMan.GetSessionID(), 10));
         admin.Send("move 40 40");
-        Assert.True(Run(server, () => chest.GetOwner() == Uid("guest"), 10));
+        Assert.True(Run(server, () => chest.GetOwner() == Uid("guest"), 10), "no move of guest is needed after the overlap cooldown");
         return chest;
     }
 
